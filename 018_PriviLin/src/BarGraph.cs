@@ -86,14 +86,14 @@ namespace PriviLin
         private void RenderZedGraph(string[] aGroups, double[] aValues, string sChartTitle, string sColor, int iGraphType)
         {
             ZedGraph.ZedGraphControl zgcGraph = m_Template.GraphControl.zgcGraph;
-            zgcGraph.GraphPane.XAxis.TextLabels = aGroups;
-            zgcGraph.GraphPane.XAxis.ScaleFontSpec.Angle = m_iFontAngle;
+            zgcGraph.GraphPane.XAxis.Scale.TextLabels = aGroups;
+            zgcGraph.GraphPane.XAxis.Scale.FontSpec.Angle = m_iFontAngle;
             zgcGraph.GraphPane.XAxis.Type = ZedGraph.AxisType.Text;
             zgcGraph.GraphPane.YAxis.Type = ZedGraph.AxisType.Linear;
             
-            zgcGraph.GraphPane.YAxis.MaxAuto = true;
-            zgcGraph.GraphPane.XAxis.StepAuto = true;
-            zgcGraph.GraphPane.XAxis.MaxAuto = true;
+            zgcGraph.GraphPane.YAxis.Scale.MaxAuto = true;
+            zgcGraph.GraphPane.XAxis.Scale.MajorStepAuto = true;
+            zgcGraph.GraphPane.XAxis.Scale.MaxAuto = true;
 
             // iGraphType is cast without a range check; any value outside the enum only misses the
             // Percentage branch.
@@ -102,10 +102,10 @@ namespace PriviLin
             {
                 // Percentages are plotted on a fixed 0 to 100 scale, so graphs with different
                 // totals can be compared by eye.
-                zgcGraph.GraphPane.YAxis.MaxAuto = false;
-                zgcGraph.GraphPane.YAxis.Min = 0.0d;
-                zgcGraph.GraphPane.YAxis.Max = 100.0d;
-                zgcGraph.GraphPane.YAxis.IsShowTitle = true;
+                zgcGraph.GraphPane.YAxis.Scale.MaxAuto = false;
+                zgcGraph.GraphPane.YAxis.Scale.Min = 0.0d;
+                zgcGraph.GraphPane.YAxis.Scale.Max = 100.0d;
+                zgcGraph.GraphPane.YAxis.Title.IsVisible = true;
             }
             zgcGraph.GraphPane.Legend.IsVisible = m_bShowLegend;
             // A null x array with AxisType.Text lets ZedGraph place the bars at ordinal positions

@@ -133,17 +133,17 @@ namespace PriviLin
 
             zgcGraph.Width = m_iWidth;
             zgcGraph.Height = m_iHeight;
-            zgcGraph.GraphPane.XAxis.Title = m_sXAxisTitle;
-            zgcGraph.GraphPane.YAxis.Title = m_sYAxisTitle;
-            zgcGraph.GraphPane.Title = m_sTitle;
+            zgcGraph.GraphPane.XAxis.Title.Text = m_sXAxisTitle;
+            zgcGraph.GraphPane.YAxis.Title.Text = m_sYAxisTitle;
+            zgcGraph.GraphPane.Title.Text = m_sTitle;
 
-            zgcGraph.GraphPane.XAxis.TitleFontSpec.Family = "Tahoma";
-            zgcGraph.GraphPane.XAxis.ScaleFontSpec.Family = "Tahoma";
-            zgcGraph.GraphPane.XAxis.ScaleFontSpec.Size = 9; //9pt font size
+            zgcGraph.GraphPane.XAxis.Title.FontSpec.Family = "Tahoma";
+            zgcGraph.GraphPane.XAxis.Scale.FontSpec.Family = "Tahoma";
+            zgcGraph.GraphPane.XAxis.Scale.FontSpec.Size = 9; //9pt font size
 
-            zgcGraph.GraphPane.YAxis.ScaleFontSpec.Family = "Tahoma";
-            zgcGraph.GraphPane.YAxis.TitleFontSpec.Family = "Tahoma";
-            zgcGraph.GraphPane.YAxis.ScaleFontSpec.Size = 9; //9pt font size
+            zgcGraph.GraphPane.YAxis.Scale.FontSpec.Family = "Tahoma";
+            zgcGraph.GraphPane.YAxis.Title.FontSpec.Family = "Tahoma";
+            zgcGraph.GraphPane.YAxis.Scale.FontSpec.Size = 9; //9pt font size
         }
 
         private void StartMsChart()
@@ -176,7 +176,7 @@ namespace PriviLin
                     // AxisChange recomputes the auto-scaled axes from the bars added so far;
                     // without it the saved image keeps the previous scale.
                     zgcGraph.AxisChange();
-                    zgcGraph.Image.Save(sImageName, System.Drawing.Imaging.ImageFormat.Png);
+                    zgcGraph.GetImage().Save(sImageName, System.Drawing.Imaging.ImageFormat.Png);
                     if (!m_Template.GenerateSingleImage)
                     {
                         sImageName = Path.Combine(m_Template.OutputDir, m_ImageData[1].FileName);
@@ -184,7 +184,7 @@ namespace PriviLin
                         // for each StartGraph.
                         zgcGraph.Scale(0.5F, 0.5F);
                         zgcGraph.AxisChange();
-                        zgcGraph.Image.Save(sImageName, System.Drawing.Imaging.ImageFormat.Png);
+                        zgcGraph.GetImage().Save(sImageName, System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
                 // The extension is only removed from the names returned to the stylesheet; the

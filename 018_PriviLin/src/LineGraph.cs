@@ -61,10 +61,10 @@ namespace PriviLin
         /// </summary>
         private void RenderZedGraph(string[] aGroups, double[] aValues, string sChartTitle, string sColor, int iGraphType)
         {
-            m_Template.GraphControl.zgcGraph.GraphPane.XAxis.TextLabels = aGroups;
+            m_Template.GraphControl.zgcGraph.GraphPane.XAxis.Scale.TextLabels = aGroups;
 
             // rotate the labels
-			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.ScaleFontSpec.Angle = (float) m_iFontAngle;
+			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.Scale.FontSpec.Angle = (float) m_iFontAngle;
 
 			// change the axis to display labels instead of numbers
 			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.Type = ZedGraph.AxisType.Text;
@@ -72,19 +72,19 @@ namespace PriviLin
 			// Linear values for the Y-axis
 			m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Type = ZedGraph.AxisType.Linear;
 
-			m_Template.GraphControl.zgcGraph.GraphPane.YAxis.MaxAuto = true;
+			m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Scale.MaxAuto = true;
 
-			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.StepAuto = true;
-			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.MaxAuto = true;
+			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.Scale.MajorStepAuto = true;
+			m_Template.GraphControl.zgcGraph.GraphPane.XAxis.Scale.MaxAuto = true;
 
 			// Type 6 pins the Y axis to 0..100 and turns off auto-scaling, so values outside that
 			// range fall off the plot.
 			if( iGraphType == 6)
 			{
-				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.MaxAuto = false;
-				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Min = 0;
-				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Max = 100;
-				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.IsShowTitle = true;
+				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Scale.MaxAuto = false;
+				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Scale.Min = 0;
+				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Scale.Max = 100;
+				m_Template.GraphControl.zgcGraph.GraphPane.YAxis.Title.IsVisible = true;
 			}
 
 			// X values are null, so points sit at positions 1..n in order and line up with the
