@@ -275,5 +275,19 @@ namespace Dorneno.DornenoDoc
 		}
 
 		private static string m_sLastMessage = "";
+
+		/// <summary>
+		/// Trace folder of an environment (a section of DornenoAdmin.ini): its key TRACE, "" when
+		/// it names none. An empty environment becomes the default section; another section is
+		/// added to the default name, so each environment has its own log files.
+		/// </summary>
+		public static string GetTraceLocation(ref string sEnvironment, ref string sDefaultName)
+		{
+			if (string.IsNullOrEmpty(sEnvironment))
+				sEnvironment = Dorneno.DornenoApp.App.DEFAULT_SECTION;
+			else if (string.Compare(sEnvironment, Dorneno.DornenoApp.App.DEFAULT_SECTION, true) != 0)
+				sDefaultName = sDefaultName + "-" + sEnvironment;
+			return new IniFile(Dorneno.DornenoApp.App.GetDornenoAdminIniPath(), null).IniReadValue(sEnvironment, "TRACE");
+		}
 	}
 }
