@@ -57,7 +57,7 @@ namespace AlmeTix
                 // second bind with the password.
                 lc.Bind("", "");
 
-                LdapSearchResults lsc = lc.Search("", LdapConnection.SEARCH_SCOPE_SUB, sFilter, new string[] { "cn" }, false);
+                LdapSearchResults lsc = lc.Search("", LdapConnection.SCOPE_SUB, sFilter, new string[] { "cn" }, false);
                 
                 // If no entry matches, the formatted name itself is used as the bind DN.
                 if (lsc.hasMore())
