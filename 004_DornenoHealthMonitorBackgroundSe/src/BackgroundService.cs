@@ -6,7 +6,7 @@ using Dorneno.HealthMonitorService.Common;
 
 namespace Dorneno.HealthMonitor.BackgroundService
 {
-    public class BackgroundService : ServiceBase
+    public class BackgroundService : System.ServiceProcess.ServiceBase
     {
         private static readonly ILog _logger = LogManager.GetLogger(typeof(BackgroundService));
 

@@ -5,6 +5,7 @@ using System.Reflection;
 
 namespace Dorneno.HealthMonitor.BackgroundService
 {
+    using ServiceBase = System.ServiceProcess.ServiceBase; // the core has a namespace Dorneno.ServiceBase
     static class Program
     {
         private static void Main(string[] args)

@@ -49,7 +49,7 @@ namespace Dorneno.HealthMonitor.BackgroundService
                 {
                     // Each thread calls DoWork every task.Interval; the interval is read once
                     // here, after the task's constructor has set it.
-                    ProcessorThreadHelper thread = new ProcessorThreadHelper(task.Interval, task.DoWork, null);
+                    ProcessorThreadHelper thread = new ProcessorThreadHelper(task.Interval, task.DoWork, ex => _logger.Error(ex));
                     // register a thread with the server class so the service
                     // can gracefully clean up with the threads when the service is stopped
                     _runningThreads.Add(thread);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Dorneno.HealthMonitor.Models;
 using Dorneno.HealthMonitorService.Common;
