@@ -123,6 +123,7 @@ namespace Dorneno.DornenoApp
 			m_Config = new Config(this);
 			m_Cache = new Cache(this);
 			m_User = new DornenoUser(this);
+			LoadPlugins();
 		}
 
 		#endregion Constructors
