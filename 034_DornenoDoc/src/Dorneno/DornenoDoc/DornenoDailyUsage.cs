@@ -8,7 +8,7 @@ namespace Dorneno.DornenoDoc
 	/// The daily quota of stored files: the table DAILYUSAGE counts per day the bytes and files
 	/// stored; the settings MAXDAILYUSAGE (bytes) and MAXDAILYFILES set the limits (0 = none).
 	/// </summary>
-	public class DornenoDailyUsage
+	public partial class DornenoDailyUsage
 	{
 		public enum UsageAction
 		{

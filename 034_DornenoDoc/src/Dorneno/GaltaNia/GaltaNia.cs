@@ -7,7 +7,7 @@ namespace Dorneno.GaltaNia
 	/// Creates the item object that fits an item type (CONTAINER, FOLDER, DOCUMENT, BLOB,
 	/// BLOBPART; any other type gets the plain item).
 	/// </summary>
-	public class GaltaNia
+	public partial class GaltaNia
 	{
 		/// <summary>
 		/// Which links GetRelItemKeys follows: the ITEMREL rows only, or also the primary parent

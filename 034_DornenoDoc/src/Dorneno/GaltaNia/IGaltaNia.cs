@@ -7,7 +7,7 @@ namespace Dorneno.GaltaNia
 	/// An item (row of ITEM) of any kind; GaltaNia.GetIGaltaNiaFromKey/FromType create the class
 	/// that fits its type.
 	/// </summary>
-	public interface IGaltaNia
+	public partial interface IGaltaNia
 	{
 		string ItemType { get; }
 		string ItemKey { get; }
@@ -31,7 +31,7 @@ namespace Dorneno.GaltaNia
 	/// <summary>
 	/// A book (CONTAINER).
 	/// </summary>
-	public interface IGaltaNiaContainer : IGaltaNia
+	public partial interface IGaltaNiaContainer : IGaltaNia
 	{
 		bool IsContractingPartner { get; }
 		bool ZTCSharedCaseType { get; }
@@ -40,21 +40,21 @@ namespace Dorneno.GaltaNia
 	/// <summary>
 	/// A folder (case, FOLDER).
 	/// </summary>
-	public interface IGaltaNiaFolder : IGaltaNia
+	public partial interface IGaltaNiaFolder : IGaltaNia
 	{
 	}
 
 	/// <summary>
 	/// A document (DOCUMENT).
 	/// </summary>
-	public interface IGaltaNiaDocument : IGaltaNia
+	public partial interface IGaltaNiaDocument : IGaltaNia
 	{
 	}
 
 	/// <summary>
 	/// A file linked to a document (BLOB).
 	/// </summary>
-	public interface IGaltaNiaBlob : IGaltaNia
+	public partial interface IGaltaNiaBlob : IGaltaNia
 	{
 		/// <summary>
 		/// True when the item is there and so is its stored file.
@@ -67,7 +67,7 @@ namespace Dorneno.GaltaNia
 	/// <summary>
 	/// A part of a file uploaded in parts (BLOBPART).
 	/// </summary>
-	public interface IGaltaNiaBlobPart : IGaltaNia
+	public partial interface IGaltaNiaBlobPart : IGaltaNia
 	{
 	}
 

@@ -14,7 +14,7 @@ namespace Dorneno.GaltaNias
 	/// (PARENT_KEY/PARENT_TYPE → CHILD_KEY/CHILD_TYPE, RELTYPE_KEY). A deleted item keeps its rows,
 	/// stamped in ITEM_DELETED and ITEMREL_DELETED. Changes raise the App's item events.
 	/// </summary>
-	public class OGaltaNia : IGaltaNia
+	public partial class OGaltaNia : IGaltaNia
 	{
 		protected string m_sParentItem = string.Empty;
 		private string m_sItemKey = string.Empty;

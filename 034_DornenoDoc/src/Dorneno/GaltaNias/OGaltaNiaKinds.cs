@@ -8,7 +8,7 @@ namespace Dorneno.GaltaNias
 	/// A book (CONTAINER). Its ZTC flags are the ITEM columns ZTC_SHAREDCASETYPE and
 	/// CONTRACTINGPARTNER.
 	/// </summary>
-	public class OGaltaNiaContainer : OGaltaNia, IGaltaNiaContainer
+	public partial class OGaltaNiaContainer : OGaltaNia, IGaltaNiaContainer
 	{
 		public OGaltaNiaContainer() : base()
 		{
@@ -43,7 +43,7 @@ namespace Dorneno.GaltaNias
 	/// <summary>
 	/// A folder (case, FOLDER).
 	/// </summary>
-	public class OGaltaNiaFolder : OGaltaNia, IGaltaNiaFolder
+	public partial class OGaltaNiaFolder : OGaltaNia, IGaltaNiaFolder
 	{
 		public override string ItemType
 		{
@@ -54,7 +54,7 @@ namespace Dorneno.GaltaNias
 	/// <summary>
 	/// A document (DOCUMENT); its files are BLOB children.
 	/// </summary>
-	public class OGaltaNiaDocument : OGaltaNia, IGaltaNiaDocument
+	public partial class OGaltaNiaDocument : OGaltaNia, IGaltaNiaDocument
 	{
 		public override string ItemType
 		{
@@ -65,7 +65,7 @@ namespace Dorneno.GaltaNias
 	/// <summary>
 	/// A part of a file uploaded in parts (BLOBPART, child of its BLOB).
 	/// </summary>
-	public class OGaltaNiaBlobPart : OGaltaNia, IGaltaNiaBlobPart
+	public partial class OGaltaNiaBlobPart : OGaltaNia, IGaltaNiaBlobPart
 	{
 		public override string ItemType
 		{
@@ -76,7 +76,7 @@ namespace Dorneno.GaltaNias
 	/// <summary>
 	/// An item of a type that has no class of its own (SCAN pages, ...).
 	/// </summary>
-	public class OGaltaNiaItem : OGaltaNia
+	public partial class OGaltaNiaItem : OGaltaNia
 	{
 		public OGaltaNiaItem(string sItemType) : base(sItemType)
 		{
