@@ -413,7 +413,7 @@ namespace AlbeNo
                 DataSet dsOutdated = new DataSet();
                 // Oldest outdated records come first. Records with the same outdated time are kept
                 // together per user.
-                m_App.DataConn.SqlQuery(sSql, dsOutdated, "DECOSCACHE", Db.Index.IDXDECOSCACHEOUTDATEDDATE);
+                m_App.DataConn.SqlQuery(sSql, dsOutdated, "DECOSCACHE", Dorneno.DornenoApp.Db.Index.IDXDORNENOCACHEOUTDATEDDATE);
                 if (dsOutdated.Tables.Count > 0 && dsOutdated.Tables[0].Rows.Count > 0)
                 {
                     if (m_App.Config.IsProfiling)

@@ -162,7 +162,7 @@ namespace Dorneno.DornenoApp
 
 		public DornenoUser User
 		{
-			get { return m_User; }
+			get { return m_User ?? (m_User = new DornenoUser(this)); }
 			set { m_User = value; }
 		}
 

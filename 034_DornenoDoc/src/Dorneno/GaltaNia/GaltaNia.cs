@@ -37,7 +37,7 @@ namespace Dorneno.GaltaNia
 				case "BLOBPART":
 					return new OGaltaNiaBlobPart();
 				default:
-					return new OGaltaNiaItem(sItemType);
+					return NewItemOfOtherKind(sItemType);
 			}
 		}
 
