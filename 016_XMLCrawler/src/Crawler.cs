@@ -10,7 +10,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Xml.Xsl;
 using System.Xml.Schema;
-using DornenoDoc;
+using Dorneno.DornenoDoc;
 using Dorneno.ErrorHandling;
 using System.IO.Abstractions;
 using System.Text;
@@ -236,7 +236,7 @@ public class Crawler
             if (m_Watch == null)
             {
                 string fileFilter = GetFileType();
-                m_Watch = _fileSystem.FileSystemWatcher.FromPath(DirectoryWatch);
+                m_Watch = _fileSystem.FileSystemWatcher.CreateNew(DirectoryWatch);
                 m_Watch.Filter = fileFilter;
 
                 if (_watchSubDir)

@@ -200,3 +200,8 @@ CREATE TABLE IF NOT EXISTS ZGW_AUDIT (
 	AUDIT_DETAILS TEXT NULL,
 	INDEX ZGW_AUDIT_DATE (AUDIT_DATE)
 );
+
+-- XML import (issue 12): 033's GetLookupValue names the table in lower case ("from item"), and MariaDB
+-- on Linux tells table names apart by case: a view of that name over ITEM (re-made on every load, so it
+-- has the columns that ITEM has by then)
+CREATE OR REPLACE VIEW item AS SELECT * FROM ITEM;

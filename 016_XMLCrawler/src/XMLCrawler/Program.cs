@@ -129,7 +129,7 @@ namespace XMLCrawler
 		private void LoadJOINSystemIOAbstractionsAssembly()
 		{
 			// The handler is registered before Load. A failed bind of that exact identity can then
-			// be served from JOIN.Abstractions.dll next to the service.
+			// be served from System.IO.Abstractions.dll next to the service.
 			AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
 			string assemblyFullName = "System.IO.Abstractions, Version=2.0.0.124, Culture=neutral, PublicKeyToken=d480b5b72fb413da";
@@ -142,7 +142,7 @@ namespace XMLCrawler
 			if( args.Name == "System.IO.Abstractions, Version=2.0.0.124, Culture=neutral, PublicKeyToken=d480b5b72fb413da" )
 			{
 				string directory = Path.GetDirectoryName( typeof( CrawlerService ).Assembly.Location );
-				string filename = Path.Combine( directory, "JOIN.Abstractions.dll" );
+				string filename = Path.Combine( directory, "System.IO.Abstractions.dll" );
 				if( File.Exists( filename ) )
 				{
 					// The handler removes itself before loading, so it answers at most once.
@@ -454,7 +454,7 @@ namespace XMLCrawler
                 // The directory of the CodeBase URI comes back starting with the six characters
                 // "file:\", which are cut off to leave a local path to the folder holding
                 // CrawlConfig.xml.
-                return System.IO.Path.GetDirectoryName(typeof(CrawlerService).Assembly.GetName().CodeBase).Substring(6);
+                return System.IO.Path.GetDirectoryName(new Uri(typeof(CrawlerService).Assembly.GetName().CodeBase).LocalPath);
             }
         }
         private bool IsBarCodeLicenceValidOnXmlCrawler(XmlNode defaultNode)
