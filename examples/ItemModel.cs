@@ -120,7 +120,7 @@ namespace Examples
                 ", ITEM_DELETED " + app.DataConn.SqlFirstString("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY = " + app.DataConn.SqlEncode(blob.ItemKey)) +
                 ", audit rows " + app.DataConn.SqlFirstString("SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE " + app.DataConn.SqlEncode("Unlink BLOB " + blob.ItemKey + "%")) +
                 ", file kept (DELETEFILES " + app.Config.DeleteFiles + "): " + File.Exists(blob.FileName));
-            Console.WriteLine("PDF stream (converter not joined yet): " + (blob.GetPdfStream() == null ? "none" : "a stream"));
+            Console.WriteLine("PDF stream (EvvaLio worker running?): " + (blob.GetPdfStream() == null ? "none" : "a stream"));
             Directory.Delete(dir, true);
         }
 

@@ -50,12 +50,12 @@ namespace Dorneno.DornenoDoc
 
 		/// <summary>
 		/// Asks the PDF converter to make a PDF of an item's file; "" when the request was
-		/// accepted, else why it was not. The converter is joined in a later issue: until then
-		/// every request is refused.
+		/// accepted, else why it was not. The converter is 025 EvvaLio, reached over remoting
+		/// (DornenoGlobal.EvvaLio.cs).
 		/// </summary>
 		public static string SendCallToConvertToPdf(App app, string sItemKey, string sTargetPath, string sUserName, bool bWait, bool bMerge, bool bHighPriority)
 		{
-			return "PDF conversion is not available: no PDF converter is joined to this core (item " + sItemKey + ")";
+			return SendCallToPdfConvertor(app, sItemKey, sTargetPath, sUserName, bWait, bMerge, bHighPriority);
 		}
 
 		/// <summary>
