@@ -6,6 +6,7 @@ using System.Text;
 using System.Web;
 using Dorneno.SAML.ServiceProvider.IdentityDataService;
 using Dorneno.SAML.Common;
+using Dorneno.DornenoDoc;
 using System.Web.Security;
 using System.Linq;
 using System.Threading;
@@ -54,7 +55,6 @@ namespace Dorneno.SAML.ServiceProvider
 			{
 				var dataService = new IdentityEntities(Configuration.DataServiceUri)
 								  {
-									  ResolveEntitySet = ResolveEntitySet,
 									  IgnoreResourceNotFoundException = true,
 									  IgnoreMissingProperties = true
 								  };

@@ -50,7 +50,7 @@ namespace Dorneno.SAML.ServiceProvider.IdentityDataService
         /// </summary>
         [GeneratedCode("System.Data.Services.Design", "1.0.0")]
         public IdentityEntities(Uri serviceRoot) : 
-                base(serviceRoot, DataServiceProtocolVersion.V2)
+                base(serviceRoot)
         {
             this.ResolveName = new Func<Type, string>(this.ResolveNameFromType);
             this.ResolveType = new Func<string, Type>(this.ResolveTypeFromName);

@@ -11,6 +11,7 @@ using System.Web;
 using System.Web.Caching;
 using System.Web.Security;
 using Dorneno.Shared;
+using Dorneno.DornenoDoc;
 
 namespace Dorneno.SAML.Common
 {

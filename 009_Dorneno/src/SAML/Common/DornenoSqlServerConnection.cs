@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using Dorneno.SAML.Common.Db;
+using Dorneno.DornenoDoc;
 
 namespace Dorneno.SAML.Common
 {
@@ -489,6 +490,14 @@ namespace Dorneno.SAML.Common
 
 
         /// <summary>
+        /// Encodes a datetime into Sql; the time is included when the date has one (see DornenoDate.HasTimePart)
+        /// </summary>
+        public string DateToSql(DateTime date)
+        {
+            return DateToSql(date, DornenoDate.HasTimePart(date));
+        }
+
+        /// <summary>
         /// Gets a blob column from an Sql database
         /// </summary>
         /// <param name="sTable">Table containing the blob column to get</param>
@@ -932,6 +941,71 @@ namespace Dorneno.SAML.Common
                 sbUpdateSql.Append(e.Message);
             }
             return sbUpdateSql.ToString();
+        }
+
+        /// <summary>
+        /// Checks whether the primary key of DORNENO_USER is already PK_DORNENO_USER (USER_KEY, ITEM_KEY)
+        /// </summary>
+        /// <param name="sDornenoUserPrimaryIndex">Name of the current primary key constraint of DORNENO_USER, 
+        /// or an empty string if there is none; input for DornenoUserPrimaryKeyUpdateSqlText</param>
+        /// <returns>True if the primary key is up to date</returns>
+        public bool DornenoUserPrimaryKeyIsUpdated(out string sDornenoUserPrimaryIndex)
+        {
+            sDornenoUserPrimaryIndex = string.Empty;
+            try
+            {
+                sDornenoUserPrimaryIndex = SqlFirstString("SELECT CONSTRAINT_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE TABLE_NAME = " + 
+                    SqlEncode("DORNENO_USER", true) + " AND CONSTRAINT_TYPE = " + SqlEncode("PRIMARY KEY", true));
+                return (string.Compare(sDornenoUserPrimaryIndex, "PK_DORNENO_USER", true) == 0);
+            }
+            catch (Exception e)
+            {
+                Trace.Write(e);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Builds a Sql Server full-text query (CONTAINS) returning the ITEM_KEY of the matching items
+        /// </summary>
+        /// <param name="sSearch">Words to search for; every word must occur</param>
+        /// <param name="sFields">Comma separated full-text indexed columns, or empty for all (*)</param>
+        /// <param name="sFormula">Additional condition, or empty</param>
+        /// <param name="sItemTypes">Comma separated item type keys, or empty for all</param>
+        /// <param name="sBookKeyQuery">Sub select of the parent (book) keys to search in, or empty for all</param>
+        /// <returns>Select statement</returns>
+        public string GetFulltextQuery(string sSearch, string sFields, string sFormula, string sItemTypes, string sBookKeyQuery)
+        {
+            StringBuilder sbCondition = new StringBuilder();
+            foreach (string sWord in (sSearch ?? string.Empty).Split(new char[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (sbCondition.Length > 0)
+                {
+                    sbCondition.Append(" AND ");
+                }
+                sbCondition.Append("\"" + sWord.Replace("\"", string.Empty) + "\"");
+            }
+
+            string sSql = "SELECT ITEM_KEY FROM ITEM WHERE CONTAINS(" + 
+                (string.IsNullOrEmpty(sFields) ? "*" : "(" + sFields + ")") + ", " + SqlEncode(sbCondition.ToString(), true) + ")";
+            if (!string.IsNullOrEmpty(sFormula))
+            {
+                sSql += " AND (" + sFormula + ")";
+            }
+            if (!string.IsNullOrEmpty(sItemTypes))
+            {
+                string sTypes = string.Empty;
+                foreach (string sType in sItemTypes.Split(','))
+                {
+                    sTypes += (sTypes.Length > 0 ? ", " : string.Empty) + SqlEncode(sType.Trim(), true);
+                }
+                sSql += " AND ITEMTYPE_KEY IN (" + sTypes + ")";
+            }
+            if (!string.IsNullOrEmpty(sBookKeyQuery))
+            {
+                sSql += " AND IT_PARENT_KEY IN (" + sBookKeyQuery + ")";
+            }
+            return sSql;
         }
 
         /// <summary>

@@ -19,6 +19,7 @@ namespace Dorneno.SAML.Common
                 get;
             }
             string DateToSql(DateTime date,bool bUseTime);
+            string DateToSql(DateTime date);
 			/// <summary>
 			/// Reports through the out parameter the index name that
 			/// DornenoUserPrimaryKeyUpdateSqlText takes as its input.

@@ -15,6 +15,7 @@ using System.Data.SqlClient;
 using System.Web.Hosting;
 
 using Dorneno.SAML.Common;
+using Dorneno.DornenoDoc;
 
 namespace Dorneno.SAML.Common.Session
 {
