@@ -46,6 +46,48 @@ namespace Dorneno.BackgroundServices
 		}
 
 		/// <summary>
+		/// Figures of the process for the status (name = value); null when it has none. The
+		/// starter writes them to STATUS_ADDITIONALINFO after each run.
+		/// </summary>
+		public virtual System.Collections.Generic.SortedDictionary<string, string> ProcessData
+		{
+			get { return null; }
+		}
+
+		/// <summary>
+		/// The process needs a 32-bit worker (informative here: the worker runs as it is built).
+		/// </summary>
+		public virtual bool Requires32Bit
+		{
+			get { return false; }
+		}
+
+		/// <summary>
+		/// One worker serves several Dorneno Online customers in turn (never here: a worker runs
+		/// one process on the database of its ini).
+		/// </summary>
+		public bool SharedDornenoOnlineService { get; internal set; }
+
+		/// <summary>
+		/// The customer of the current turn when SharedDornenoOnlineService ("" otherwise).
+		/// </summary>
+		public string DornenoOnlineCustomer { get; internal set; } = string.Empty;
+
+		/// <summary>
+		/// Traces the message (category PROFILER) when the setting PROFILING is on.
+		/// </summary>
+		public void WriteToProfiler(string sMessage)
+		{
+			WriteToProfiler(sMessage, null);
+		}
+
+		public void WriteToProfiler(string sMessage, string sMethod)
+		{
+			if (m_App != null && m_App.Config.IsProfiling)
+				Trace.WriteLine(GetName() + (string.IsNullOrEmpty(sMethod) ? "" : "." + sMethod) + ": " + sMessage, "PROFILER");
+		}
+
+		/// <summary>
 		/// Minutes between two calls of Work().
 		/// </summary>
 		public int Interval
@@ -62,6 +104,15 @@ namespace Dorneno.BackgroundServices
 
 		public DateTime LastRun { get; internal set; }
 		public DateTime NextRun { get; internal set; }
+
+		/// <summary>
+		/// The time of this run is up (NextRun passed); never for a run that the starter did not
+		/// schedule (NextRun not set).
+		/// </summary>
+		public bool IntervalElapsed
+		{
+			get { return NextRun != DateTime.MinValue && DateTime.Now >= NextRun; }
+		}
 
 		public bool ServiceIsStopping
 		{

@@ -14,17 +14,18 @@ using System.Web;
 using System.Web.Hosting;
 using System.Xml;
 using AngleSharp;
-using Decos.DecosApp;
-using Decos.DecosDoc;
-using Decos.DecosNetwork;
-using Decos.DecosNetwork.Mime;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
+using Dorneno.DornenoNetwork;
+using Dorneno.DornenoNetwork.Mime;
+using Attachment = Dorneno.DornenoNetwork.Mime.Attachment;
 using Newtonsoft.Json;
 using PreMailer.Net;
 
 namespace Dorneno.IxviDex {
 
     public class Sending : IDisposable {
-        private Decos.DecosApp.App m_App;                               // Pointer to our parent
+        private Dorneno.DornenoApp.App m_App;                               // Pointer to our parent
         private FileSystemWatcher m_Watch;                              // File watcher
         public bool SendHTMLAttachmentAsBody = false;
         private bool m_bHTMLOverview = false;
@@ -59,12 +60,12 @@ namespace Dorneno.IxviDex {
         private ConcurrentDictionary<string, Int32>     m_dicCurrentlyProcessedFiles;
         private DataTable                               m_dtEmails;                 //complete list of all available emails (to prevent subsequent calls to the database)
 
-        public Sending(Decos.DecosApp.App app) {
-            if (!ConfigDecosOnline.IsDecosOnlineServer) {
+        public Sending(Dorneno.DornenoApp.App app) {
+            if (!ConfigDornenoOnline.IsDornenoOnlineServer) {
                 Trace.WriteLine("New sending object created");
             }
             m_App = app;
-            Decos.DecosNetwork.Core.DebugSocket = m_App.Config.IsProfiling;
+            Dorneno.DornenoNetwork.Core.DebugSocket = m_App.Config.IsProfiling;
 
             m_dicCurrentlyProcessedFiles = new ConcurrentDictionary<string, Int32>();
 
@@ -93,9 +94,9 @@ namespace Dorneno.IxviDex {
         public bool InitializeFileSystemWatcher() {
             // On an online server no watcher is ever created, and that counts as successful
             // initialization.
-            bool bInitialized = ConfigDecosOnline.IsDecosOnlineServer;
+            bool bInitialized = ConfigDornenoOnline.IsDornenoOnlineServer;
             try {
-                if (Directory.Exists(OutBoxPath) && m_Watch == null && !ConfigDecosOnline.IsDecosOnlineServer) {
+                if (Directory.Exists(OutBoxPath) && m_Watch == null && !ConfigDornenoOnline.IsDornenoOnlineServer) {
                     // Created and Changed share one handler, because a file is often reported as
                     // created while still empty and only becomes processable when a later change
                     // arrives.
@@ -142,27 +143,27 @@ namespace Dorneno.IxviDex {
             string sStationaryFullFileName = string.Empty;
             try {
                 string sRelativeStationaryPath = "email\\stationary";
-                string sAbsoluteStationaryPath = DecosGlobal.AssemblePath(m_App.Config.DocRoot, sRelativeStationaryPath);
+                string sAbsoluteStationaryPath = DornenoGlobal.AssemblePath(m_App.Config.DocRoot, sRelativeStationaryPath);
 
-                if (DecosFSO.DirectoryExists(sAbsoluteStationaryPath)) {
+                if (DornenoFSO.DirectoryExists(sAbsoluteStationaryPath)) {
                     //If desired, try to get "the DEFAULT stationary" (common to all outgoing mails) first (as a fallback) 
                     if (bAllowDefault) {
-                        string sDefaultDir = DecosGlobal.AssemblePath(sAbsoluteStationaryPath, "default\\stationary.html");
-                        if (DecosFSO.FileExists(sDefaultDir)) {
+                        string sDefaultDir = DornenoGlobal.AssemblePath(sAbsoluteStationaryPath, "default\\stationary.html");
+                        if (DornenoFSO.FileExists(sDefaultDir)) {
                             sStationaryFullFileName = sDefaultDir;
                         }
                     }
 
                     //Overrule the DEFAULT stationary, in case a specific one (matching the senders' email adress) is found.
-                    string sEmailSpecificDir = DecosGlobal.AssemblePath(sAbsoluteStationaryPath, sFromEmail + "\\stationary.html");
-                    if (DecosFSO.FileExists(sEmailSpecificDir)) {
+                    string sEmailSpecificDir = DornenoGlobal.AssemblePath(sAbsoluteStationaryPath, sFromEmail + "\\stationary.html");
+                    if (DornenoFSO.FileExists(sEmailSpecificDir)) {
                         sStationaryFullFileName = sEmailSpecificDir;
                     }
 
                     //email\stationary\notifications = new location
                     if (bUseNotificationStationary) {
-                        string sNotificationStationary = DecosGlobal.AssemblePath(sAbsoluteStationaryPath, "Notifications");
-                        if (DecosFSO.DirectoryExists(sNotificationStationary)) {
+                        string sNotificationStationary = DornenoGlobal.AssemblePath(sAbsoluteStationaryPath, "Notifications");
+                        if (DornenoFSO.DirectoryExists(sNotificationStationary)) {
                             sStationaryFullFileName = sNotificationStationary;
                         }
                     }
@@ -186,11 +187,11 @@ namespace Dorneno.IxviDex {
                 Trace.WriteLine("Database connection problem detected in IxviDexSending.SendTextFiles (1)");
                 return;
             }
-            if (DecosFSO.DirectoryExists(sOutBoxPath)) {
+            if (DornenoFSO.DirectoryExists(sOutBoxPath)) {
 
                 // Only files that GetEmailFiles returns for the current time are sent, in the
                 // order it returns them.
-                string[] aFiles = DecosFSO.GetEmailFiles(sOutBoxPath, "mail*.txt", DateTime.Now);
+                string[] aFiles = DornenoFSO.GetEmailFiles(sOutBoxPath, "mail*.txt", DateTime.Now);
 
                 for (int iIdx = 0; iIdx < aFiles.Length; iIdx++) {
                     try {
@@ -255,7 +256,7 @@ namespace Dorneno.IxviDex {
                                     // when images are not being added.
                                     if (xnClass != null && xnClass.Value.Contains("userwrapperuser") && bAddImages) {
                                         string sUserPhotoPath = Path.Combine(m_App.Config.DocRoot, "userphoto");
-                                        if (!DecosFSO.FileExists(DecosGlobal.AssemblePath(sUserPhotoPath, xnAttr.Value))) {
+                                        if (!DornenoFSO.FileExists(DornenoGlobal.AssemblePath(sUserPhotoPath, xnAttr.Value))) {
                                             xnAttr.Value = "cid:" + AddRelatedAttachments(ref o, "nophoto.png", sImagePath, false);
                                         } else {
                                             xnAttr.Value = "cid:" + AddRelatedAttachments(ref o, xnAttr.Value, sUserPhotoPath, false);
@@ -342,7 +343,7 @@ namespace Dorneno.IxviDex {
                 if (xnMail != null) {
                     // The marker is a fresh UID between '#' signs, so it cannot clash with
                     // template text.
-                    string sMailId = "#" + DecosGlobal.DecosGetUID() + "#";
+                    string sMailId = "#" + DornenoGlobal.DornenoGetUID() + "#";
                     xnMail.InnerXml += sMailId;
                     string outstr = xdDoc.OuterXml;
 
@@ -396,7 +397,7 @@ namespace Dorneno.IxviDex {
 
                         // Default font may not be embedded in body node !!!
                         //because the user must be able to change then entire body with the default style from within the outlook style editor...
-                        string sDefaultStyleNode = DecosGlobal.DefaultMemoFontStyle("Arial", 10);
+                        string sDefaultStyleNode = DornenoGlobal.DefaultMemoFontStyle("Arial", 10);
                         // The editor's default font style is removed so that the template's or the
                         // reader's style applies.
                         sHtmlBodyNode = sHtmlBodyNode.Replace(sDefaultStyleNode, string.Empty);
@@ -404,7 +405,7 @@ namespace Dorneno.IxviDex {
                     if (sHtmlBodyNode.Length == 0) {
                         // With no HTML body, the text is encoded and line breaks become
                         // "&nbsp;<br>"; the "&nbsp;" keeps empty lines from collapsing.
-                        sHtmlBodyNode = DecosGlobal.FixTextLinks(DecosGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>"));
+                        sHtmlBodyNode = DornenoGlobal.FixTextLinks(DornenoGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>"));
                     }
                     o.Html = outstr.Replace("</head>", sRelevantStyleNode + "</head>").Replace(sMailId, sHtmlBodyNode);
                     return;
@@ -412,8 +413,8 @@ namespace Dorneno.IxviDex {
             } catch (Exception ex) {
                 Trace.Write(ex);
             }
-            sTextMessage = DecosGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>");
-            sTextMessage = DecosGlobal.FixTextLinks(sTextMessage);
+            sTextMessage = DornenoGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>");
+            sTextMessage = DornenoGlobal.FixTextLinks(sTextMessage);
             o.Html = "<html><body style='font-family: Courier New; font-size: 10pt;'>" + sTextMessage + "</body></html>";
         }
 
@@ -451,7 +452,7 @@ namespace Dorneno.IxviDex {
                     iEnd = sHTMLBody.IndexOf(">", iStart + 1);
                     if (iEnd != -1) {
                         sHTMLBody = sHTMLBody.Substring(0, iEnd + 1) + $"<span style='{sBodyControlStyles}'>"
-                            + DecosGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>") + @"<br/></span>" + sHTMLBody.Substring(iEnd + 1);
+                            + DornenoGlobal.HtmlEncode(sTextMessage).Replace("\r\n", "&nbsp;<br>") + @"<br/></span>" + sHTMLBody.Substring(iEnd + 1);
                     }
                 }
                 SetHtmlOverviewStationary(ref o, sHTMLBody);
@@ -497,7 +498,7 @@ namespace Dorneno.IxviDex {
                 }
 
                 for (int i = 0; i < aEmailAddress.Length; i++) {
-                    sAddress = DecosGlobal.ConvertNullAndTrim(aEmailAddress[i]);
+                    sAddress = DornenoGlobal.ConvertNullAndTrim(aEmailAddress[i]);
 
                     if (sAddress != null && sAddress.Length > 0) {
                         bFound = false;
@@ -510,8 +511,8 @@ namespace Dorneno.IxviDex {
 
                             // Check for the e-mail address in the Email Addresses list 
                             for (int j = 0; j < m_dtEmails.Rows.Count; j++) {
-                                if (String.Compare(DecosGlobal.ConvertNullAndTrim(m_dtEmails.Rows[j]["TEXT1"]), sAddress, true) == 0) {
-                                    sListId = DecosGlobal.ConvertNullAndTrim(m_dtEmails.Rows[j]["ITEM_KEY"]);
+                                if (String.Compare(DornenoGlobal.ConvertNullAndTrim(m_dtEmails.Rows[j]["TEXT1"]), sAddress, true) == 0) {
+                                    sListId = DornenoGlobal.ConvertNullAndTrim(m_dtEmails.Rows[j]["ITEM_KEY"]);
                                     if (sListId.Length > 0) {
                                         // A key containing "SMTP:" is kept whole instead of being
                                         // split on ';'.
@@ -524,12 +525,12 @@ namespace Dorneno.IxviDex {
                                         // Found the requested email address in the email addresses list 
                                         for (int k = 0; k < sAddresses.Length; k++) {
                                             sAddr = string.Empty;
-                                            if (DecosGlobal.ConvertNullAndTrim(sAddresses[k]).Length > 0) {
-                                                if (GetAndCheckValidEmailId(DecosGlobal.ConvertNullAndTrim(sAddresses[k]), ref sAddr)) {
+                                            if (DornenoGlobal.ConvertNullAndTrim(sAddresses[k]).Length > 0) {
+                                                if (GetAndCheckValidEmailId(DornenoGlobal.ConvertNullAndTrim(sAddresses[k]), ref sAddr)) {
                                                     // The actual SMTP address from the smtp mail server 
-                                                    DecosGlobal.AddStringToList(ref sListAddress, sAddr, ";");
+                                                    DornenoGlobal.AddStringToList(ref sListAddress, sAddr, ";");
                                                 } else {
-                                                    Trace.WriteLine("Error: Invalid e-mail [" + DecosGlobal.ConvertNullAndTrim(sAddresses[k]) + "] address was used in addressing the mail <" + sAddress + ">");
+                                                    Trace.WriteLine("Error: Invalid e-mail [" + DornenoGlobal.ConvertNullAndTrim(sAddresses[k]) + "] address was used in addressing the mail <" + sAddress + ">");
                                                 }
                                             }
                                         }
@@ -623,12 +624,12 @@ namespace Dorneno.IxviDex {
                     // Ignore data files
                     return false;
                 }
-                if (!DecosFSO.FileExists(sFile)) {
+                if (!DornenoFSO.FileExists(sFile)) {
                     return false;
                 }
                 // A file that another process still has open, for example while it is being
                 // written, is skipped; a later scan or Changed event retries it.
-                if (!DecosFSO.CanBeOpened(sFile, FileShare.ReadWrite)) {
+                if (!DornenoFSO.CanBeOpened(sFile, FileShare.ReadWrite)) {
                     return false;
                 }
 
@@ -678,14 +679,14 @@ namespace Dorneno.IxviDex {
                 Trace.WriteLine("File OK, sending ...");
                 // A ".busy" file left behind by an earlier interrupted run would block the rename
                 // below, so it is removed first.
-                if (DecosFSO.FileExists(sLocalFile + ".busy")) {
-                    DecosFSO.DeleteFile(sLocalFile + ".busy");
+                if (DornenoFSO.FileExists(sLocalFile + ".busy")) {
+                    DornenoFSO.DeleteFile(sLocalFile + ".busy");
                 }
                 // Renaming to ".busy" before sending takes the file out of the "mail*.txt" pattern
                 // and the "*.txt" watcher filter, so neither the timed scan nor the watcher picks
                 // it up again while it is being sent. Any stale ".busy" file is deleted first so
                 // that the move cannot fail on an existing target.
-                DecosFSO.MoveFile(sLocalFile, sLocalFile + ".busy");
+                DornenoFSO.MoveFile(sLocalFile, sLocalFile + ".busy");
 
                 if (o.Send()) {
                     Trace.WriteLine("File sent, saving in Decos...");
@@ -694,7 +695,7 @@ namespace Dorneno.IxviDex {
                     if (o.MessageDataFile.Length == 0) {
                         if (m_App.Email.SaveSentMail(o.FromEmail)) {
                             Trace.WriteLine("Saving mail...");
-                            o.SaveInDecos();
+                            o.SaveInDorneno();
                         } else {
                             Trace.WriteLine("Mail does not need to be saved");
                         }
@@ -706,20 +707,20 @@ namespace Dorneno.IxviDex {
                         // Deletion happens only after a successful send, so a failure in this
                         // block leaves a sent mail's leftovers behind instead of causing it to be
                         // sent again.
-                        DecosFSO.DeleteFile(sLocalFile + ".busy");
+                        DornenoFSO.DeleteFile(sLocalFile + ".busy");
 
-                        if (!string.IsNullOrEmpty(o.HtmlBodyPath) && DecosFSO.FileExists(o.HtmlBodyPath)) {
-                            DecosFSO.DeleteFile(o.HtmlBodyPath);
+                        if (!string.IsNullOrEmpty(o.HtmlBodyPath) && DornenoFSO.FileExists(o.HtmlBodyPath)) {
+                            DornenoFSO.DeleteFile(o.HtmlBodyPath);
                         }
-                        if (!string.IsNullOrEmpty(o.MessageDataFile) && DecosFSO.FileExists(o.MessageDataFile)) {
-                            DecosFSO.DeleteFile(o.MessageDataFile);
+                        if (!string.IsNullOrEmpty(o.MessageDataFile) && DornenoFSO.FileExists(o.MessageDataFile)) {
+                            DornenoFSO.DeleteFile(o.MessageDataFile);
                         }
                         // Attachment files may exist both in the temp path and in the outbox; both
                         // copies are removed.
                         foreach (string sTempName in o.TempFiles) {
-                            DecosFSO.DeleteFile(DecosGlobal.AssemblePath(sLocalPath, sTempName));
-                            if (DecosFSO.FileExists(DecosGlobal.AssemblePath(OutBoxPath, sTempName))) {
-                                DecosFSO.DeleteFile(DecosGlobal.AssemblePath(OutBoxPath, sTempName));
+                            DornenoFSO.DeleteFile(DornenoGlobal.AssemblePath(sLocalPath, sTempName));
+                            if (DornenoFSO.FileExists(DornenoGlobal.AssemblePath(OutBoxPath, sTempName))) {
+                                DornenoFSO.DeleteFile(DornenoGlobal.AssemblePath(OutBoxPath, sTempName));
                             }
                         }
                     } catch (Exception ex) {
@@ -734,7 +735,7 @@ namespace Dorneno.IxviDex {
                         // is cleared so that the attachments the rescheduled file still refers to
                         // survive the cleanup loop below.
                         if (InsertResendStamp(sLocalFile, sLocalFile)) {
-                            DecosFSO.DeleteFile(sLocalFile + ".busy");
+                            DornenoFSO.DeleteFile(sLocalFile + ".busy");
                             o.TempFiles.Clear();
                         } else {
                             // The rewrite failed, so the ".busy" file is renamed to ".busy.failed"
@@ -744,7 +745,7 @@ namespace Dorneno.IxviDex {
                             // The second argument is evaluated after the first, so the file moves
                             // from "X.busy" to "X.busy.failed", and sLocalFile ends up holding the
                             // new name.
-                            DecosFSO.MoveFile(sLocalFile, sLocalFile += ".failed");
+                            DornenoFSO.MoveFile(sLocalFile, sLocalFile += ".failed");
                         }
                     } else {
                         Trace.WriteLine("File sending failed, renaming to .failed");
@@ -758,8 +759,8 @@ namespace Dorneno.IxviDex {
                     // On failure only the temp-path copies are removed. Outbox copies are deleted
                     // only after a successful send.
                     foreach (string sTempName in o.TempFiles) {
-                        if (DecosFSO.FileExists(DecosGlobal.AssemblePath(sLocalPath, sTempName))) {
-                            DecosFSO.DeleteFile(DecosGlobal.AssemblePath(sLocalPath, sTempName));
+                        if (DornenoFSO.FileExists(DornenoGlobal.AssemblePath(sLocalPath, sTempName))) {
+                            DornenoFSO.DeleteFile(DornenoGlobal.AssemblePath(sLocalPath, sTempName));
                         }
                     }
                 }
@@ -784,31 +785,31 @@ namespace Dorneno.IxviDex {
         /// </summary>
         private string MoveFileToFailedFolder(ref string sLocalFile, OutgoingMessage o) {
             //When the sending fails, the file can still have the .busy extension. We need the original file name for the rename operation below.
-            if (!DecosFSO.FileExists(sLocalFile)) {
+            if (!DornenoFSO.FileExists(sLocalFile)) {
                 sLocalFile += ".busy";
             }
 
             //Move to the Failed folder
-            string sDocRoot = DecosGlobal.AssemblePath(m_App.Config.DocRoot, "email");
-            string sFailedFolder = DecosGlobal.AssemblePath(sDocRoot, "failed");
-            if (!DecosFSO.DirectoryExists(sFailedFolder)) {
-                DecosFSO.CreateDirectory(sFailedFolder);
+            string sDocRoot = DornenoGlobal.AssemblePath(m_App.Config.DocRoot, "email");
+            string sFailedFolder = DornenoGlobal.AssemblePath(sDocRoot, "failed");
+            if (!DornenoFSO.DirectoryExists(sFailedFolder)) {
+                DornenoFSO.CreateDirectory(sFailedFolder);
             }
 
             // A timestamp prefix keeps repeated failures of the same file name from colliding in
             // the failed folder.
-            string sFileFailed = DecosGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(sLocalFile) + ".failed"));
-            DecosFSO.MoveFile(sLocalFile, sFileFailed);
+            string sFileFailed = DornenoGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(sLocalFile) + ".failed"));
+            DornenoFSO.MoveFile(sLocalFile, sFileFailed);
 
             //Move the failed files to the failed folder (we can for example try to manually extract this info for debugging purpose)
-            if (!string.IsNullOrEmpty(o.HtmlBodyPath) && DecosFSO.FileExists(o.HtmlBodyPath)) {
-                string sFileFailedBodyHtml = DecosGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(o.HtmlBodyPath) + ".failed"));
-                DecosFSO.MoveFile(o.HtmlBodyPath, sFileFailedBodyHtml);
+            if (!string.IsNullOrEmpty(o.HtmlBodyPath) && DornenoFSO.FileExists(o.HtmlBodyPath)) {
+                string sFileFailedBodyHtml = DornenoGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(o.HtmlBodyPath) + ".failed"));
+                DornenoFSO.MoveFile(o.HtmlBodyPath, sFileFailedBodyHtml);
             }
 
-            if (!string.IsNullOrEmpty(o.MessageDataFile) && DecosFSO.FileExists(o.MessageDataFile)) {
-                string sFileFailedData = DecosGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(o.MessageDataFile) + ".failed"));
-                DecosFSO.MoveFile(o.MessageDataFile, sFileFailedData);
+            if (!string.IsNullOrEmpty(o.MessageDataFile) && DornenoFSO.FileExists(o.MessageDataFile)) {
+                string sFileFailedData = DornenoGlobal.AssemblePath(sFailedFolder, GetFreeFailedSlot(Path.GetFileName(o.MessageDataFile) + ".failed"));
+                DornenoFSO.MoveFile(o.MessageDataFile, sFileFailedData);
             }
 
             return sFileFailed;
@@ -835,7 +836,7 @@ namespace Dorneno.IxviDex {
         /// <param name="sLocalFile"></param>
         /// <returns></returns>
         internal OutgoingMessage GetOutgoingMessage(string sLocalFile) {
-            if (!DecosFSO.FileExists(sLocalFile)) {
+            if (!DornenoFSO.FileExists(sLocalFile)) {
                 return null;
             }
             bool bSkip = false;
@@ -850,7 +851,7 @@ namespace Dorneno.IxviDex {
 
             // Important: create a read/write lock for the reading of email input file. 
             // Otherwise other process (DocCreatorDotNET.NET) might alter or write in the same folder! => FILE DOC MISSING!!!!!!!!!!!!!!!!!!!!!
-            using (Stream inputstream = Decos.DecosDoc.DecosGlobal.FileSystem.File.Open(sLocalFile, FileMode.Open, FileAccess.Read,
+            using (Stream inputstream = Dorneno.DornenoDoc.DornenoGlobal.FileSystem.File.Open(sLocalFile, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite)) {
                 // Mail files are read as Windows-1252, the same code page InsertResendStamp uses
                 // when it writes them.
@@ -985,7 +986,7 @@ namespace Dorneno.IxviDex {
                                         // <address>" form.
                                         if (sTemp[1].ToUpper().Replace(" ", "") == "<DECOSMAILBOX>") {
                                             // See CMC-8102 Vervang standaard E-mail afzender "Decosnetwork met standaard DECOS mailbox"
-                                            sFrom = m_App.Email.DecosMailboxFrom().Split('<');
+                                            sFrom = m_App.Email.DornenoMailboxFrom().Split('<');
                                         } else {
                                             sFrom = sTemp[1].Split('<');
                                         }
@@ -1028,11 +1029,11 @@ namespace Dorneno.IxviDex {
                                     }
                                     break;
                                 case "GROUPSENDAFTER":
-                                    DateTime dt = DecosDate.StringToDate(sTemp[1]);
+                                    DateTime dt = DornenoDate.StringToDate(sTemp[1]);
                                     o.GroupSendAfter = dt;
                                     break;
                                 case "RESENDAFTER":
-                                    DateTime dsFail = DecosDate.StringToDate(sTemp[1]);
+                                    DateTime dsFail = DornenoDate.StringToDate(sTemp[1]);
                                     o.ResendAfter = dsFail;
                                     break;
                                 case "DOCKEY":
@@ -1042,7 +1043,7 @@ namespace Dorneno.IxviDex {
                                     m_bHTMLOverview = (sTemp[1].Trim() == "1");
                                     break;
                                 case "SENDNOTIFICATIONSTATIONARY":
-                                    bSendNotificationStationary = DecosGlobal.ConvertNullToBool(sTemp[1]);
+                                    bSendNotificationStationary = DornenoGlobal.ConvertNullToBool(sTemp[1]);
                                     break;
                                 // "body" is always the last key. Everything after it, including
                                 // lines that look like keys, is taken as message text.
@@ -1120,8 +1121,8 @@ namespace Dorneno.IxviDex {
                                             } else if (sTemplatePath.Length > 0) {
                                                 FillTextMessage(ref o, sBody, sTemplatePath);
                                             } else if (o.Html == null || o.Html.Length == 0) {
-                                                sBody = DecosGlobal.HtmlEncode(sBody).Replace("\r\n", "&nbsp;<br>");
-                                                sBody = DecosGlobal.FixTextLinks(sBody);
+                                                sBody = DornenoGlobal.HtmlEncode(sBody).Replace("\r\n", "&nbsp;<br>");
+                                                sBody = DornenoGlobal.FixTextLinks(sBody);
                                                 o.Html = "<html>\r\n<body style='font-family: Courier New; font-size: 10pt;'>\r\n" + sBody + "\r\n</body>\r\n</html>";
                                             }
                                             // These two run on every body path except the
@@ -1136,8 +1137,8 @@ namespace Dorneno.IxviDex {
                         }
                         // Create HTML overview or 'report' attachment for remaining attachments
                         if (bHTMLAsAttachment && sHTMLBodyFile.Length > 0) {
-                            o.Text = DecosGlobal.HTMLToText(o.Text, false);
-                            string sHtml = GetHTMLBody(sHTMLBodyFile, DecosGlobal.XmlEncode(o.Text), true);
+                            o.Text = DornenoGlobal.HTMLToText(o.Text, false);
+                            string sHtml = GetHTMLBody(sHTMLBodyFile, DornenoGlobal.XmlEncode(o.Text), true);
                             if (sHtml.Length > 0) {
                                 XmlDocument xdDoc = new XmlDocument();
                                 try {
@@ -1170,8 +1171,8 @@ namespace Dorneno.IxviDex {
         private bool AddHtmlEditorFontStyles(OutgoingMessage o) {
             try {
                 if (!string.IsNullOrEmpty(o.Html)) {
-                    var css = Decos.DecosApp.DecosQuill.CoreCss(m_App)
-                        + Decos.DecosApp.DecosQuill.FontsCss(m_App, DecosQuill.FontsCssStyle.Css);
+                    var css = Dorneno.DornenoApp.DornenoQuill.CoreCss(m_App)
+                        + Dorneno.DornenoApp.DornenoQuill.FontsCss(m_App, DornenoQuill.FontsCssStyle.Css);
 
                     //Extra css added on decosnet old^^
                     css = AddParagraphCss(css);
@@ -1212,7 +1213,7 @@ namespace Dorneno.IxviDex {
                     o.Html = o.Html.Substring(0, insertIdx) + Environment.NewLine + css + o.Html.Substring(insertIdx);
 
                     try {
-                        using (var pm = new PreMailer(o.Html)) {
+                        using (var pm = new PreMailer.Net.PreMailer(o.Html)) {
                             // PreMailer's failure is ignored, and the mail then keeps its style
                             // block.
                             var result = pm.MoveCssInline(true, null, null, true, true, null, false);
@@ -1268,14 +1269,14 @@ namespace Dorneno.IxviDex {
         /// for later removal. A missing file gives an empty string.
         /// </summary>
         private string GetRemoteOrLocalFile(string sTargetFile, bool bRemote, string sRemotePath, string sLocalPath, ref ArrayList alRemoveFiles) {
-            string sFile = DecosGlobal.AssemblePath(sRemotePath, sTargetFile);
+            string sFile = DornenoGlobal.AssemblePath(sRemotePath, sTargetFile);
             try {
-                if (!DecosFSO.FileExists(sFile)) {
+                if (!DornenoFSO.FileExists(sFile)) {
                     sFile = string.Empty;
                 } else {
                     if (bRemote) {
-                        string sLocalFile = DecosGlobal.AssemblePath(sLocalPath, sTargetFile);
-                        DecosFSO.CopyFile(sFile, sLocalFile, true);
+                        string sLocalFile = DornenoGlobal.AssemblePath(sLocalPath, sTargetFile);
+                        DornenoFSO.CopyFile(sFile, sLocalFile, true);
                         // is a copy
                         sFile = sLocalFile;
                     }
@@ -1311,21 +1312,21 @@ namespace Dorneno.IxviDex {
                             sCID = sImage.Substring(iPipeIndex + 1);
                             sImage = sImage.Substring(0, iPipeIndex);
                         } else {
-                            sCID = DecosGlobal.DecosGetUID();
+                            sCID = DornenoGlobal.DornenoGetUID();
                         }
-                        string sFile = DecosGlobal.AssemblePath(sImagePath, sImage);
+                        string sFile = DornenoGlobal.AssemblePath(sImagePath, sImage);
                         // A missing file still yields a CID but adds no attachment, which leaves a
                         // dangling "cid:" reference in the HTML.
-                        if (DecosGlobal.FileSystem.File.Exists(sFile)) {
+                        if (DornenoGlobal.FileSystem.File.Exists(sFile)) {
                             // The attachment is built from an open stream inside the using block,
                             // before the file may be deleted below.
-                            using(Stream stream = DecosGlobal.FileSystem.File.OpenRead(sFile)) {
+                            using(Stream stream = DornenoGlobal.FileSystem.File.OpenRead(sFile)) {
                                 Attachment oAttachment = new Attachment(sFile, stream);
                                 oAttachment.CID = sCID;
                                 oMessage.StationaryAttachments.Add(oAttachment);
                             }
                             if (bDeleteOnSuccess) {
-                                DecosFSO.DeleteFile(sFile);
+                                DornenoFSO.DeleteFile(sFile);
                             }
                         }
                     }
@@ -1344,14 +1345,14 @@ namespace Dorneno.IxviDex {
         private bool AddAttachment(ref OutgoingMessage oMessage, string sAttachmentFile, string sLocalPath) {
             bool bAdded = false;
             try {
-                string realPath = DecosGlobal.AssemblePath(sLocalPath, sAttachmentFile);
+                string realPath = DornenoGlobal.AssemblePath(sLocalPath, sAttachmentFile);
 
                 // Check sum of attachment sizes for their max size
                 string sMaxAttachmentSizes = ConfigurationSettings.AppSettings.Get("MAX_ATTACHMENT_SIZE");
                 if (sMaxAttachmentSizes != null && sMaxAttachmentSizes.Length > 0) {
                     try {
                         long iMaxSize = long.Parse(sMaxAttachmentSizes);
-                        long iSize = DecosFSO.FileLength(realPath);
+                        long iSize = DornenoFSO.FileLength(realPath);
                         if (iSize > iMaxSize) {
                             oMessage.MissingAttachments.Add(sAttachmentFile);
                             Trace.WriteLine(string.Format("Attachment {0} is too large ({1}/{2})", sAttachmentFile, iSize, iMaxSize));
@@ -1367,7 +1368,7 @@ namespace Dorneno.IxviDex {
                 oMessage.Attachments.Add(attachment);
                 bAdded = true;
             } catch (Exception ex) {
-                Trace.WriteLine("Exception while adding attachment " + DecosGlobal.AssemblePath(sLocalPath, sAttachmentFile));
+                Trace.WriteLine("Exception while adding attachment " + DornenoGlobal.AssemblePath(sLocalPath, sAttachmentFile));
                 Trace.WriteLine(ex);
                 oMessage.AddErrorMessage(ex.Message);
                 bAdded = true;
@@ -1384,11 +1385,11 @@ namespace Dorneno.IxviDex {
             sHTML = sStyle = string.Empty;
 
             try {
-                if (sFilePath != null && sFilePath.Length > 0 && DecosFSO.FileExists(sFilePath)) {
-                    Encoding oCoding = DecosGlobal.GetFileEncoding(sFilePath);
+                if (sFilePath != null && sFilePath.Length > 0 && DornenoFSO.FileExists(sFilePath)) {
+                    Encoding oCoding = DornenoGlobal.GetFileEncoding(sFilePath);
                     //* The body text from the document (orderconfirmation) is wrong formatted for control characters, 
                     //* that's why we use HTMLEncode, that solves the problem and prevents malformed xml propblems...
-                    sHTML = DecosGlobal.HtmlEntityEncode(DecosFSO.ReadAllText(sFilePath, oCoding));
+                    sHTML = DornenoGlobal.HtmlEntityEncode(DornenoFSO.ReadAllText(sFilePath, oCoding));
 
                     if (bAddOnlyBody) {
                         int iStart = -1, iEnd = -1;
@@ -1447,7 +1448,7 @@ namespace Dorneno.IxviDex {
         /// Prefixing a timestamp keeps names in the failed folder unique between runs.
         /// </summary>
         private string GetFreeFailedSlot(string sFailedFile) {
-            return DecosGlobal.TimestampString() + sFailedFile;
+            return DornenoGlobal.TimestampString() + sFailedFile;
         }
 
         /// <summary>
@@ -1460,9 +1461,9 @@ namespace Dorneno.IxviDex {
             // The failure reason is written into a temporary file and then swapped in for the
             // original, so the "failreason=" line can be inserted right after the header.
             try {
-                string sTempFile = System.IO.DecosTempFile.GetTempFileName(m_App.Config.TempPath);
+                string sTempFile = System.IO.DornenoTempFile.GetTempFileName(m_App.Config.TempPath);
                 using (StreamWriter sw = new StreamWriter(sTempFile)) {
-                    using (StreamReader sr = DecosGlobal.OpenStreamReaderWithEncoding(sFile)) {
+                    using (StreamReader sr = DornenoGlobal.OpenStreamReaderWithEncoding(sFile)) {
                         // We specify the encoding (null = auto) which is important for the re-temp'd mail to be understood correctly
                         try {
                             string sFirst = sr.ReadLine();
@@ -1484,8 +1485,8 @@ namespace Dorneno.IxviDex {
                     }
                     sw.Close();
                 }
-                DecosFSO.DeleteFile(sFile);
-                DecosFSO.MoveFile(sTempFile, sFile);
+                DornenoFSO.DeleteFile(sFile);
+                DornenoFSO.MoveFile(sTempFile, sFile);
                 return true;
             } catch (Exception ex) {
                 Trace.Write(ex);
@@ -1521,7 +1522,7 @@ namespace Dorneno.IxviDex {
                 sSrcFile += ".busy";
             }
 
-            using (StreamReader sr = DecosGlobal.OpenStreamReaderWithEncoding(sSrcFile)) {
+            using (StreamReader sr = DornenoGlobal.OpenStreamReaderWithEncoding(sSrcFile)) {
                 //Look at existing files for now and secondly use last slot if nothing's free
                 bool bFound = true;
                 //On success Set this to true and return it
@@ -1532,7 +1533,7 @@ namespace Dorneno.IxviDex {
                     bOldWatcherState = m_Watch.EnableRaisingEvents;
                 }
                 try {
-                    if (DecosFSO.FileExists(sTargetFile)) {
+                    if (DornenoFSO.FileExists(sTargetFile)) {
                         // Only when the target name is still in use is a new slot searched for;
                         // otherwise the original name is reused.
                         for (int i = 1; i <= 9999; i++) {
@@ -1540,7 +1541,7 @@ namespace Dorneno.IxviDex {
                             // slot counts as taken if the plain, ".busy" or ".busy.failed" variant
                             // exists, so a rescheduled mail never overwrites one that is in flight
                             // or has failed. For example, i = 7 gives "mail0007.txt".
-                            sTargetFile = DecosGlobal.AssemblePath(OutBoxPath, "mail" + i.ToString().PadLeft(4, '0') + ".txt");
+                            sTargetFile = DornenoGlobal.AssemblePath(OutBoxPath, "mail" + i.ToString().PadLeft(4, '0') + ".txt");
                             if (!File.Exists(sTargetFile) && !File.Exists(sTargetFile + ".busy") && !File.Exists(sTargetFile + ".busy.failed")) {
                                 bFound = false;
                                 break;
@@ -1563,10 +1564,10 @@ namespace Dorneno.IxviDex {
                         string dft = GetEmailLocalTempFile();
                         // Copying the placeholder reserves the target name before the slow
                         // rewrite, so a concurrent slot search in the outbox sees it as taken.
-                        DecosFSO.CopyFile(dft, sTargetFile);
+                        DornenoFSO.CopyFile(dft, sTargetFile);
                         // The dotnet copy mechanism doesn't seems to work correctly with text files...
                         //need to use a regular text stream to copy a text file...                
-                        using (Stream outputstream = DecosGlobal.FileSystem.File.Open(dft, FileMode.Truncate, FileAccess.Write,
+                        using (Stream outputstream = DornenoGlobal.FileSystem.File.Open(dft, FileMode.Truncate, FileAccess.Write,
                             FileShare.None)) {
                             using (var ss = new StreamWriter(outputstream, Encoding.GetEncoding(1252))) {
                                 if (ss != null && sr != null) {
@@ -1586,7 +1587,7 @@ namespace Dorneno.IxviDex {
                                             case "BODY":
                                             case "DATA":
                                                 // The last fields
-                                                string sResend = new DecosDate(System.DateTime.Now.AddHours(1)).yyyymmddhhmmss();
+                                                string sResend = new DornenoDate(System.DateTime.Now.AddHours(1)).yyyymmddhhmmss();
                                                 ss.WriteLine("resendafter=" + sResend);
                                                 Trace.WriteLine(string.Format("{0} is scheduled to be resent at {1}.", Path.GetFileName(sTargetFile), sResend));
                                                 break;
@@ -1611,8 +1612,8 @@ namespace Dorneno.IxviDex {
                         }
                         // The finished content replaces the reserved target, and only then is the
                         // temporary file deleted.
-                        DecosFSO.CopyFile(dft, sTargetFile);
-                        DecosFSO.DeleteFile(dft);
+                        DornenoFSO.CopyFile(dft, sTargetFile);
+                        DornenoFSO.DeleteFile(dft);
                         bSuccess = true;
                     }
                     return bSuccess;
@@ -1634,7 +1635,7 @@ namespace Dorneno.IxviDex {
                 try {
                     // Empty files are ignored; the Changed event raised once content is written
                     // triggers processing.
-                    if (DecosFSO.FileLength(e.FullPath) > 0L) {
+                    if (DornenoFSO.FileLength(e.FullPath) > 0L) {
                         // Reset e-mail addresses list in object
                         m_dtEmails = null;
 
@@ -1665,7 +1666,7 @@ namespace Dorneno.IxviDex {
             try {
                 sLocalPath = m_App.Config.TempPath;
                 //Store in my own temporary directory
-                sLocalPath = DecosGlobal.AssemblePath(sLocalPath, "IxviDexService");
+                sLocalPath = DornenoGlobal.AssemblePath(sLocalPath, "IxviDexService");
                 if (!Directory.Exists(sLocalPath)) {
                     Directory.CreateDirectory(sLocalPath);
                 }
@@ -1686,7 +1687,7 @@ namespace Dorneno.IxviDex {
             try {
                 // The temporary file gets placeholder content; InsertResendStamp truncates and
                 // rewrites it. On error an empty path is returned.
-                sFile = DecosTempFile.GetTempFileName(GetEmailLocalPath());
+                sFile = DornenoTempFile.GetTempFileName(GetEmailLocalPath());
 
                 using (StreamWriter sw = new StreamWriter(sFile)) {
                     sw.WriteLine("Dummy text...");
@@ -1702,10 +1703,10 @@ namespace Dorneno.IxviDex {
         /// Install default stationary templates in DOC directory
         /// </summary>
         public void InstallStationary() {
-            if (DecosGlobal.FileSystem.Directory.Exists(m_App.Config.DocRoot)) {
-                string sPath = DecosGlobal.AssemblePath(m_App.Config.DocRoot, "email\\stationary\\notifications");
-                if (!DecosFSO.DirectoryExists(sPath)) {
-                    DecosFSO.CreateDirectory(sPath);
+            if (DornenoGlobal.FileSystem.Directory.Exists(m_App.Config.DocRoot)) {
+                string sPath = DornenoGlobal.AssemblePath(m_App.Config.DocRoot, "email\\stationary\\notifications");
+                if (!DornenoFSO.DirectoryExists(sPath)) {
+                    DornenoFSO.CreateDirectory(sPath);
                 }
 
                 InstallStationary(sPath, "Decos_logo.png", new DateTime(2016, 3, 14)); // file version 1.0
@@ -1727,9 +1728,9 @@ namespace Dorneno.IxviDex {
         private bool InstallStationary(string sPath, string sFileName, DateTime dtFileDate) {
             bool bUpdated = false;
             try {
-                sPath = DecosGlobal.AssemblePath(sPath, sFileName);
-                if (DecosGlobal.FileSystem.File.Exists(sPath)) {
-                    if (DecosGlobal.FileSystem.File.GetLastWriteTimeUtc(sPath) < dtFileDate) {
+                sPath = DornenoGlobal.AssemblePath(sPath, sFileName);
+                if (DornenoGlobal.FileSystem.File.Exists(sPath)) {
+                    if (DornenoGlobal.FileSystem.File.GetLastWriteTimeUtc(sPath) < dtFileDate) {
                         Trace.WriteLine(string.Format("{0} is outdated (last modified before {1:dd MMM yyyy}).", sPath, dtFileDate));
                     } else {
                         return true;
@@ -1739,7 +1740,7 @@ namespace Dorneno.IxviDex {
                 string sTempFile = sPath + ".tmp";
                 using (Stream stream = EmailResourceStream(sFileName)) {
                     if (stream != null) {
-                        using (Stream file = DecosGlobal.FileSystem.File.Create(sTempFile)) {
+                        using (Stream file = DornenoGlobal.FileSystem.File.Create(sTempFile)) {
                             byte[] acBuffer = new byte[64 * 1024];
                             int cb;
                             while ((cb = stream.Read(acBuffer, 0, acBuffer.Length)) > 0) {
@@ -1749,13 +1750,13 @@ namespace Dorneno.IxviDex {
                     }
                 }
 
-                if (DecosGlobal.FileSystem.File.Exists(sTempFile)) {
+                if (DornenoGlobal.FileSystem.File.Exists(sTempFile)) {
                     // Set timestamp to the given file date, plus two hours offset to ensure it is not considered outdated
-                    DecosGlobal.FileSystem.File.SetLastWriteTimeUtc(sTempFile, dtFileDate.AddHours(2.0));
-                    if (DecosGlobal.FileSystem.File.Exists(sPath)) {
-                        DecosGlobal.FileSystem.File.Delete(sPath);
+                    DornenoGlobal.FileSystem.File.SetLastWriteTimeUtc(sTempFile, dtFileDate.AddHours(2.0));
+                    if (DornenoGlobal.FileSystem.File.Exists(sPath)) {
+                        DornenoGlobal.FileSystem.File.Delete(sPath);
                     }
-                    DecosGlobal.FileSystem.File.Move(sTempFile, sPath);
+                    DornenoGlobal.FileSystem.File.Move(sTempFile, sPath);
                     Trace.WriteLine("Created or updated " + sPath);
                     bUpdated = true;
                     return true;
@@ -1775,7 +1776,7 @@ namespace Dorneno.IxviDex {
         internal static Stream EmailResourceStream(string sResourceName) {
             try {
                 // Resource object subscript is case-sensitive.
-                Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Decos.IxviDex.Resources." + sResourceName);
+                Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Dorneno.IxviDex.Resources." + sResourceName);
                 if (stream != null) {
                     return stream;
                 }

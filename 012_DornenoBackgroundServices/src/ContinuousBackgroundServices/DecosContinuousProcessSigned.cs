@@ -14,14 +14,14 @@ using Microsoft.Azure.Storage.Queue;
 
 using Newtonsoft.Json;
 
-using Decos.Signing.Common;
+using Dorneno.Signing.Common;
 
-using DecosApp = Decos.DecosApp;
-using GaltaNia = Decos.GaltaNia;
+using DornenoApp = Dorneno.DornenoApp;
+using GaltaNia = Dorneno.GaltaNia;
 
 namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
 {
-    public class DecosContinuousProcessSigned : DecosContinuousBackgroundProcess
+    public class DecosContinuousProcessSigned : DornenoContinuousBackgroundProcess
     {
         private const int MAXREQUEUEMINUTES = 90;
         private const string REQUEUE_ = "REQUEUE:";
@@ -89,7 +89,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                     Guid customerId = SigningService.Client.Conversion.ToGuid(Application.Config.SigningServiceCustomerId);
                     using (SigningService.Client.Client client = new SigningService.Client.Client())
                     {
-                        cStatus = DecosDoc.AsyncHelper.RunSync(() => client.Status_GetAsync(customerId, false));
+                        cStatus = DornenoDoc.AsyncHelper.RunSync(() => client.Status_GetAsync(customerId, false));
                         if (cStatus != null)
                         {
                             bStatusRetrieved = true;
@@ -120,7 +120,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                     RetryPreviousMessages();
 
                     // get a customer queue so we can read from it until it's empty or until timeout
-                    using (CustomerQueue queue = new CustomerQueue(Application.Config.SigningServiceQueuePrefix, SigningService.Client.Conversion.ToGuid(Application.Config.SigningServiceQueueId), Decos.Signing.Common.CustomerQueueType.Incoming))
+                    using (CustomerQueue queue = new CustomerQueue(Application.Config.SigningServiceQueuePrefix, SigningService.Client.Conversion.ToGuid(Application.Config.SigningServiceQueueId), Dorneno.Signing.Common.CustomerQueueType.Incoming))
                     {
                         // read the queue until it's empty or there's an error
                         Trace.WriteLine("Started processing signing service queue " + Application.Config.SigningServiceQueueId + " for " + Application.Config.SigningServiceCustomerId);
@@ -231,12 +231,12 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                             {
                                 string sTimestamp = GetRequeueTimestamp(message);
                                 int nRetryMin = 0;
-                                if (DecosDoc.DecosGlobal.IsTimestamp(sTimestamp))
+                                if (DornenoDoc.DornenoGlobal.IsTimestamp(sTimestamp))
                                 {
                                     // The result is rounded to whole minutes. A message first
                                     // requeued 89.6 minutes ago counts as 90 and is not requeued
                                     // again.
-                                    nRetryMin = Convert.ToInt32(DateTime.UtcNow.Subtract(DecosDoc.DecosGlobal.TimestampToDateUTC(sTimestamp)).TotalMinutes);
+                                    nRetryMin = Convert.ToInt32(DateTime.UtcNow.Subtract(DornenoDoc.DornenoGlobal.TimestampToDateUTC(sTimestamp)).TotalMinutes);
                                 }
                                 Trace.WriteLine(string.Format("Received SignedDocumentMessage with item key {0} not in this JOIN database. First requeued {1} minute(s) ago.", sItemKey, nRetryMin), "WARNING");
                                 if (nRetryMin < MAXREQUEUEMINUTES)
@@ -325,7 +325,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 if (iEOK > REQUEUE_.Length)
                 {
                     string sTimestamp = message.AdditionalData.Substring(REQUEUE_.Length, iEOK - REQUEUE_.Length);
-                    if (DecosDoc.DecosGlobal.IsTimestamp(sTimestamp))
+                    if (DornenoDoc.DornenoGlobal.IsTimestamp(sTimestamp))
                     {
                         return sTimestamp;
                     }
@@ -344,7 +344,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 // This strips a malformed "REQUEUE:" segment before a fresh one is prepended, so
                 // the prefix never appears twice.
                 RemoveRequeueData(message);
-                sTimestamp = DecosDoc.DecosGlobal.TimestampString(DateTime.UtcNow);
+                sTimestamp = DornenoDoc.DornenoGlobal.TimestampString(DateTime.UtcNow);
                 string sRequeue = REQUEUE_ + sTimestamp;
                 if (message.AdditionalData == null)
                 {
@@ -398,7 +398,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                     List<string> lsErrors = new List<string>();
                     lsErrors.Add(message.AdditionalData);
                     // handle and store errors of signing process   
-                    DecosApp.Signing.SetSigningInfo(di, DecosApp.Signing.InfoType.Errors, lsErrors, null);
+                    DornenoApp.Signing.SetSigningInfo(di, DornenoApp.Signing.InfoType.Errors, lsErrors, null);
                     // update source document
                     await SetSourceItemSigningInfo(client, message, di, customerId, lsErrors, token);
                 }
@@ -408,7 +408,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                     if (document != null)
                     {
                         // handle and store result of signature process
-                        DecosApp.Signing.SetSigningInfo(di, DecosApp.Signing.InfoType.Document, document, null);
+                        DornenoApp.Signing.SetSigningInfo(di, DornenoApp.Signing.InfoType.Document, document, null);
                         // update source document
                         await SetSourceItemSigningInfo(client, message, di as GaltaNia.IGaltaNiaBlob, customerId, null, token);
                     }
@@ -428,7 +428,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             if (di is GaltaNia.IGaltaNiaBlob)
             {
                 // find the source document from transaction
-                DecosApp.App app = di.Application;
+                DornenoApp.App app = di.Application;
                 // For a blob, the target becomes the transaction's source item. If the transaction
                 // has no external id or that item is missing, nothing is stored.
                 di = null;
@@ -448,19 +448,19 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             {
                 if (lsErrors != null)
                 {
-                    DecosApp.Signing.SetSigningInfo(di, DecosApp.Signing.InfoType.Errors, lsErrors, null);
+                    DornenoApp.Signing.SetSigningInfo(di, DornenoApp.Signing.InfoType.Errors, lsErrors, null);
                 }
                 else if (transaction != null)
                 {
                     // handle and store information about the signing request (all or part of it)
-                    DecosApp.Signing.SetSigningInfo(di, DecosApp.Signing.InfoType.Transaction, transaction, null);
+                    DornenoApp.Signing.SetSigningInfo(di, DornenoApp.Signing.InfoType.Transaction, transaction, null);
                 }
             }
         }
 
         private static async Task<bool> ProcessSignedFileMessageAsync(SigningService.Client.Client client, SignedDocumentMessage message, GaltaNia.IGaltaNiaBlob dibOriginalFile, Guid customerId, CancellationToken token = default)
         {
-            string sTempPdfPath = System.IO.DecosTempFile.GetTempFileName(dibOriginalFile.Application.Config.TempPath, ".pdf");
+            string sTempPdfPath = System.IO.DornenoTempFile.GetTempFileName(dibOriginalFile.Application.Config.TempPath, ".pdf");
             string sTempAuditPdfPath = null;
             try
             {
@@ -513,19 +513,19 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                                 dibSigned.UpdateAfterSign(signature.EmailAddress, signature.Name, document.Signed.Value.LocalDateTime, DateTime.MinValue);
                             }
                             // audit the signing of the original file (and the new one if it is diffferent)
-                            string sAuditMemo = DecosApp.Signing.SignatureAuditMemo("SIGNED", transaction.Signatures, document.Signed.Value.LocalDateTime);
-                            dibOriginalFile.Application.AuditRecord("ITEM", dibSigned.ItemKey, DecosApp.App.AuditType.Signed, string.Empty, DecosApp.Db.Index.PK, sAuditMemo, true, null);
+                            string sAuditMemo = DornenoApp.Signing.SignatureAuditMemo("SIGNED", transaction.Signatures, document.Signed.Value.LocalDateTime);
+                            dibOriginalFile.Application.AuditRecord("ITEM", dibSigned.ItemKey, DornenoApp.App.AuditType.Signed, string.Empty, DornenoApp.Db.Index.PK, sAuditMemo, true, null);
                             // A reference comparison is used, so a second audit record is written
                             // only when a separate signed blob was created.
                             if (dibSigned != dibOriginalFile)
                             {
-                                dibOriginalFile.Application.AuditRecord("ITEM", dibOriginalFile.ItemKey, DecosApp.App.AuditType.Signed, string.Empty, DecosApp.Db.Index.PK, sAuditMemo, true, null);
+                                dibOriginalFile.Application.AuditRecord("ITEM", dibOriginalFile.ItemKey, DornenoApp.App.AuditType.Signed, string.Empty, DornenoApp.Db.Index.PK, sAuditMemo, true, null);
                             }
                             if (document.AuditLogBlobStorageKey.HasValue)
                             {
                                 // The temporary path is set before the download, so the finally
                                 // block deletes it even when the download fails.
-                                sTempAuditPdfPath = System.IO.DecosTempFile.GetTempFileName(dibOriginalFile.Application.Config.TempPath, ".pdf");
+                                sTempAuditPdfPath = System.IO.DornenoTempFile.GetTempFileName(dibOriginalFile.Application.Config.TempPath, ".pdf");
                                 if (!await client.DownloadAuditLogAsync(customerId, message.TransactionId, message.DocumentId, sTempAuditPdfPath, token))
                                 {
                                     Trace.WriteLine(string.Format("Failed to download audit log PDF (document ID {0}) for blob {1}", message.DocumentId, dibOriginalFile.ItemKey), "WARNING");
@@ -538,7 +538,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                                     if (dibAudit != null)
                                     {
                                         dibAudit.Commit();
-                                        dibOriginalFile.Application.AuditRecord("ITEM", dibAudit.ItemKey, DecosApp.App.AuditType.Signed, string.Empty, DecosApp.Db.Index.PK, sAuditMemo, true, null);
+                                        dibOriginalFile.Application.AuditRecord("ITEM", dibAudit.ItemKey, DornenoApp.App.AuditType.Signed, string.Empty, DornenoApp.Db.Index.PK, sAuditMemo, true, null);
                                     }
                                 }
                             }
@@ -558,7 +558,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                             {
                                 try
                                 {
-                                    DecosApp.SigningRequestAdditionalData cAdditionalData = JsonConvert.DeserializeObject<DecosApp.SigningRequestAdditionalData>(transaction.AdditionalData);
+                                    DornenoApp.SigningRequestAdditionalData cAdditionalData = JsonConvert.DeserializeObject<DornenoApp.SigningRequestAdditionalData>(transaction.AdditionalData);
                                     diTransactionItem = GaltaNia.GaltaNia.GetIGaltaNiaFromKey(sItemKey, dibOriginalFile.Application);
                                     if (diTransactionItem != null && diTransactionItem.Exists && diTransactionItem is GaltaNia.IGaltaNiaWFLinkInstance)
                                     {
@@ -577,7 +577,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                             // diTransactionItem stays null when there is no key, no additional
                             // data, or parsing failed. It becomes the workflow's main item when a
                             // link instance was handled.
-                            DecosApp.Signing.UpdateCompletionField(dibOriginalFile, true, diTransactionItem);
+                            DornenoApp.Signing.UpdateCompletionField(dibOriginalFile, true, diTransactionItem);
                         }
                     }
                 }
@@ -591,10 +591,10 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             {
                 // The temporary file is removed on every path, including an early return after a
                 // failed download.
-                System.IO.DecosFso.DeleteFile(sTempPdfPath);
+                DornenoDoc.DornenoFso.DeleteFile(sTempPdfPath);
                 if (sTempAuditPdfPath != null)
                 {
-                    System.IO.DecosFso.DeleteFile(sTempAuditPdfPath);
+                    DornenoDoc.DornenoFso.DeleteFile(sTempAuditPdfPath);
                 }
                 GC.Collect();
             }
@@ -607,7 +607,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
         {
             try
             {
-                DecosApp.App appJoin = dibSigned.Application;
+                DornenoApp.App appJoin = dibSigned.Application;
                 string sSigningServiceCompletionField = appJoin.Config.SigningServiceCompletionField;
                 if (sSigningServiceCompletionField != null)
                 {
@@ -620,7 +620,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                         // EN, otherwise "J". Other fields get "1".
                         var s = sSigningServiceCompletionField == "PROCESSED" ? (string.Compare(appJoin.User.Language, "EN", true) == 0 ? "Y" : "J") : "1";
 
-                        var current = Decos.DecosDoc.DecosGlobal.ConvertNullAndTrim(doc.ItemDataRow[sSigningServiceCompletionField]);
+                        var current = Dorneno.DornenoDoc.DornenoGlobal.ConvertNullAndTrim(doc.ItemDataRow[sSigningServiceCompletionField]);
 
                         // Writing only on a change avoids a commit that would trigger workflow and
                         // macros again.
@@ -645,7 +645,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             }
         }
 
-        private static GaltaNia.IGaltaNia HandleSigningTransactionWorkflowLinkInstance(GaltaNia.IGaltaNia diTransactionItem, DecosApp.SigningRequestAdditionalData additionalData)
+        private static GaltaNia.IGaltaNia HandleSigningTransactionWorkflowLinkInstance(GaltaNia.IGaltaNia diTransactionItem, DornenoApp.SigningRequestAdditionalData additionalData)
         {
             try
             {
@@ -656,13 +656,13 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 // handle the workflow link instance
                 if (wfli.HandleAfterSigning)
                 {
-                    if (DecosDoc.DecosUser.FindUserByItemKey(wfli.Application, additionalData.UserItemKey, out string sLogin))
+                    if (DornenoDoc.DornenoUser.FindUserByItemKey(wfli.Application, additionalData.UserItemKey, out string sLogin))
                     {
                         // The application user is switched to the requester found from
                         // UserItemKey, so the activity is handled as that user. If the user is not
                         // found, nothing is handled.
-                        wfli.Application.User = new DecosDoc.DecosUser(wfli.Application, sLogin);
-                        if (DecosApp.EditFormService.HandleActivity(wfli))
+                        wfli.Application.User = new DornenoDoc.DornenoUser(wfli.Application, sLogin);
+                        if (DornenoApp.EditFormService.HandleActivity(wfli))
                         {
                             wfli.AddNote(wfli.Application.LoadString("HANDLED_AFTER_SIGNING"), GaltaNia.Note.enNoteType.ntInformation);
                             wfli.CommitMemo();

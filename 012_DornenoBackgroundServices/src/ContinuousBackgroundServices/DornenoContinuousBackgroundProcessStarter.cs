@@ -128,6 +128,9 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
 					{
 						Trace.WriteLine(ex);
 					}
+					SortedDictionary<string, string> data = process.ProcessData;
+					if (data != null)
+						process.StatusAdditionalInfo = string.Join("|", System.Linq.Enumerable.Select(data, kv => kv.Key + "=" + kv.Value));
 					process.StatusMessage = string.Format("Last run {0:yyyy-MM-dd HH:mm:ss}, next run {1:yyyy-MM-dd HH:mm:ss}", process.LastRun, process.NextRun);
 					process.WriteStatusToDb();
 					if (!process.WaitForNextRun())

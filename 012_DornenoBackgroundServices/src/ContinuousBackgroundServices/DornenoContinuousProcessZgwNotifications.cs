@@ -521,7 +521,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             switch (sEventItemType)
             {
                 case "FOLDER":
-                    proxyUrl = (ZaakMapper.GetZaakTypeUrl((IGaltaNiaFolder)oGaltaNia, args: uitwisselprofiel, application: Application));
+                    proxyUrl = (ZaakMapper.GetZaakTypeUrl((IGaltaNiaFolder)oGaltaNia, uriDict: uitwisselprofiel, app: Application));
                     if (!string.IsNullOrEmpty(proxyUrl))
                     {
                         message.Add("zaaktype", proxyUrl);

@@ -14,7 +14,9 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public enum AuditType
 		{
-			AU_GALTANIA
+			AU_GALTANIA,
+			ActionCreatedItem,
+			Signed
 		}
 
 		private Audit m_Audit = null;

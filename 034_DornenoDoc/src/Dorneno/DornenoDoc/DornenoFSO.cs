@@ -44,7 +44,7 @@ namespace Dorneno.DornenoDoc
 
 		public static void CopyFile(string sSource, string sTarget)
 		{
-			CopyFile(sSource, sTarget, false);
+			CopyFile(sSource, sTarget, true); // as FileSystemObject.CopyFile: replaces the target (027's InsertResendStamp copies onto its placeholder)
 		}
 
 		public static void CopyFile(string sSource, string sTarget, bool bOverwrite)

@@ -21,8 +21,11 @@ namespace Dorneno.GaltaNia
 					return new OGaltaNiaUser();
 				case "DESTRUCTIONLIST":
 					return new OGaltaNiaDestructionList();
+				case "WORKFLOWINSTANCE": return new OGaltaNiaWFInstance();
 				case "WORKFLOW":
 					return new GaltaNiaWorkFlow();
+				case "WORKFLOWLINKINSTANCE":
+					return new OGaltaNiaWFLinkInstance();
 				default:
 					return new OGaltaNiaItem(sItemType);
 			}

@@ -16,7 +16,8 @@ namespace Dorneno.GaltaNia
 		public enum ItemRelIncludeRecords
 		{
 			IRRFromRel,
-			IRRAll
+			IRRAll,
+			ExcludeShadowRelations   // the ITEMREL links only, not the primary parent/children that shadow them (as IRRFromRel)
 		}
 
 		/// <summary>

@@ -44,7 +44,7 @@ namespace Dorneno.GaltaNia
 		/// </summary>
 		bool Locked();
 
-		string[] GetRelItemKeys(string sItemType, string sRelType, bool bChildren);
+		string[] GetRelItemKeys(string sItemType, string sRelType, bool getRelatedToItems = false); // true: children (022 names it getRelatedToItems)
 	}
 
 	public partial interface IGaltaNiaContainer

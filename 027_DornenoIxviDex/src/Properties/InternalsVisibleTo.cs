@@ -1,0 +1,2 @@
+// the tests read outbox files through Sending.GetOutgoingMessage (internal)
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Backend.Tests")]

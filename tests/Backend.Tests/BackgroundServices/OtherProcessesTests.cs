@@ -1,0 +1,269 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Dorneno.BackgroundServices;
+using Dorneno.BackgroundServices.ContinuousBackgroundServices;
+using Dorneno.DornenoApp;
+using Dorneno.DornenoDoc;
+using Dorneno.Scanning;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using JZD = Dorneno.ML.LogCheck.JZD;
+
+namespace Backend.Tests.BackgroundServices
+{
+    // Issue 8's processes as 028's worker runs them (a stored BACKGROUNDPROCESS row, the starter), on
+    // the stand-ins of .ci/services: exchange.sh (5061, mailbox /tmp/dorneno-mailbox), anonymization.sh
+    // (5062), senddigitally.sh (5063, records in /tmp/dorneno-<name>), smtp.sh (2561, /tmp/dorneno-smtp).
+    public class OtherProcessesTests
+    {
+        private const string EWS = "http://127.0.0.1:5061/EWS/Exchange.asmx";
+        private const string ADDIN = "https://addin.example/dorneno";
+        private readonly App m_App = new App(App.GetDornenoAdminIniPath());
+        private readonly string m_S = DornenoGlobal.DornenoGetUID().Substring(0, 12);
+
+        private string Sql(object o) { return m_App.DataConn.SqlEncode(o); }
+        private void Exec(string sql) { m_App.DataConn.SqlExec(sql); }
+        private void Setting(string name, string value) { Exec("REPLACE INTO GLOBAL_VAR VALUES (" + Sql(name) + ", " + Sql(value) + ")"); }
+        private DataRow Row(string sql) { return m_App.DataConn.SqlFirstRow(sql); }
+
+        private DataRow Run(string name, string parameters, string user = "tester")
+        {
+            string id = DornenoGlobal.DornenoGetUID();
+            Exec("INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME, PARAMETERS, PROCESS_USER) VALUES (" + Sql(id) + ", " + Sql(name) + ", " + Sql(parameters) + ", " + Sql(user) + ")");
+            var starter = new DornenoContinuousBackgroundProcessStarter();
+            var thread = new Thread(() => starter.RunBackgroundProcessFromGuid(id));
+            thread.Start();
+            // a continuous process gets "kill" after its first run
+            for (int i = 0; i < 600 && thread.IsAlive && (starter.StartedBackgroundProcess == null || starter.StartedBackgroundProcess.StatusMessage == null); i++)
+                Thread.Sleep(100);
+            starter.StartedBackgroundProcess?.OnServiceStop();
+            Assert.True(thread.Join(60000));
+            return Row("SELECT * FROM BACKGROUNDPROCESS WHERE PROCESS_ID = " + Sql(id));
+        }
+
+        private static string Token(string audience)
+        {
+            using (var wc = new WebClient())
+                return wc.UploadString("http://127.0.0.1:5061/token?user=jan@example.org&audience=" + Uri.EscapeDataString(audience), "");
+        }
+
+        private string Office365(string type, string id, string uid, string userToken)
+        {
+            return "<R><TYPE>" + type + "</TYPE><ID>" + id + "</ID><DECOSUID>" + uid + "</DECOSUID><EWSURL>" + EWS + "</EWSURL><EWSTOKEN>" + Token(EWS)
+                + "</EWSTOKEN><USERDISPLAYNAME>Jan</USERDISPLAYNAME><USEREMAIL>jan@example.org</USEREMAIL><ADDINURL>" + ADDIN + "</ADDINURL><USERTOKEN>" + userToken + "</USERTOKEN></R>";
+        }
+
+        private string O365File(string name) { return Path.Combine(m_App.Config.TempPath, "~O365", name); }
+
+        // a case (FOLDER) with a mail and a text file (BLOB items under DocRoot) and an address linked to it
+        private string Case(out string mail, out string text, out string address, string email = "jan@example.org")
+        {
+            string c = "C" + m_S, dir = Path.Combine(m_App.Config.DocRoot, "t8");
+            mail = "M" + m_S; text = "T" + m_S; address = "A" + m_S;
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, mail + ".eml"), "From: a@example.org\r\nSubject: Objection\r\n\r\nI object.\r\n");
+            File.WriteAllText(Path.Combine(dir, text + ".txt"), "decision");
+            Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, COMPANY, TITLE, SUBJECT1, SUBJECT2, EMAIL1) VALUES (" + Sql(c) + ", 'CONTAINERMENU', 'FOLDER', 'Acme', 'Case', NULL, NULL, NULL), ("
+                + Sql(mail) + ", " + Sql(c) + ", 'BLOB', NULL, 'objection.eml', 't8', " + Sql(mail + ".eml") + ", NULL), (" + Sql(text) + ", " + Sql(c) + ", 'BLOB', NULL, 'decision.txt', 't8', " + Sql(text + ".txt") + ", NULL), ("
+                + Sql(address) + ", 'CONTAINERMENU', 'ADDRESS', NULL, 'Jan Jansen', NULL, NULL, " + Sql(email) + ")");
+            Exec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, PRIMARY_REL, SEQUENCE) VALUES (" + Sql("R" + m_S) + ", " + Sql(address) + ", 'ADDRESS', " + Sql(c) + ", 'FOLDER', 'ADDRFOLD', '0', 1)");
+            return c;
+        }
+
+        private static JObject Record(string service, string caseKey)
+        {
+            return Directory.GetFiles("/tmp/dorneno-" + service, "request.json", SearchOption.AllDirectories)
+                .Select(f => JObject.Parse(File.ReadAllText(f))).FirstOrDefault(r => (string)r["mainItemKey"] == caseKey);
+        }
+
+        [Fact] // J19
+        public void Office365MailAndAttachmentAreSaved()
+        {
+            Directory.CreateDirectory("/tmp/dorneno-mailbox/" + m_S + ".attachments");
+            File.WriteAllText("/tmp/dorneno-mailbox/" + m_S + ".eml", "Subject: Permit\r\n\r\nRequest\r\n");
+            File.WriteAllText("/tmp/dorneno-mailbox/" + m_S + ".attachments/plan.pdf", "%PDF plan");
+            Assert.Equal("DONE", Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKItem", m_S, "U" + m_S, Token(ADDIN)))["PROCESS_STATUS"]);
+            Assert.Equal("Subject: Permit\r\n\r\nRequest\r\n", File.ReadAllText(O365File("U" + m_S + ".eml")));
+            Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKAttachment", m_S + "/plan.pdf", "U" + m_S, Token(ADDIN)));
+            Assert.Equal("%PDF plan", File.ReadAllText(O365File("U" + m_S + ".pdf")));
+        }
+
+        [Fact]
+        public void Office365RefusesATokenItDidNotIssueOrForAnotherAddIn()
+        {
+            File.WriteAllText("/tmp/dorneno-mailbox/" + m_S + ".eml", "Subject: x\r\n\r\n");
+            string valid = Token(ADDIN);
+            string forged = valid.Split('.')[0] + ".c2lnbmF0dXJl";
+            Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKItem", m_S, "F" + m_S, forged));
+            Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKItem", m_S, "G" + m_S, Token("https://other.example/addin")));
+            Assert.False(File.Exists(O365File("F" + m_S + ".eml")));
+            Assert.False(File.Exists(O365File("G" + m_S + ".eml")));
+        }
+
+        [Fact] // J20
+        public void FilesAreHandedToAnonymizationWithMailsAsPdf()
+        {
+            string c = Case(out string mail, out string text, out _);
+            DataRow row = Run("BACKGROUNDSERVICE_ANONYMIZATION", "<P><MainItemKey>" + c + "</MainItemKey><Remarks>names out</Remarks><FILES>{\"FileKey\":\"" + mail + "\"}|{\"FileKey\":\"" + text + "\"}</FILES></P>");
+            Assert.Equal("DONE", row["PROCESS_STATUS"]);
+            JObject record = Record("anonymization", c);
+            Assert.Equal("names out", (string)record["remarks"]);
+            string folder = Path.Combine("/tmp/dorneno-anonymization", (string)record["transactionId"]);
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "objection.pdf")));
+            Assert.Equal("decision", File.ReadAllText(Path.Combine(folder, "decision.txt")));
+        }
+
+        [Fact] // J21
+        public void DocumentsAreSentDigitallyAndAudited()
+        {
+            string c = Case(out string mail, out string text, out string address);
+            Run("BACKGROUNDSERVICE_SENDDIGITALLY", "<P><MainItemKey>" + c + "</MainItemKey><FILES>{\"FileKey\":\"" + text + "\"}</FILES><ADDRESSES>ALL</ADDRESSES></P>");
+            JObject record = Record("senddigitally", c);
+            Assert.Equal("jan@example.org", (string)record["addresses"][0]["email"]);
+            Assert.Equal("Acme", (string)record["company"]);
+            DataRow audit = Row("SELECT * FROM AUDIT WHERE AUDIT_RECORD_KEY = " + Sql(c));
+            Assert.Equal("ActionCreatedItem", audit["AUDIT_TYPE"]);
+            Assert.Contains("transaction " + record["transactionId"] + "): 1 file(s) [" + text + "] to 1 address(es) [" + address + "]", (string)audit["AUDIT_DETAILS"]);
+        }
+
+        [Fact]
+        public void AnAddressWithoutEmailStopsTheSendAndNothingIsAudited()
+        {
+            string c = Case(out _, out string text, out string address, email: null);
+            Run("BACKGROUNDSERVICE_SENDDIGITALLY", "<P><MainItemKey>" + c + "</MainItemKey><FILES>{\"FileKey\":\"" + text + "\"}</FILES><ADDRESSES>" + address + "</ADDRESSES></P>");
+            Assert.Null(Record("senddigitally", c));
+            Assert.Null(Row("SELECT * FROM AUDIT WHERE AUDIT_RECORD_KEY = " + Sql(c)));
+        }
+
+        [Fact] // J23: the worker shows the licence refusal; the work behind the check runs here
+        public void AuditLogMonitorWarnsByMailAboutUnusualActivity()
+        {
+            Assert.Equal("NOT_ENABLED", Run("AUDITLOGMONITOR", "")["STATUS_TEXT"]);
+            string user = "alm" + m_S;
+            for (int day = 1; day <= 10; day++)
+                for (int n = 0; n < day; n++)
+                    Exec("INSERT INTO AUDIT (AUDIT_KEY, AUDIT_DATE, AUDIT_USER, AUDIT_TYPE) VALUES (" + Sql(DornenoGlobal.DornenoGetUID()) + ", " + Sql(DateTime.Today.AddDays(-day).AddHours(10)) + ", " + Sql(user) + ", 'READ')");
+            for (int n = 0; n < 20; n++)
+                Exec("INSERT INTO AUDIT (AUDIT_KEY, AUDIT_DATE, AUDIT_USER, AUDIT_TYPE) VALUES (" + Sql(DornenoGlobal.DornenoGetUID()) + ", " + Sql(DateTime.Now) + ", " + Sql(user) + ", 'READ')");
+            Setting("ALMTHRESHOLDPERCENTILE", "90");
+            Setting("ALMEMAILRECIPIENTS", "security@example.org");
+            Setting("ALMSMTPSERVER", "127.0.0.1:2561");
+            var app = new App(App.GetDornenoAdminIniPath());
+            using (var config = new JZD.Config(app))
+            {
+                Assert.True(config.CreateAggregateTable());
+                Assert.NotNull(config.InstallEmailTemplates());
+            }
+            using (var s = new JZD.Scheduler(app))
+            {
+                using (var lt = new JZD.LongTermDataCollectorJZD(app, s))
+                    lt.WriteAggregateTable(new Dorneno.ML.LogCheck.Common.DistributionComputer(lt.Threshold).ComputeThresholds(lt.AggregateAuditRecords()));
+                Assert.Equal(9.1, Convert.ToDouble(Row("SELECT THRESHOLD FROM AUDIT_AGGREGATE WHERE AGG_TYPE = 'THRESHOLD' AND AUDIT_USER = " + Sql(user))[0]), 3);
+                using (var st = new JZD.ShortTermDataCollectorJZD(app, s))
+                    Assert.True(st.GenerateReports() >= 1);
+                using (var email = new JZD.EmailBuilderJZD(app, s))
+                {
+                    string text = email.CombineAllWarnings();
+                    Assert.Contains(user + ": 20 audit records (threshold 9.1)", text);
+                    email.SendEmail(text);
+                }
+            }
+            Assert.Contains(Directory.GetFiles("/tmp/dorneno-smtp").Select(File.ReadAllText), m => m.Contains(user + ": 20 audit records") && m.Contains("security@example.org"));
+            Assert.Equal("1", Row("SELECT SENT FROM AUDIT_AGGREGATE WHERE AGG_TYPE = 'WARNING' AND AUDIT_USER = " + Sql(user))[0]);
+        }
+
+        [Fact]
+        public void ThresholdIsThePercentileOfTheDailyCounts()
+        {
+            var data = new Dictionary<string, List<int>> { ["a"] = Enumerable.Range(1, 10).Reverse().ToList(), ["b"] = new List<int> { 4 } };
+            var t = new Dorneno.ML.LogCheck.Common.DistributionComputer(90).ComputeThresholds(data);
+            Assert.Equal(9.1, t["a"], 6);
+            Assert.Equal(4, t["b"]);
+        }
+
+        private string ReportItem(string recurrence, DateTime start, DateTime? next, string selection)
+        {
+            string key = "RPT" + m_S;
+            Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TEXT1, NUM2, BOL2, TEXT2, DATE3, DATE4, TEXT3, TEXT5) VALUES (" + Sql(key) + ", 'RPTGLOBAL', 'REPORT', " + Sql("Cases " + m_S)
+                + ", 2, '1', " + Sql(recurrence) + ", " + Sql(start) + ", " + (next.HasValue ? Sql(next.Value) : "NULL") + ", 'FOLDER', " + Sql(selection) + ")");
+            return key;
+        }
+
+        [Fact] // J25
+        public void DueReportIsGeneratedAndItsNextDateSet()
+        {
+            string book = "B" + m_S;
+            Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TITLE) VALUES (" + Sql("F1" + m_S) + ", " + Sql(book) + ", 'FOLDER', 'First; case'), (" + Sql("F2" + m_S) + ", " + Sql(book) + ", 'FOLDER', 'Second')");
+            DateTime start = DateTime.Now.AddDays(-3).AddHours(-1);
+            string key = ReportItem("D1", start, DateTime.Now.AddMinutes(-5), book);
+            DataRow row = Run("CONTINUOUSBACKGROUNDSERVICE_RPTGEN", "");
+            Assert.Contains("RPTGEN_01GENERATED=", (string)row["STATUS_ADDITIONALINFO"]);
+            DataRow report = Row("SELECT * FROM ITEM WHERE ITEM_KEY = " + Sql(key));
+            Assert.Equal(start.AddDays(4).ToString("yyyy-MM-dd HH:mm"), Convert.ToDateTime(report["DATE4"]).ToString("yyyy-MM-dd HH:mm"));
+            string[] lines = File.ReadAllLines((string)report["TEXT9"]);
+            Assert.Equal(3, lines.Length);
+            Assert.StartsWith("F1" + m_S + ";\"First; case\"", lines[1]);
+        }
+
+        [Fact]
+        public void MonthlyRecurrenceKeepsTheEndOfTheMonth()
+        {
+            string key = ReportItem("M1", new DateTime(2024, 1, 31, 9, 0, 0), null, "");
+            using (var r = new Report(m_App, Row("SELECT ITEM_KEY FROM ITEM WHERE ITEM_KEY = " + Sql(key))))
+            {
+                Assert.Equal(Report.NextGenSources.ByRecurrence, r.NextGenDateType);
+                Assert.Equal(new DateTime(2024, 3, 31, 9, 0, 0), r.DornenoRptObject.Layout.RecurInfo.NextGenerationDate(new DateTime(2024, 3, 1)));
+                Assert.Equal(new DateTime(2024, 4, 30, 9, 0, 0), r.DornenoRptObject.Layout.RecurInfo.NextGenerationDate(new DateTime(2024, 3, 31, 9, 0, 0)));
+            }
+        }
+
+        [Fact] // J27
+        public void OnDemandScanDescribesTheNewScans()
+        {
+            string source = Path.Combine(Path.GetTempPath(), "dorneno-scans-" + m_S);
+            Directory.CreateDirectory(Path.Combine(source, "jan"));
+            File.WriteAllText(Path.Combine(source, "jan", "scan1.pdf"), "%PDF");
+            Setting("SCANSOURCE", Path.Combine(source, "%USER%"));
+            OnDemandScanQueue.Initialize();
+            OnDemandScanQueue.RequestOnDemandScanProcess(new App(App.GetDornenoAdminIniPath()));
+            string dsi = Path.Combine(source, "jan", "scan1.pdf.dsi");
+            for (int i = 0; i < 100 && !File.Exists(dsi); i++)
+                Thread.Sleep(100);
+            OnDemandScanQueue.Terminate();
+            string text = File.ReadAllText(dsi);
+            Assert.Contains("User=jan", text);
+            Assert.Contains("ProcessQROutput=0", text);   // QR splitter pages need licence option BARC
+        }
+
+        [Fact] // behind the BARC check: QR output read; a second pass takes only the new scan
+        public void ScanPassTakesOnlyNewFilesAndReadsTheirBarcodes()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dorneno-scans-" + m_S);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "a.tif"), "II*");
+            File.WriteAllText(Path.Combine(dir, "a.tif.qr"), "CASE-1\nSPLIT");
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a scan");
+            using (var monitor = new ScanJobMonitor(true))
+            using (var barcodes = new DornenoBarcode.BarcodeFile(m_App, monitor, false))
+            {
+                monitor.Configuration.Add("LookForScanFilesInRootDirectory", "1");
+                monitor.Configuration.Add("DetectQRSplitterPages", "1");
+                monitor.AddScanWatcher(dir, true);
+                monitor.OnScanBatchComplete += (d, c) => barcodes.ProcessDsiFile(d, c);
+                Assert.Equal(1, monitor.Work());
+                File.WriteAllText(Path.Combine(dir, "b.pdf"), "%PDF");
+                Assert.Equal(1, monitor.Work());
+                Assert.Equal(0, monitor.Work());
+            }
+            string dsi = File.ReadAllText(Path.Combine(dir, "a.tif.dsi"));
+            Assert.Contains("ProcessQROutput=1", dsi);
+            Assert.Contains("Count=2\r\nCode1=CASE-1\r\nCode2=SPLIT", dsi);
+            Assert.False(File.Exists(Path.Combine(dir, "notes.txt.dsi")));
+        }
+    }
+}
