@@ -39,7 +39,7 @@ namespace Backend.Tests.DornenoDoc
         {
             DataConn dc = NewApp().DataConn;
             string key = DornenoGlobal.DornenoGetUID();
-            string text = "O'Brien \\ 'x' --";
+            string text = "O'Brien \\ 'x' -- " + key;
             DateTime when = new DateTime(2023, 12, 31, 23, 59, 58);
             Assert.Equal(1, dc.SqlExec("INSERT INTO ITEM (ITEM_KEY, TEXT1, DATE1, DATE2) VALUES (" + dc.SqlEncode(key) + ", " +
                 dc.SqlEncode(text) + ", " + dc.DateToSql(when, true) + ", " + dc.DateToSql(when, false) + ")"));

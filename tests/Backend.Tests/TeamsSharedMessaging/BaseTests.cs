@@ -13,6 +13,9 @@ namespace Backend.Tests.TeamsSharedMessaging
         [Fact] // J37
         public void StorageAccountIsParsedFromTheConfiguredConnectionString()
         {
+            // read the test host's .config again: on Mono the SAML tests' mapped and web configuration reads leave
+            // appSettings without it
+            System.Configuration.ConfigurationManager.RefreshSection("appSettings");
             using (var messaging = new Messaging())
             {
                 Assert.Equal("devstoreaccount1", messaging.Account.Credentials.AccountName);
