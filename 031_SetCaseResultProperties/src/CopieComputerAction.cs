@@ -13,7 +13,7 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoDoc.Ztc;
 using Dorneno.GaltaNia;
-using Dorneno.DornenoWorkflow;
+using Dorneno.DornenoApp.Workflow;
 
 namespace SetCaseResultProperties
 {

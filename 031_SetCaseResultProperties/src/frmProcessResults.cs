@@ -13,8 +13,8 @@ using Dorneno.DornenoApp;
 using Dorneno.DornenoApp.Exchange;
 using Dorneno.DornenoApp.Exchange.Generic;
 using Dorneno.Ztc.ComputerActions;
-using DornenoWorkflow;
-using Dorneno.DornenoApp.Item;
+using Dorneno.DornenoApp.Workflow;
+using static Dorneno.DornenoApp.Item;
 using Dorneno.DornenoApp.Workflow;
 using Dorneno.GaltaNia;
 

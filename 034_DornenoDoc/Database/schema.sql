@@ -256,6 +256,20 @@ CREATE TABLE IF NOT EXISTS ZGWITEMEVENTFAILED (
 	INDEX ZGWITEMEVENTFAILED_KEY (ITEMEVENT_KEY)
 );
 
+-- admin page guard (024): the item type of an item profile (DornenoProfile.GetItemProfileType)
+ALTER TABLE ITEMPROFILE ADD COLUMN IF NOT EXISTS PROFILE_TYPE VARCHAR(50) NULL;
+
+-- ZTC result tool (031): the case result (FUNCTION; DFUNCTION on SQL Server) and the form fields that a
+-- book binds to a code table, one row per table level (DornenoFormFields)
+ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS `FUNCTION` VARCHAR(255) NULL;
+CREATE TABLE IF NOT EXISTS FORMFIELD (
+	CONTAINER_KEY VARCHAR(50) NOT NULL,
+	FIELD VARCHAR(50) NOT NULL,
+	TABLE_KEY VARCHAR(50) NULL,
+	TABLE_LEVEL INT NULL,
+	PRIMARY KEY (CONTAINER_KEY, FIELD)
+);
+
 -- keep this last: XML import (issue 12): 033's GetLookupValue names the table in lower case ("from item"), and
 -- MariaDB on Linux tells table names apart by case: a view of that name over ITEM, made after every column above
 CREATE OR REPLACE VIEW item AS SELECT * FROM ITEM;

@@ -1,3 +1,4 @@
+using System;
 using Teams.Shared.Messaging;
 using Xunit;
 
@@ -13,13 +14,28 @@ namespace Backend.Tests.TeamsSharedMessaging
         [Fact] // J37
         public void StorageAccountIsParsedFromTheConfiguredConnectionString()
         {
-            // read the test host's .config again: on Mono the SAML tests' mapped and web configuration reads leave
-            // appSettings without it
-            System.Configuration.ConfigurationManager.RefreshSection("appSettings");
+            // An AppDomain of its own on the test assembly's .config: on Mono, once another test has touched
+            // System.Web, ConfigurationManager reads through the web configuration and no longer sees that file.
+            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = typeof(BaseTests).Assembly.Location + ".config" };
+            AppDomain domain = AppDomain.CreateDomain("J37", null, setup);
+            try
+            {
+                domain.DoCallBack(ReadAccount);
+                Assert.Equal("devstoreaccount1", domain.GetData("account"));
+                Assert.Null(domain.GetData("lastError"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void ReadAccount()
+        {
             using (var messaging = new Messaging())
             {
-                Assert.Equal("devstoreaccount1", messaging.Account.Credentials.AccountName);
-                Assert.Null(messaging.LastError);
+                AppDomain.CurrentDomain.SetData("account", messaging.Account?.Credentials.AccountName);
+                AppDomain.CurrentDomain.SetData("lastError", messaging.LastError);
             }
         }
     }

@@ -22,6 +22,7 @@ namespace Dorneno.GaltaNia
 				case "DESTRUCTIONLIST":
 					return new OGaltaNiaDestructionList();
 				case "WORKFLOWINSTANCE": return new OGaltaNiaWFInstance();
+				case "CDECISION": return new OGaltaNiaDecision();
 				case "WORKFLOW":
 					return new GaltaNiaWorkFlow();
 				case "WORKFLOWLINKINSTANCE":
