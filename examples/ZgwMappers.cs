@@ -107,9 +107,9 @@ namespace Examples
                 "zaak=TEXT1", "object=SUBJECT2", "objectType=TEXT8" })
                 map += "<fieldmap casetype_id=\"*\" zgwfield=\"" + f.Split('=')[0] + "\" dornenofield=\"" + f.Split('=')[1] + "\"/>";
             app.Config.SetGlobalMemo("ZTCMAPPING", map + "</mapping>", false);
-            ZtcCommon.InsertZtcXmlIntoGlobalMemo(app, new Guid(CaseTypeVersion), "<ZtcInfo><CaseType VersionId=\"" + CaseTypeVersion + "\"><CaseTypeStatusses>"
-                + "<Status Description=\"Ontvangen\" StatusId=\"0b0d7a1e-0000-4000-8000-000000000001\"/><Status Description=\"In behandeling\" StatusId=\"0b0d7a1e-0000-4000-8000-000000000002\"/>"
-                + "<Status Description=\"Afgehandeld\" StatusId=\"0b0d7a1e-0000-4000-8000-000000000003\"/></CaseTypeStatusses></CaseType></ZtcInfo>");
+            ZtcCommon.InsertZtcXmlIntoGlobalMemo(app, new Guid(CaseTypeVersion), "<xmldata><CaseType VersionId=\"" + CaseTypeVersion + "\"><Statusses>"
+                + "<Status Description=\"Ontvangen\" Id=\"0b0d7a1e-0000-4000-8000-000000000001\"/><Status Description=\"In behandeling\" Id=\"0b0d7a1e-0000-4000-8000-000000000002\"/>"
+                + "<Status Description=\"Afgehandeld\" Id=\"0b0d7a1e-0000-4000-8000-000000000003\"/></Statusses></CaseType></xmldata>");
             app.DataConn.SqlExec("REPLACE INTO ORGUNIT (OU_CODE, OU_NAME, OU_RSIN) VALUES ('BURGERZAKEN', 'Burgerzaken', '002220647')");
         }
     }

@@ -41,8 +41,8 @@ namespace Backend.Tests.Zgw
                 + "<fieldmap casetype_id=\"*\" zgwfield=\"identificatie\" dornenofield=\"TEXT2\"/><fieldmap casetype_id=\"" + Book + "\" zgwfield=\"identificatie\" dornenofield=\"TEXT1\"/>"
                 + "<fieldmap casetype_id=\"*\" zgwfield=\"status\" dornenofield=\"TEXT3\"/><fieldmap casetype_id=\"*\" zgwfield=\"resultaat\" dornenofield=\"TEXT4\"/><fieldmap casetype_id=\"*\" zgwfield=\"einddatumGepland\" dornenofield=\"DATE3\"/>"
                 + "<fieldmap casetype_id=\"*\" zgwfield=\"kenmerken\" dornenofield=\"TEXT6\"/><fieldmap casetype_id=\"*\" zgwfield=\"bron\" dornenofield=\"TEXT7\"/></mapping>", false);
-            ZtcCommon.InsertZtcXmlIntoGlobalMemo(m_App, new Guid(Version), "<ZtcInfo><CaseType VersionId=\"" + Version + "\"><CaseTypeStatusses>"
-                + "<Status Description=\"Nieuw\" StatusId=\"a1c3e5f7-0000-4000-8000-000000000001\"/><Status Description=\"Klaar\" StatusId=\"a1c3e5f7-0000-4000-8000-000000000002\"/></CaseTypeStatusses></CaseType></ZtcInfo>");
+            ZtcCommon.InsertZtcXmlIntoGlobalMemo(m_App, new Guid(Version), "<xmldata><CaseType VersionId=\"" + Version + "\"><Statusses>"
+                + "<Status Description=\"Nieuw\" Id=\"a1c3e5f7-0000-4000-8000-000000000001\"/><Status Description=\"Klaar\" Id=\"a1c3e5f7-0000-4000-8000-000000000002\"/></Statusses></CaseType></xmldata>");
             m_App.DataConn.SqlExec("REPLACE INTO ORGUNIT (OU_CODE, OU_RSIN) VALUES ('ZGWTESTOU', '123456782')");
         }
 

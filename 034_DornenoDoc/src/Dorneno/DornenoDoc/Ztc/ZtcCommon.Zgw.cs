@@ -77,10 +77,10 @@ namespace Dorneno.DornenoDoc.Ztc
 	}
 
 	/// <summary>
-	/// A case type of the catalogue:
-	/// &lt;ZtcInfo&gt;&lt;CaseType VersionId="…"&gt;&lt;CaseTypeStatusses&gt;&lt;Status Description="…" StatusId="…"/&gt;…
+	/// A case type of the catalogue, in the form the ZTC service gives it and 011 stores it:
+	/// &lt;xmldata&gt;&lt;CaseType VersionId="…"&gt;&lt;Statusses&gt;&lt;Status Description="…" Id="…"/&gt;…
 	/// </summary>
-	[XmlRoot("ZtcInfo")]
+	[XmlRoot("xmldata")]
 	public class ZtcInfo
 	{
 		[XmlElement("CaseType")]
@@ -92,7 +92,7 @@ namespace Dorneno.DornenoDoc.Ztc
 		[XmlAttribute]
 		public string VersionId { get; set; }
 
-		[XmlElement("CaseTypeStatusses")]
+		[XmlElement("Statusses")]
 		public ZtcCaseTypeStatusses CaseTypeStatusses { get; set; }
 	}
 
@@ -110,7 +110,7 @@ namespace Dorneno.DornenoDoc.Ztc
 		[XmlAttribute]
 		public string Description { get; set; }
 
-		[XmlAttribute]
+		[XmlAttribute("Id")]
 		public string StatusId { get; set; }
 	}
 
