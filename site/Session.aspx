@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="Dorneno.Site.SessionPage" EnableSessionState="true" %>
