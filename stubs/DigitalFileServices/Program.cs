@@ -1,8 +1,10 @@
-// Stand-in for the anonymization service: it takes a case's files (and the remarks) to make anonymized copies (see ABOUT.md). 127.0.0.1 only.
-//   mono AnonymizationService.exe [port=5062] [records folder=/tmp/dorneno-anonymization]
+// Stand-in for the two services that take a case's files: anonymization, and sending documents digitally to the
+// case's addresses (see ABOUT.md). 127.0.0.1 only.
+//   mono DigitalFileServices.exe [anonymization port=5062] [send port=5063] [records root=/tmp]
 //   POST /api/anonymization {"mainItemKey", ..., "files": [{"fileKey", "name", "content" (base64)}]}
-//     -> 200 {"transactionId": "<guid>"}; the request is recorded as <records>/<guid>/request.json
-//        (contents left out) with the files beside it; 400 when something needed is missing.
+//   POST /api/send {"mainItemKey", "addresses", ..., "files": [...]}
+//     -> 200 {"transactionId": "<guid>"}; the request is recorded as <root>/dorneno-anonymization|senddigitally/<guid>/
+//        request.json (contents left out) with the files beside it; 400 when something needed is missing.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,21 +12,33 @@ using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
 
-namespace Stubs.AnonymizationService
+namespace Stubs.DigitalFileServices
 {
     internal static class Program
     {
-        private static readonly string[] Needed = { "mainItemKey", "files" };
+        private class Service
+        {
+            public string Route, Records;
+            public string[] Needed;
+        }
 
         private static int Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : 5062;
-            string records = Path.GetFullPath(args.Length > 1 ? args[1] : "/tmp/dorneno-anonymization");
-            Directory.CreateDirectory(records);
+            int anonymizationPort = args.Length > 0 ? int.Parse(args[0]) : 5062;
+            int sendPort = args.Length > 1 ? int.Parse(args[1]) : 5063;
+            string root = Path.GetFullPath(args.Length > 2 ? args[2] : "/tmp");
+            var services = new[]
+            {
+                new Service { Route = "/api/anonymization", Records = Path.Combine(root, "dorneno-anonymization"), Needed = new[] { "mainItemKey", "files" } },
+                new Service { Route = "/api/send", Records = Path.Combine(root, "dorneno-senddigitally"), Needed = new[] { "mainItemKey", "files", "addresses" } },
+            };
+            foreach (var service in services)
+                Directory.CreateDirectory(service.Records);
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://127.0.0.1:{anonymizationPort}/");
+            listener.Prefixes.Add($"http://127.0.0.1:{sendPort}/");
             listener.Start();
-            Console.WriteLine($"Anonymization stand-in on http://127.0.0.1:{port}/api/anonymization, records in {records}");
+            Console.WriteLine($"Anonymization stand-in on http://127.0.0.1:{anonymizationPort}/api/anonymization, sending on http://127.0.0.1:{sendPort}/api/send, records under {root}");
             while (true)
             {
                 var ctx = listener.GetContext();
@@ -32,7 +46,7 @@ namespace Stubs.AnonymizationService
                 {
                 int status;
                 JObject body;
-                try { status = Handle(records, ctx.Request, out body); }
+                try { status = Handle(services, ctx.Request, out body); }
                 catch (Exception e) { status = 400; body = new JObject { ["error"] = e.Message }; }
                 Console.WriteLine($"{ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} -> {status} {body.ToString(Newtonsoft.Json.Formatting.None)}");
                 var bytes = Encoding.UTF8.GetBytes(body.ToString());
@@ -46,19 +60,20 @@ namespace Stubs.AnonymizationService
             }
         }
 
-        private static int Handle(string records, HttpListenerRequest req, out JObject body)
+        private static int Handle(Service[] services, HttpListenerRequest req, out JObject body)
         {
-            if (req.HttpMethod != "POST" || req.Url.AbsolutePath.TrimEnd('/') != "/api/anonymization")
+            Service service = services.FirstOrDefault(s => s.Route == req.Url.AbsolutePath.TrimEnd('/'));
+            if (req.HttpMethod != "POST" || service == null)
             {
                 body = new JObject { ["error"] = "no such route" };
                 return 404;
             }
             JObject request = JObject.Parse(new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd());
-            foreach (string name in Needed)
+            foreach (string name in service.Needed)
                 if (request[name] == null || !request[name].HasValues && string.IsNullOrEmpty((string)request[name]))
                     throw new ArgumentException(name + " is missing");
             Guid transaction = Guid.NewGuid();
-            string folder = Path.Combine(records, transaction.ToString());
+            string folder = Path.Combine(service.Records, transaction.ToString());
             Directory.CreateDirectory(folder);
             foreach (JObject file in request["files"].Cast<JObject>())
             {
