@@ -68,10 +68,9 @@ namespace Dorneno.DornenoApp.Email
 		{
 			string sName = (sAddress ?? "").Trim().ToLowerInvariant() + (string.IsNullOrEmpty(sFolder) ? "" : "/" + sFolder);
 			string sExtId = "EMAILBOOK:" + sName;
-			string sKey = DornenoGlobal.ConvertNullAndTrim(m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND IT_EXTID = " +
-				m_App.DataConn.SqlEncode(sExtId) + " AND ITEM_DELETED IS NULL"));
-			if (sKey.Length > 0)
-				return sKey;
+			DataTable dt = m_App.DataConn.SqlParamQuery("SELECT ITEM_KEY FROM ITEM WHERE ITEMTYPE_KEY = 'CONTAINER' AND IT_EXTID = @p0 AND ITEM_DELETED IS NULL", sExtId);
+			if (dt.Rows.Count > 0)
+				return DornenoGlobal.ConvertNullAndTrim(dt.Rows[0][0]);
 			OGaltaNiaContainer book = new OGaltaNiaContainer();
 			book.Application = m_App;
 			if (!book.NewItem(EMAILBOOK_PARENT, "CONTAINER"))
