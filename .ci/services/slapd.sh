@@ -25,3 +25,8 @@ if ! port_open 389; then
   port_open 389 || { echo "slapd did not start" >&2; exit 1; }
 fi
 bash examples/data/ldaplogin/load.sh
+# ready when a test user can bind
+for i in $(seq 1 40); do
+  ldapwhoami -x -H ldap://127.0.0.1:389 -D uid=alice,ou=people,dc=dorneno,dc=test -w alice-secret >/dev/null 2>&1 && break
+  sleep 0.25
+done
