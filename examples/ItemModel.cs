@@ -116,7 +116,7 @@ namespace Examples
 
             blob.DisplayContext["FileDelete"] = true;
             blob.DeleteItem(DornenoGlobal.TimestampString());
-            Console.WriteLine("DeleteItem: found afterwards " + (GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app) != null) +
+            Console.WriteLine("DeleteItem: found afterwards " + (GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app).ItemDataRow != null) +
                 ", ITEM_DELETED " + app.DataConn.SqlFirstString("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY = " + app.DataConn.SqlEncode(blob.ItemKey)) +
                 ", audit rows " + app.DataConn.SqlFirstString("SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE " + app.DataConn.SqlEncode("Unlink BLOB " + blob.ItemKey + "%")) +
                 ", file kept (DELETEFILES " + app.Config.DeleteFiles + "): " + File.Exists(blob.FileName));

@@ -790,7 +790,7 @@ namespace AlbeNo
                             sFormName = "Application" + sRelItemType[0].ToString() + sRelItemType.Substring(1, 2).ToLower() + "Form";
                             break;
                     }
-                    sModResult = "FORMNAME=" + sFormName + "&amp;NOTABS=1&amp";
+                    sModResult = "FORMNAME=" + sFormName + "&amp;NOTABS=1&amp;";
                 }
 
                 sXMLSrc = "NodeXmlSrc=\"menuxml.asp?" + sModResult + "WEBCLS=MENU&amp;NOINITCODE=1&amp;PARENTKEY=";

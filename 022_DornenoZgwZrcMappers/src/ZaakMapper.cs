@@ -114,7 +114,7 @@ namespace Dorneno.Zgw.Zrc.Mappers
             var vertrouwelijkheidaanDuidingDornenoFieldName = galtaNia.GetDornenoFieldFromFieldMap(Vertrouwelijkheidaanduiding);
             if (!string.IsNullOrEmpty(vertrouwelijkheidaanDuidingDornenoFieldName))
             {
-                var isParsed = Enum.TryParse(galtaNia.ItemDataRow[vertrouwelijkheidaanDuidingDornenoFieldName].ToString(), true, out ZaakVertrouwelijkheidaanduiding vertrouwelijkheidaanDuidingEnumValue);
+                var isParsed = Enum.TryParse(galtaNia.ItemDataRow[vertrouwelijkheidaanDuidingDornenoFieldName].ToString().Replace(' ', '_'), true, out ZaakVertrouwelijkheidaanduiding vertrouwelijkheidaanDuidingEnumValue);
                 // A mapped field whose value is not a known level, ignoring case, falls back to
                 // openbaar. An unmapped field leaves the property at its default.
                 zaak.Vertrouwelijkheidaanduiding = isParsed ? vertrouwelijkheidaanDuidingEnumValue : ZaakVertrouwelijkheidaanduiding.openbaar;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
+using System.Xml.Linq;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.GaltaNia;
@@ -31,18 +32,18 @@ namespace Backend.Tests.AlbeNo
         {
             OGaltaNiaContainer book = new OGaltaNiaContainer { Application = m_App };
             Assert.True(book.NewItem(parent, "CONTAINER"));
-            m_App.DataConn.SqlExec("UPDATE ITEM SET ITEMTYPE_KEY2 = '" + type + "', TEXT1 = '" + name + "' WHERE ITEM_KEY = '" + book.ItemKey + "'");
+            ParamSql.Exec(m_App, "UPDATE ITEM SET ITEMTYPE_KEY2 = @p0, TEXT1 = @p1 WHERE ITEM_KEY = @p2", type, name, book.ItemKey);
             return book.ItemKey;
         }
 
         private void Outdated(string user, params string[] keys)
         {
             foreach (string key in keys)
-                m_App.DataConn.SqlExec("INSERT INTO DECOSCACHE (USER_KEY, CACHE_VARIABLE, CACHE_VALUE, CACHE_OUTDATED) VALUES ('" + user + "', '" + key + "', 'old', NOW())");
+                ParamSql.Exec(m_App, "INSERT INTO DECOSCACHE (USER_KEY, CACHE_VARIABLE, CACHE_VALUE, CACHE_OUTDATED) VALUES (@p0, @p1, 'old', NOW())", user, key);
         }
 
-        private string Value(string key, string user = null) => m_App.DataConn.SqlFirstString("SELECT CACHE_VALUE FROM DECOSCACHE WHERE CACHE_OUTDATED IS NULL AND USER_KEY = '" + (user ?? m_sUser) + "' AND CACHE_VARIABLE = '" + key + "'");
-        private string Count(string where) => m_App.DataConn.SqlFirstString("SELECT COUNT(*) FROM DECOSCACHE WHERE USER_KEY = '" + m_sUser + "' AND " + where);
+        private string Value(string key) => ParamSql.First(m_App, "SELECT CACHE_VALUE FROM DECOSCACHE WHERE CACHE_OUTDATED IS NULL AND USER_KEY = @p0 AND CACHE_VARIABLE = @p1", m_sUser, key);
+        private string Count(string where) => ParamSql.First(m_App, "SELECT COUNT(*) FROM DECOSCACHE WHERE USER_KEY = @p0 AND " + where, m_sUser);
 
         private void RunService(Func<bool> done)
         {
@@ -61,14 +62,16 @@ namespace Backend.Tests.AlbeNo
             GaltaNiaGeneral report = new GaltaNiaGeneral { Application = m_App };
             Assert.True(report.NewItem("", "REPORT"));
             Assert.True(report.LinkItemByKey("RPTGLOBAL", "BREPORT", true, "RPTGLOBAL"));
-            m_App.DataConn.SqlExec("UPDATE ITEM SET TEXT1 = 'Totals' WHERE ITEM_KEY = '" + report.ItemKey + "'");
-            Outdated(m_sUser, "ML_FOLDER--NL-0", "MENU_AB_FOLDER", "MENU_AB_RPTGLOBAL", "BOGUS_KEY");
+            ParamSql.Exec(m_App, "UPDATE ITEM SET TEXT1 = 'Totals' WHERE ITEM_KEY = @p0", report.ItemKey);
+            Outdated(m_sUser, "ML_FOLDER--NL-0", "MENU_AB_FOLDER", "MENU_AB_RPTGLOBAL", "FASTMENU_AB_FOLDER", "BOGUS_KEY");
 
             RunService(() => Count("CACHE_OUTDATED IS NOT NULL") == "0");
 
             Assert.Contains("0|" + book + "|FOLDER|Cases " + m_sUser + "|CADR", Value("ML_FOLDER--NL-0"));
             Assert.Contains("NodeId=\"" + book + "\"", Value("MENU_AB_FOLDER"));
             Assert.Contains("NodeId=\"" + report.ItemKey + "\" Title=\"Totals\"", Value("MENU_AB_RPTGLOBAL"));
+            XElement fast = XElement.Parse(Value("FASTMENU_AB_FOLDER"));   // well-formed XML
+            Assert.Contains("NOTABS=1&WEBCLS=MENU&", (string)fast.Attribute("NodeXmlSrc"));
             Assert.Equal("1", Count("CACHE_VARIABLE = 'ML_FOLDER--NL-0' AND CACHE_DEPENDS = 'BOOK-FOLDER'"));
             Assert.Equal("0", Count("CACHE_VARIABLE = 'BOGUS_KEY'")); // not rebuildable: deleted
         }
@@ -77,7 +80,7 @@ namespace Backend.Tests.AlbeNo
         public void ServicePreCachesBookListsOfAUser()
         {
             string book = Book("FOLDER", "FOLDER", "Pre " + m_sUser);
-            m_App.DataConn.SqlExec("INSERT INTO USER_VAR (USER_KEY, SESSION_VARIABLE, SESSION_VALUE) VALUES ('" + m_sUser + "', 'LANGUAGE', 'EN')");
+            ParamSql.Exec(m_App, "INSERT INTO USER_VAR (USER_KEY, SESSION_VARIABLE, SESSION_VALUE) VALUES (@p0, 'LANGUAGE', 'EN')", m_sUser);
 
             RunService(() => Count("CACHE_DEPENDS LIKE 'BOOK-%'") == "3");
 
@@ -89,7 +92,7 @@ namespace Backend.Tests.AlbeNo
         public void PreCacheSkipsUsersWithThreeBookRows()
         {
             string full = m_sUser + "F";
-            m_App.DataConn.SqlExec("INSERT INTO USER_VAR (USER_KEY, SESSION_VARIABLE, SESSION_VALUE) VALUES ('" + m_sUser + "', 'LANGUAGE', 'NL'), ('" + full + "', 'LANGUAGE', 'NL')");
+            ParamSql.Exec(m_App, "INSERT INTO USER_VAR (USER_KEY, SESSION_VARIABLE, SESSION_VALUE) VALUES (@p0, 'LANGUAGE', 'NL'), (@p1, 'LANGUAGE', 'NL')", m_sUser, full);
             foreach (string key in new[] { "A", "B", "C" })
                 m_App.Cache.Add("x", key, "BOOK-" + key, full, null);
             m_App.Cache.Add("x", "A", "BOOK-A", m_sUser, null);
@@ -97,14 +100,14 @@ namespace Backend.Tests.AlbeNo
             new Service(m_App).Call("PreCache");
 
             Assert.Equal("4", Count("1 = 1")); // one of its own + the three lists
-            Assert.Equal("3", m_App.DataConn.SqlFirstString("SELECT COUNT(*) FROM DECOSCACHE WHERE USER_KEY = '" + full + "'"));
+            Assert.Equal("3", ParamSql.First(m_App, "SELECT COUNT(*) FROM DECOSCACHE WHERE USER_KEY = @p0", full));
         }
 
         [Fact]
         public void PrefixesBuildTheirShapesWithinTheUsersRights()
         {
             string open = Book("FOLDER", "FOLDER", "Open"), sub = Book(open, "DOCUMENT", "Sub"), closed = Book("FOLDER", "FOLDER", "Closed");
-            m_App.DataConn.SqlExec("INSERT INTO ITEMRIGHT (ITEM_KEY, USER_KEY, RIGHTS) VALUES ('" + closed + "', 'SOMEONE', 'CADR')");
+            ParamSql.Exec(m_App, "INSERT INTO ITEMRIGHT (ITEM_KEY, USER_KEY, RIGHTS) VALUES (@p0, 'SOMEONE', 'CADR')", closed);
             Outdated(m_sUser, "DDXMLMENU_FOLDER_" + m_sUser + "_R", "DDXMLMENU_FOLDER_OTHER_R", "FASTMENCMB_FOLDER-1", "D52_SBKS_AB12_" + open + "_1X");
 
             new Service(m_App).Call("ProcessOutdatedCacheEntries");

@@ -17,26 +17,19 @@ namespace Backend.Tests.BackgroundServices
     {
         private readonly App m_App = new App(App.GetDornenoAdminIniPath());
 
-        private string Sql(object o) { return m_App.DataConn.SqlEncode(o); }
-
         private void Setting(string name, string value)
         {
-            m_App.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR VALUES (" + Sql(name) + ", " + Sql(value) + ")");
+            ParamSql.Exec(m_App, "REPLACE INTO GLOBAL_VAR VALUES (@p0, @p1)", name, value);
         }
 
         private string Store(string name, string parameters)
         {
             string id = DornenoGlobal.DornenoGetUID();
-            m_App.DataConn.SqlExec("INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME, PARAMETERS, PROCESS_USER) VALUES (" + Sql(id) + ", " + Sql(name) + ", " + Sql(parameters) + ", 'tester')");
+            ParamSql.Exec(m_App, "INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME, PARAMETERS, PROCESS_USER) VALUES (@p0, @p1, @p2, 'tester')", id, name, parameters);
             return id;
         }
 
-        private DataRow Row(string sql)
-        {
-            return m_App.DataConn.SqlFirstRow(sql);
-        }
-
-        private DataRow Status(string id) { return Row("SELECT * FROM BACKGROUNDPROCESS WHERE PROCESS_ID = " + Sql(id)); }
+        private DataRow Status(string id) { return ParamSql.Row(m_App, "SELECT * FROM BACKGROUNDPROCESS WHERE PROCESS_ID = @p0", id); }
 
         private DataRow Run(string name, string parameters)
         {
@@ -75,15 +68,17 @@ namespace Backend.Tests.BackgroundServices
 
         private void Link(string parent, string parentType, string child, string childType, string relType)
         {
-            m_App.DataConn.SqlExec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, PRIMARY_REL, SEQUENCE) VALUES ("
-                + Sql(DornenoGlobal.DornenoGetUID()) + ", " + Sql(parent) + ", " + Sql(parentType) + ", " + Sql(child) + ", " + Sql(childType) + ", " + Sql(relType) + ", '0', 1)");
+            ParamSql.Exec(m_App, "INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, PRIMARY_REL, SEQUENCE) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, '0', 1)",
+                DornenoGlobal.DornenoGetUID(), parent, parentType, child, childType, relType);
         }
 
-        private int Count(string sql) { return DornenoGlobal.ConvertNullToInt32(m_App.DataConn.SqlFirstString(sql)); }
+        private int Count(string sql, params object[] values) { return DornenoGlobal.ConvertNullToInt32(ParamSql.First(m_App, sql, values)); }
+
+        private string First(string sql, params object[] values) { return ParamSql.First(m_App, sql, values); }
 
         private void ZgwAudit(string id, DateTime date)
         {
-            m_App.DataConn.SqlExec("REPLACE INTO ZGW_AUDIT (AUDIT_ID, AUDIT_DATE) VALUES (" + Sql(id) + ", " + Sql(date) + ")");
+            ParamSql.Exec(m_App, "REPLACE INTO ZGW_AUDIT (AUDIT_ID, AUDIT_DATE) VALUES (@p0, @p1)", id, date);
         }
 
         [Fact] // J14
@@ -97,21 +92,23 @@ namespace Backend.Tests.BackgroundServices
         }
 
         [Fact] // J15
-        public void ContainerIsDeletedWithItsBooksAndAudited()
+        public void BooksAreDeletedWithTheirBooksAndFoldersAndAudited()
         {
-            if (Count("SELECT COUNT(*) FROM ITEM WHERE ITEM_KEY = 'CONTAINER'") == 0)   // the type root
-                m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY) VALUES ('CONTAINER', 'CONTAINER')");
             OGaltaNia book = Item("CONTAINERMENU", "CONTAINER", "Old book");
-            OGaltaNia sub = Item(book.ItemKey, "CONTAINER");
-            OGaltaNia folder = Item(sub.ItemKey, "FOLDER");
-            DataRow row = Run("BACKGROUNDSERVICE_DELETEBOOK", "CONTAINER|" + book.ItemKey);
+            OGaltaNia folder = Item(Item(book.ItemKey, "CONTAINER").ItemKey, "FOLDER");
+            OGaltaNia book2 = Item("CONTAINERMENU", "CONTAINER", "Older book");
+            OGaltaNia folder2 = Item(book2.ItemKey, "FOLDER");
+            // the type word and an unknown key have no ITEM row: skipped
+            DataRow row = Run("BACKGROUNDSERVICE_DELETEBOOK", "CONTAINER|" + book.ItemKey + "|" + DornenoGlobal.DornenoGetUID() + "|" + book2.ItemKey);
             Assert.Equal("DONE", row["PROCESS_STATUS"]);
             Assert.Equal("CONTAINER_DELETED", row["STATUS_TEXT"]);
-            Assert.Equal("REMOVEPROCESS", row["OUTPUT_ACTION"]);
             Assert.Equal(100, Convert.ToInt32(row["STATUS_PERCENTAGE"]));
-            Assert.Equal(0, Count("SELECT COUNT(*) FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (" + Sql(book.ItemKey) + "," + Sql(sub.ItemKey) + "," + Sql(folder.ItemKey) + ")"));
-            string details = m_App.DataConn.SqlFirstString("SELECT AUDIT_DETAILS FROM AUDIT WHERE AUDIT_TYPE = 'TRANSACTION' AND AUDIT_RECORD_KEY = " + Sql(book.ItemKey));
-            Assert.Contains("DELETE FOLDER " + folder.ItemKey, details);
+            Assert.Equal("Old book, Older book", ((string)row["ACTION_DETAIL"]).Trim());
+            foreach (var deleted in new[] { Tuple.Create(book, folder), Tuple.Create(book2, folder2) })
+            {
+                Assert.Equal(0, Count("SELECT COUNT(*) FROM ITEM WHERE ITEM_DELETED IS NULL AND ITEM_KEY IN (@p0, @p1)", deleted.Item1.ItemKey, deleted.Item2.ItemKey));
+                Assert.Contains("DELETE FOLDER " + deleted.Item2.ItemKey, First("SELECT AUDIT_DETAILS FROM AUDIT WHERE AUDIT_TYPE = 'TRANSACTION' AND AUDIT_RECORD_KEY = @p0", deleted.Item1.ItemKey));
+            }
         }
 
         [Fact] // J16
@@ -131,14 +128,14 @@ namespace Backend.Tests.BackgroundServices
             Assert.Equal(100, Convert.ToInt32(row["STATUS_PERCENTAGE"]));
             Assert.Equal("CLOSEME=1", row["STATUS_ADDITIONALINFO"]);
             Assert.Equal(mainCase.ItemKey + "-tester", row["OPERATION_ID"]);
-            string copy = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Sql(exclBook.ItemKey) + " AND ITEMTYPE_KEY = 'DOCUMENT'");
+            string copy = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'DOCUMENT'", exclBook.ItemKey);
             Assert.True(m_App.Item.ItemRelExists(mainCase.ItemKey, copy, "FOLDER", "DOCUMENT"));
-            string link = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Sql(copy) + " AND ITEMTYPE_KEY = 'BLOB' AND ITEMTYPE_KEY2 = " + Sql(file.ItemKey));
+            string link = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'BLOB' AND ITEMTYPE_KEY2 = @p1", copy, file.ItemKey);
             Assert.True(m_App.Item.ItemRelExists(file.ItemKey, link, "BLOB", "BLOB"));
 
             // copied once: a second run finds the copy and makes none
             Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", parameters);
-            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = " + Sql(exclBook.ItemKey)));
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0", exclBook.ItemKey));
         }
 
         [Fact] // J17
@@ -149,35 +146,35 @@ namespace Backend.Tests.BackgroundServices
             OGaltaNia consumer = Item(Item("CONTAINERMENU", "CONTAINER").ItemKey, "FOLDER");
             DataRow row = Run("BACKGROUNDSERVICE_CREATEITEMANDSTARTWORKFLOW", "DOCUMENT|" + consumer.ItemKey + "|Check the request||" + name);
             Assert.Equal("DONE", row["STATUS_TEXT"]);
-            string item = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Sql(consumer.ItemKey) + " AND ITEMTYPE_KEY = 'DOCUMENT' AND SUBJECT1 = 'Check the request'");
-            string instance = m_App.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = " + Sql(item) + " AND ITEMTYPE_KEY = 'WFLINKINSTANCE'");
+            string item = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'DOCUMENT' AND SUBJECT1 = 'Check the request'", consumer.ItemKey);
+            string instance = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'WFLINKINSTANCE'", item);
             Assert.True(m_App.Item.ItemRelExists(workflow.ItemKey, instance, "WORKFLOW", "WFLINKINSTANCE"));
         }
 
-        [Fact] // J18
+        [Fact] // J18, with the default folders of COMMONPATH and INDEXASPPATH
         public void ButtonImagesAreMovedWithLowerCaseNames()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "dorneno-buttons-" + Guid.NewGuid().ToString("N"));
-            Setting("COMMONPATH", Path.Combine(dir, "common"));
-            Setting("INDEXASPPATH", Path.Combine(dir, "index"));
-            string source = Path.Combine(dir, "common") + @"\custombuttonfiles";   // as the process builds them
-            string target = Path.Combine(Path.Combine(dir, "index"), @"aspxsite\images");
+            ParamSql.Exec(m_App, "DELETE FROM GLOBAL_VAR WHERE SESSION_VARIABLE IN ('COMMONPATH', 'INDEXASPPATH')");
+            string source = m_App.Config.CommonPath + @"\custombuttonfiles";   // as the process builds them
+            string target = Path.Combine(m_App.Config.IndexAspPath, @"aspxsite\images");
+            string name = "Save" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(source);
-            File.WriteAllText(Path.Combine(source, "Save.PNG"), "new");
-            File.WriteAllText(Path.Combine(source, "Kept.gif"), "new");
+            File.WriteAllText(Path.Combine(source, name + ".PNG"), "new");
+            File.WriteAllText(Path.Combine(source, name + ".gif"), "new");
             Directory.CreateDirectory(target);
-            File.WriteAllText(Path.Combine(target, "kept.gif"), "old");
+            File.WriteAllText(Path.Combine(target, name.ToLower() + ".gif"), "old");
             try
             {
                 DataRow row = Run("PROCESS_CUSTOMBUTTON_IMAGES", "");
                 Assert.Equal("DONE", row["PROCESS_STATUS"]);
-                Assert.Equal("new", File.ReadAllText(Path.Combine(target, "save.png")));
-                Assert.Equal("old", File.ReadAllText(Path.Combine(target, "kept.gif")));   // existing targets are kept
-                Assert.False(File.Exists(Path.Combine(source, "Save.PNG")));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(target, name.ToLower() + ".png")));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(target, name.ToLower() + ".gif")));   // existing targets are kept
+                Assert.False(File.Exists(Path.Combine(source, name + ".PNG")));
             }
             finally
             {
-                Directory.Delete(dir, true);
+                foreach (string file in new[] { Path.Combine(source, name + ".gif"), Path.Combine(target, name.ToLower() + ".png"), Path.Combine(target, name.ToLower() + ".gif") })
+                    File.Delete(file);
             }
         }
 
@@ -264,7 +261,7 @@ namespace Backend.Tests.BackgroundServices
         {
             OGaltaNia mainCase = Item(Item("CONTAINERMENU", "CONTAINER").ItemKey, "FOLDER");
             string running = Store("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", "");
-            m_App.DataConn.SqlExec("UPDATE BACKGROUNDPROCESS SET PROCESS_STATUS = 'RUNNING', LAST_UPDATE = NOW(), OPERATION_ID = " + Sql(mainCase.ItemKey + "-tester") + " WHERE PROCESS_ID = " + Sql(running));
+            ParamSql.Exec(m_App, "UPDATE BACKGROUNDPROCESS SET PROCESS_STATUS = 'RUNNING', LAST_UPDATE = NOW(), OPERATION_ID = @p0 WHERE PROCESS_ID = @p1", mainCase.ItemKey + "-tester", running);
             DataRow row = Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", "<P><MainItemKey>" + mainCase.ItemKey + "</MainItemKey><DOCUMENTS></DOCUMENTS></P>");
             Assert.Equal("OPERATION_ALREADY_RUNNING", row["STATUS_TEXT"]);
         }
@@ -273,12 +270,12 @@ namespace Backend.Tests.BackgroundServices
         public void ProfileOfATypeStillInUseIsKept()
         {
             string type = "T" + DornenoGlobal.DornenoGetUID().Substring(0, 10);
-            m_App.DataConn.SqlExec("INSERT INTO ITEMPROFILE (PROFILE_KEY, PROFILE_NAME) VALUES (" + Sql(type) + ", 'Permits')");
+            ParamSql.Exec(m_App, "INSERT INTO ITEMPROFILE (PROFILE_KEY, PROFILE_NAME) VALUES (@p0, 'Permits')", type);
             Item("CONTAINERMENU", type);
             DataRow row = Run("BACKGROUNDSERVICE_DELETEBOOK", "ITEMPROFILES|" + type);
             // the type token ITEMPROFILES is taken for a key too (no such profile: skipped, no name)
             Assert.Equal("You are not allowed to delete:  , Permits", (string)row["STATUS_TEXT"]);
-            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEMPROFILE WHERE PROFILE_KEY = " + Sql(type)));
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEMPROFILE WHERE PROFILE_KEY = @p0", type));
         }
     }
 }

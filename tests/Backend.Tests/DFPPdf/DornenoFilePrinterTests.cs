@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DFPPDF;
@@ -41,15 +42,15 @@ namespace Backend.Tests.DFPPdf
         [Fact]
         public void FolderIsPrintedToPdfAndEmptyFileIsReported()
         {
-            File.WriteAllText(Path.Combine(Source, "note.txt"), "A short note to print.");
+            File.WriteAllText(Path.Combine(Source, "page.html"), "<h1>Heading</h1><p>Text</p>");
             File.WriteAllText(Path.Combine(Source, "empty.txt"), "");
 
             PrintFolder(".");
 
-            string sPdf = Path.Combine(Target, "note.txt.pdf");
-            Assert.True(File.Exists(sPdf));
-            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(sPdf), 0, 4));
-            Assert.Equal(new[] { "EmptyFileDeleted empty.txt", "ConversionCompleted note.txt" }, m_Events);
+            // the whole page, its first block too (poppler's pdftotext, .ci/services/poppler.sh)
+            var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", "\"" + Path.Combine(Target, "page.html.pdf") + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal("Heading Text", string.Join(" ", pdftotext.StandardOutput.ReadToEnd().Split(new[] { '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries)));
+            Assert.Equal(new[] { "EmptyFileDeleted empty.txt", "ConversionCompleted page.html" }, m_Events);
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace Backend.Tests.GaltaNias
             Assert.Empty(doc1.GetRelItemKeys("BLOB", "", true));
 
             blob.DeleteItem(DornenoGlobal.TimestampString());
-            Assert.Null(GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app));
+            Assert.Null(GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app).ItemDataRow);
             Assert.Empty(doc2.GetRelItemKeys("BLOB", "", true));
             Assert.Equal("1", app.DataConn.SqlFirstString("SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE " + app.DataConn.SqlEncode("Unlink BLOB " + blob.ItemKey + "%")));
         }
@@ -114,7 +114,7 @@ namespace Backend.Tests.GaltaNias
             IGaltaNia found = GaltaNia.GetIGaltaNiaFromKey(scan.ItemKey, app);
             Assert.IsType<OGaltaNiaItem>(found);
             Assert.Equal("SCAN", found.ItemType);
-            Assert.Null(GaltaNia.GetIGaltaNiaFromKey(DornenoGlobal.DornenoGetUID(), app));
+            Assert.False(((OGaltaNia)GaltaNia.GetIGaltaNiaFromKey(DornenoGlobal.DornenoGetUID(), app)).Exists);   // no row: not null
         }
 
         [Fact]
@@ -125,7 +125,7 @@ namespace Backend.Tests.GaltaNias
             OGaltaNiaDocument doc = New<OGaltaNiaDocument>(app, folder.ItemKey, "DOCUMENT");
             doc.DeleteItem();
 
-            Assert.Null(GaltaNia.GetIGaltaNiaFromKey(doc.ItemKey, app));
+            Assert.Null(GaltaNia.GetIGaltaNiaFromKey(doc.ItemKey, app).ItemDataRow);
             Assert.Equal("", app.Item.GetItemType(doc.ItemKey));
             Assert.Null(new OGaltaNiaDocument { Application = app, ItemKey = doc.ItemKey }.ItemDataRow);
             Assert.Empty(folder.GetRelItemKeys("DOCUMENT", true, GaltaNia.ItemRelIncludeRecords.IRRFromRel));

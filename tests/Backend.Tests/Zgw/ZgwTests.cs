@@ -36,11 +36,12 @@ namespace Backend.Tests.Zgw
         public ZgwTests()
         {
             if (m_App.Item.GetItemType(Book).Length == 0)
-                m_App.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY) VALUES ('" + Book + "', 'CONTAINERMENU', 'CONTAINER')");
+                ParamSql.Exec(m_App, "INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY) VALUES (@p0, 'CONTAINERMENU', 'CONTAINER')", Book);
             m_App.Config.SetGlobalMemo("ZTCMAPPING", "<mapping><casetype casetype_id=\"" + Book + "\" ztcid=\"" + Version + "\"/>"
                 + "<fieldmap casetype_id=\"*\" zgwfield=\"identificatie\" dornenofield=\"TEXT2\"/><fieldmap casetype_id=\"" + Book + "\" zgwfield=\"identificatie\" dornenofield=\"TEXT1\"/>"
                 + "<fieldmap casetype_id=\"*\" zgwfield=\"status\" dornenofield=\"TEXT3\"/><fieldmap casetype_id=\"*\" zgwfield=\"resultaat\" dornenofield=\"TEXT4\"/><fieldmap casetype_id=\"*\" zgwfield=\"einddatumGepland\" dornenofield=\"DATE3\"/>"
-                + "<fieldmap casetype_id=\"*\" zgwfield=\"kenmerken\" dornenofield=\"TEXT6\"/><fieldmap casetype_id=\"*\" zgwfield=\"bron\" dornenofield=\"TEXT7\"/></mapping>", false);
+                + "<fieldmap casetype_id=\"*\" zgwfield=\"kenmerken\" dornenofield=\"TEXT6\"/><fieldmap casetype_id=\"*\" zgwfield=\"bron\" dornenofield=\"TEXT7\"/>"
+                + "<fieldmap casetype_id=\"*\" zgwfield=\"vertrouweiljkheidaanduiding\" dornenofield=\"TEXT5\"/></mapping>", false);
             ZtcCommon.InsertZtcXmlIntoGlobalMemo(m_App, new Guid(Version), "<xmldata><CaseType VersionId=\"" + Version + "\"><Statusses>"
                 + "<Status Description=\"Nieuw\" Id=\"a1c3e5f7-0000-4000-8000-000000000001\"/><Status Description=\"Klaar\" Id=\"a1c3e5f7-0000-4000-8000-000000000002\"/></Statusses></CaseType></xmldata>");
             m_App.DataConn.SqlExec("REPLACE INTO ORGUNIT (OU_CODE, OU_RSIN) VALUES ('ZGWTESTOU', '123456782')");
@@ -63,8 +64,10 @@ namespace Backend.Tests.Zgw
         public void CaseMapsToZaakAndBack()
         {
             var f = Case();
+            f.ItemDataRow["TEXT5"] = "beperkt openbaar";
             ZaakExpanded zaak = ((IGaltaNiaFolder)f).ToZaak(m_App, m_Uris);
             Assert.Equal("Z-1", zaak.Identificatie);
+            Assert.Equal(ZaakVertrouwelijkheidaanduiding.beperkt_openbaar, zaak.Vertrouwelijkheidaanduiding);
             Assert.Equal("http://h/ztc/zaaktypen/" + Version, zaak.Zaaktype);
             Assert.Equal("http://h/zrc/zaken/" + new Guid(f.ItemKey), zaak.Url);
 
@@ -82,14 +85,14 @@ namespace Backend.Tests.Zgw
         {
             // the worker's run stops at the licence check
             string id = DornenoGlobal.DornenoGetUID();
-            m_App.DataConn.SqlExec("INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME) VALUES ('" + id + "', 'DECOSZGWNOTIFICATIONSERVICE')");
+            ParamSql.Exec(m_App, "INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME) VALUES (@p0, 'DECOSZGWNOTIFICATIONSERVICE')", id);
             new DornenoContinuousBackgroundProcessStarter().RunBackgroundProcessFromGuid(id);
-            Assert.Equal("NOT_ENABLED", m_App.DataConn.SqlFirstString("SELECT STATUS_TEXT FROM BACKGROUNDPROCESS WHERE PROCESS_ID = '" + id + "'"));
+            Assert.Equal("NOT_ENABLED", ParamSql.First(m_App, "SELECT STATUS_TEXT FROM BACKGROUNDPROCESS WHERE PROCESS_ID = @p0", id));
 
             // behind the check: the licensed branch of Initialize, then the work of Work's loop
             foreach (var kv in new Dictionary<string, string> { ["ZGWNRCAPIROOTURL"] = "http://127.0.0.1:5051/api/v1", ["ZGWTOKENURL"] = "http://127.0.0.1:5051/token",
                 ["ZGWNRCCLIENTID"] = "dorneno-zgw", ["ZGWZTCAPIROOTURL"] = "http://h/ztc", ["ZGWNRCCLIENTSECRET"] = "nrc-standin-secret" })
-                m_App.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR VALUES ('" + kv.Key + "', '" + kv.Value + "')");
+                ParamSql.Exec(m_App, "REPLACE INTO GLOBAL_VAR VALUES (@p0, @p1)", kv.Key, kv.Value);
             var app = new App(App.GetDornenoAdminIniPath());
             var process = new DornenoContinuousProcessZgwNotifications();
             var http = new HttpService();
@@ -111,8 +114,8 @@ namespace Backend.Tests.Zgw
                 queue.Delete((string)row["ITEMEVENT_KEY"]);
             }
 
-            Assert.Equal("0", app.DataConn.SqlFirstString("SELECT COUNT(*) FROM ZGWITEMEVENT WHERE ITEMEVENT_KEY IN ('" + ok1 + "','" + ok2 + "','" + bad + "')"));
-            Assert.Contains("Guid", app.DataConn.SqlFirstString("SELECT FAILED_REASON FROM ZGWITEMEVENTFAILED WHERE ITEMEVENT_KEY = '" + bad + "'"));
+            Assert.Equal("0", ParamSql.First(app, "SELECT COUNT(*) FROM ZGWITEMEVENT WHERE ITEMEVENT_KEY IN (@p0, @p1, @p2)", ok1, ok2, bad));
+            Assert.Contains("Guid", ParamSql.First(app, "SELECT FAILED_REASON FROM ZGWITEMEVENTFAILED WHERE ITEMEVENT_KEY = @p0", bad));
             var sentForCase = File.ReadAllLines("/tmp/nrcapi-notifications.jsonl").Select(JObject.Parse).Where(m => ((string)m["hoofdObject"]).EndsWith(new Guid(f.ItemKey).ToString())).ToList();
             Assert.Equal(new[] { "zaken/Create", "statussen/Update", "zaken/Update" }, sentForCase.Select(m => Enumerable.Reverse(((string)m["resourceUrl"]).Split('/')).Skip(1).First() + "/" + m["actie"]));
             Assert.Equal("http://h/ztc/v1/zaaktypen/" + Version, (string)sentForCase[0]["kenmerken"]["zaaktype"]);
@@ -121,8 +124,8 @@ namespace Backend.Tests.Zgw
         private string Event(string type, string itemKey, string data)
         {
             string key = DornenoGlobal.DornenoGetUID();
-            m_App.DataConn.SqlExec("INSERT INTO ZGWITEMEVENT (ITEMEVENT_KEY, EVENTTYPE_KEY, ITEMTYPE_KEY, ITEM_KEY, EVENT_TIMESTAMP, EVENT_DATA) VALUES ('" + key + "', '" + type + "', 'FOLDER', '"
-                + itemKey + "', '" + DornenoGlobal.TimestampString() + "', " + m_App.DataConn.SqlEncode(data) + ")");
+            ParamSql.Exec(m_App, "INSERT INTO ZGWITEMEVENT (ITEMEVENT_KEY, EVENTTYPE_KEY, ITEMTYPE_KEY, ITEM_KEY, EVENT_TIMESTAMP, EVENT_DATA) VALUES (@p0, @p1, 'FOLDER', @p2, @p3, @p4)",
+                key, type, itemKey, DornenoGlobal.TimestampString(), data);
             return key;
         }
 
@@ -186,8 +189,8 @@ namespace Backend.Tests.Zgw
         {
             var f = Case(status: "Klaar");
             foreach (var day in new[] { 1, 3 })
-                m_App.DataConn.SqlExec("INSERT INTO AUDIT (AUDIT_KEY, AUDIT_DATE, AUDIT_TYPE, AUDIT_RECORD_KEY, AUDIT_DETAILS) VALUES ('" + DornenoGlobal.DornenoGetUID() + "', '2024-05-0" + day
-                    + " 10:00:00', 'AUDIT_MODIFY', '" + f.ItemKey + "', " + m_App.DataConn.SqlEncode("TEXT1=x\u0001TEXT3 = Klaar") + ")");
+                ParamSql.Exec(m_App, "INSERT INTO AUDIT (AUDIT_KEY, AUDIT_DATE, AUDIT_TYPE, AUDIT_RECORD_KEY, AUDIT_DETAILS) VALUES (@p0, @p1, 'AUDIT_MODIFY', @p2, @p3)",
+                    DornenoGlobal.DornenoGetUID(), new DateTime(2024, 5, day, 10, 0, 0), f.ItemKey, "TEXT1=x\u0001TEXT3 = Klaar");
             StatusExpanded status = ((IGaltaNiaFolder)f).ToStatus(m_App, m_Uris);
             Assert.Equal(new DateTime(2024, 5, 3, 10, 0, 0), status.DatumStatusGezet.DateTime);
             Assert.True(status.IndicatieLaatstGezetteStatus);

@@ -10,11 +10,12 @@ namespace Dorneno.DornenoApp
 	public partial class Config
 	{
 		/// <summary>
-		/// The common folder of the installation (setting COMMONPATH).
+		/// The common folder of the installation (setting COMMONPATH); lower case, as 012's button images
+		/// process lower-cases the whole target path.
 		/// </summary>
 		public string CommonPath
 		{
-			get { return GetGlobalVar("COMMONPATH", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Dorneno", "Common")); }
+			get { return GetGlobalVar("COMMONPATH", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "dorneno", "common")); }
 		}
 
 		/// <summary>
@@ -22,7 +23,7 @@ namespace Dorneno.DornenoApp
 		/// </summary>
 		public string IndexAspPath
 		{
-			get { return GetGlobalVar("INDEXASPPATH", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Dorneno", "DornenoIndex")); }
+			get { return GetGlobalVar("INDEXASPPATH", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "dorneno", "dornenoindex")); }
 		}
 
 		/// <summary>

@@ -46,6 +46,10 @@ namespace Dorneno.GaltaNia
 			"RPTGLOBAL", "RPTPERSONAL", "TEMPLATES", "HTMLMAILTEMPLATES", "TEMPLATEBLOCKS", "WORKFLOWS", "DESTRUCTIONLISTS", "TRASH"
 		};
 
+		public GaltaNiaContainer() : base()
+		{
+		}
+
 		public GaltaNiaContainer(string sItemKey, App app) : base(sItemKey, app)
 		{
 		}

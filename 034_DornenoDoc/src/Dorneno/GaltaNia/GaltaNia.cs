@@ -28,7 +28,7 @@ namespace Dorneno.GaltaNia
 			switch ((sItemType ?? "").ToUpperInvariant())
 			{
 				case "CONTAINER":
-					return new OGaltaNiaContainer();
+					return new GaltaNiaContainer();
 				case "FOLDER":
 					return new OGaltaNiaFolder();
 				case "DOCUMENT":
@@ -43,16 +43,17 @@ namespace Dorneno.GaltaNia
 		}
 
 		/// <summary>
-		/// The item with the key; null when there is no such item or it is deleted.
+		/// The item with the key; for a key without an ITEM row (or a deleted item) the plain item,
+		/// whose ItemDataRow is null and Exists false; null only for an empty key or no App.
 		/// </summary>
 		public static IGaltaNia GetIGaltaNiaFromKey(string sItemKey, App app)
 		{
 			if (string.IsNullOrEmpty(sItemKey) || app == null)
 				return null;
-			string sItemType = app.Item.GetItemType(sItemKey);
-			if (sItemType.Length == 0)
-				return null;
-			return GetIGaltaNiaFromKey(sItemKey, app, sItemType);
+			OGaltaNia di = (OGaltaNia)GetIGaltaNiaFromType(app.Item.GetItemType(sItemKey));
+			di.Application = app;
+			di.ItemKey = sItemKey;
+			return di;
 		}
 
 		/// <summary>
