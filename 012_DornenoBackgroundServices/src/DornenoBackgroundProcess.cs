@@ -19,7 +19,6 @@ namespace Dorneno.BackgroundServices
 	/// </summary>
 	public abstract class DornenoBackgroundProcess
 	{
-		private readonly bool m_bContinuous;
 		/// <summary>
 		/// The App the process works with; the processes make it with CreateDornenoApp.
 		/// </summary>
@@ -35,7 +34,6 @@ namespace Dorneno.BackgroundServices
 		/// <param name="bContinuous">the process runs again every Interval (DornenoContinuousBackgroundProcess)</param>
 		protected DornenoBackgroundProcess(bool bContinuous)
 		{
-			m_bContinuous = bContinuous;
 			Parameters = string.Empty;
 			User = string.Empty;
 			ActionDetail = string.Empty;
@@ -73,11 +71,6 @@ namespace Dorneno.BackgroundServices
 				OperationID = sOperationID ?? string.Empty;
 		}
 
-		internal bool IsContinuous
-		{
-			get { return m_bContinuous; }
-		}
-
 		internal void SetApp(App app)
 		{
 			m_App = app;
@@ -87,14 +80,6 @@ namespace Dorneno.BackgroundServices
 		{
 			m_bEnded = true;
 			m_bFailed = m_bFailed || bFailed;
-		}
-
-		/// <summary>
-		/// OnServiceStop was called.
-		/// </summary>
-		public bool StopRequested
-		{
-			get { return m_bStopRequested; }
 		}
 
 		#endregion What the starter hands over

@@ -87,20 +87,6 @@ namespace GalneZa
 		#endregion
 
 		/// <summary>
-		/// Selects the book with that key in the list; false when it is not listed.
-		/// </summary>
-		public bool SelectBook(string sBookKey)
-		{
-			for (int i = 0; i < m_dtBooks.Rows.Count; i++)
-				if ((string)m_dtBooks.Rows[i]["ITEM_KEY"] == sBookKey)
-				{
-					lbxBooks.SelectedIndex = i;
-					return true;
-				}
-			return false;
-		}
-
-		/// <summary>
 		/// Opens the word-list dialog for the selected book (the button).
 		/// </summary>
 		public void OpenWordListDialog()

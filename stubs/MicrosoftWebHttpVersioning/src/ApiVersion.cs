@@ -1,3 +1,4 @@
+// Stand-in for the API-versioning package of ASP.NET Web API (see ABOUT.md).
 namespace Microsoft.Web.Http
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Stand-in for the signing service's common library (see ABOUT.md): a customer's Azure storage queue (azurite here).
 using System;
 using System.Configuration;
 using System.Diagnostics;

@@ -1,3 +1,4 @@
+// Stand-in for the signing service's common library (see ABOUT.md): the message of a signed document on the queue.
 using System;
 
 namespace Dorneno.Signing.Common

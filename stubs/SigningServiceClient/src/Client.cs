@@ -1,3 +1,4 @@
+// Stand-in for the signing service's client library (see ABOUT.md): the HTTP client of the signing-service stand-in server.
 using System;
 using System.Configuration;
 using System.IO;

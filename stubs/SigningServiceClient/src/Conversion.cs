@@ -1,3 +1,4 @@
+// Stand-in for the signing service's client library (see ABOUT.md): item key and Guid converted both ways.
 using System;
 
 namespace SigningService.Client

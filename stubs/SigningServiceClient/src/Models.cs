@@ -1,3 +1,4 @@
+// Stand-in for the signing service's client library (see ABOUT.md): the models its client returns.
 using System;
 using System.Collections.Generic;
 

@@ -38,7 +38,8 @@ namespace Backend.Tests.GalneZa
             string book = NewItem(app, "CONTAINER", "Book " + tag);
 
             frmMain main = new frmMain(app);
-            Assert.True(main.SelectBook(book));
+            ListBox books = Field<ListBox>(main, "lbxBooks");
+            books.SelectedIndex = books.Items.IndexOf("Book " + tag);   // as a click in the window's list
             string shown = null;
             bool linked = false;
             Timer t = new Timer { Interval = 100 };
@@ -83,7 +84,7 @@ namespace Backend.Tests.GalneZa
             Assert.DoesNotContain("|", (string)main.WordListItems[0]);
             Assert.Contains("Z-" + tag + "|" + key, main.WordListItems.Cast<string>().Skip(1));
             Assert.All(main.WordListItems.Cast<string>().Skip(1), e => Assert.Equal(2, e.Split('|').Length));
-            Assert.False(main.SelectBook(key)); // a word list is no book
+            Assert.Equal(-1, Field<ListBox>(main, "lbxBooks").Items.IndexOf("Z-" + tag)); // a word list is no book
             Assert.Equal("", main.SelectedBookName);
             Assert.False(main.SetWordListKey(key));
         }
