@@ -26,7 +26,7 @@ namespace Backend.Tests.BackgroundServices
             App app = Backend.Tests.GaltaNias.ItemModelTests.NewApp();
             foreach (var kv in new[] { new[] { "SIGNINGSERVICEENABLED", "1" }, new[] { "SIGNINGSERVICECUSTOMERID", m_customer.ToString() },
                 new[] { "SIGNINGSERVICEQUEUEID", m_queueId.ToString() }, new[] { "SIGNINGSERVICECOMPLETIONFIELD", "PROCESSED" }, new[] { "SIGNEDPDFREPLACESORIGINALFILE", "0" } })
-                app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR VALUES (" + app.DataConn.SqlEncode(kv[0]) + ", " + app.DataConn.SqlEncode(kv[1]) + ")");
+                ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR VALUES (@p0, @p1)", kv[0], kv[1]);
             m_App = new App(App.GetDornenoAdminIniPath());
             Directory.CreateDirectory(Path.Combine("/tmp/signingservice", m_customer.ToString()));
             File.WriteAllText(Path.Combine("/tmp/signingservice", m_customer.ToString(), "status.json"), "{\"CustomerName\": \"Test\"}");
@@ -40,13 +40,13 @@ namespace Backend.Tests.BackgroundServices
                 return q.CloudQueue.PeekMessages(32).Select(m => m.AsString).ToArray();
         }
 
-        private string Sql(string sql) { return m_App.DataConn.SqlFirstString(sql); }
+        private string Sql(string sql, params object[] values) { return ParamSql.First(m_App, sql, values); }
 
         // the worker's starter on a stored SIGNED row until the condition holds (at most 60 s)
         private void RunUntil(Func<bool> done)
         {
             string id = DornenoGlobal.DornenoGetUID();
-            m_App.DataConn.SqlExec("INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME) VALUES ('" + id + "', 'SIGNED')");
+            ParamSql.Exec(m_App, "INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME) VALUES (@p0, 'SIGNED')", id);
             var starter = new DornenoContinuousBackgroundProcessStarter();
             var thread = new Thread(() => starter.RunBackgroundProcessFromGuid(id)) { IsBackground = true };
             thread.Start();
@@ -87,18 +87,18 @@ namespace Backend.Tests.BackgroundServices
             using (var q = Queue())
                 q.AddMessage(new SignedDocumentMessage { ExternalId = new Guid(file.ItemKey), SignedOn = DateTimeOffset.Now, TransactionId = t, DocumentId = d, TransactionCompleted = true }, CancellationToken.None);
 
-            string signedKey = d.ToString("N").ToUpperInvariant(), k = "'" + file.ItemKey + "'";
-            RunUntil(() => Sql("SELECT INFO_TYPE FROM SIGNINGINFO WHERE ITEM_KEY = '" + doc.ItemKey + "'") == "Transaction");
+            string signedKey = d.ToString("N").ToUpperInvariant();
+            RunUntil(() => Sql("SELECT INFO_TYPE FROM SIGNINGINFO WHERE ITEM_KEY = @p0", doc.ItemKey) == "Transaction");
 
             var signed = new OGaltaNiaBlob { Application = m_App, ItemKey = signedKey };
             Assert.Equal("%PDF-1.4 signed", File.ReadAllText(signed.FileName));
-            Assert.Equal("A <a@example.org>", Sql("SELECT TEXT9 FROM ITEM WHERE ITEM_KEY = '" + signedKey + "'"));
-            Assert.Equal("SIGNEDPDF", Sql("SELECT RELTYPE_KEY FROM ITEMREL WHERE PARENT_KEY = " + k + " AND CHILD_KEY = '" + signedKey + "'"));
-            string auditKey = Sql("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = '" + doc.ItemKey + "' AND TITLE LIKE '%-audit.pdf'");
+            Assert.Equal("A <a@example.org>", Sql("SELECT TEXT9 FROM ITEM WHERE ITEM_KEY = @p0", signedKey));
+            Assert.Equal("SIGNEDPDF", Sql("SELECT RELTYPE_KEY FROM ITEMREL WHERE PARENT_KEY = @p0 AND CHILD_KEY = @p1", file.ItemKey, signedKey));
+            string auditKey = Sql("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND TITLE LIKE '%-audit.pdf'", doc.ItemKey);
             Assert.Equal("%PDF-1.4 audit", File.ReadAllText(new OGaltaNiaBlob { Application = m_App, ItemKey = auditKey }.FileName));
-            Assert.Equal("J", Sql("SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = '" + doc.ItemKey + "'"));
-            Assert.Equal("Document", Sql("SELECT INFO_TYPE FROM SIGNINGINFO WHERE ITEM_KEY = " + k));
-            Assert.StartsWith("SIGNED ", Sql("SELECT AUDIT_DETAILS FROM AUDIT WHERE AUDIT_TYPE = 'Signed' AND AUDIT_RECORD_KEY = " + k));
+            Assert.Equal("J", Sql("SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = @p0", doc.ItemKey));
+            Assert.Equal("Document", Sql("SELECT INFO_TYPE FROM SIGNINGINFO WHERE ITEM_KEY = @p0", file.ItemKey));
+            Assert.StartsWith("SIGNED ", Sql("SELECT AUDIT_DETAILS FROM AUDIT WHERE AUDIT_TYPE = 'Signed' AND AUDIT_RECORD_KEY = @p0", file.ItemKey));
             Assert.Empty(Peek());
         }
 
@@ -135,9 +135,9 @@ namespace Backend.Tests.BackgroundServices
                 q.CloudQueue.AddMessage(new CloudQueueMessage("not a signed-document message"));
                 q.AddMessage(new SignedDocumentMessage { ExternalId = new Guid(file.ItemKey), AdditionalData = "SGERR_EXPIRED", TransactionId = t, DocumentId = Guid.NewGuid() }, CancellationToken.None);
             }
-            RunUntil(() => Sql("SELECT INFO_DATA FROM SIGNINGINFO WHERE INFO_TYPE = 'Errors' AND ITEM_KEY = '" + doc.ItemKey + "'").Length > 0);
-            Assert.Equal("[\"SGERR_EXPIRED\"]", Sql("SELECT INFO_DATA FROM SIGNINGINFO WHERE INFO_TYPE = 'Errors' AND ITEM_KEY = '" + file.ItemKey + "'"));
-            Assert.Equal("", Sql("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = '" + doc.ItemKey + "' AND ITEM_KEY <> '" + file.ItemKey + "'"));
+            RunUntil(() => Sql("SELECT INFO_DATA FROM SIGNINGINFO WHERE INFO_TYPE = 'Errors' AND ITEM_KEY = @p0", doc.ItemKey).Length > 0);
+            Assert.Equal("[\"SGERR_EXPIRED\"]", Sql("SELECT INFO_DATA FROM SIGNINGINFO WHERE INFO_TYPE = 'Errors' AND ITEM_KEY = @p0", file.ItemKey));
+            Assert.Equal("", Sql("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEM_KEY <> @p1", doc.ItemKey, file.ItemKey));
             Assert.Empty(Peek());
         }
 

@@ -30,7 +30,7 @@ namespace Backend.Tests.ChainsEvents
 
         private static int Rows(App app, string itemKey)
         {
-            return DornenoGlobal.ConvertNullToInt32(app.DataConn.SqlFirstString("SELECT COUNT(*) FROM CHAINSITEMEVENT WHERE ITEM_KEY = " + app.DataConn.SqlEncode(itemKey)));
+            return DornenoGlobal.ConvertNullToInt32(ParamSql.First(app, "SELECT COUNT(*) FROM CHAINSITEMEVENT WHERE ITEM_KEY = @p0", itemKey));
         }
 
         private static string[] Queued(App app)
@@ -48,7 +48,7 @@ namespace Backend.Tests.ChainsEvents
             Assert.Equal(1, Rows(app, folder.ItemKey));
             Assert.DoesNotContain(folder.ItemKey, Queued(app));
 
-            app.DataConn.SqlExec("UPDATE CHAINSITEMEVENT SET EVENT_TIMESTAMP = " + app.DataConn.SqlEncode(DornenoGlobal.TimestampString(DateTime.Now.AddMinutes(-1))) + " WHERE ITEM_KEY = " + app.DataConn.SqlEncode(folder.ItemKey));
+            ParamSql.Exec(app, "UPDATE CHAINSITEMEVENT SET EVENT_TIMESTAMP = @p0 WHERE ITEM_KEY = @p1", DornenoGlobal.TimestampString(DateTime.Now.AddMinutes(-1)), folder.ItemKey);
             DataRow row = new ChainsItemEvent(app).GetItemEvents().Rows.Cast<DataRow>().Single(r => Convert.ToString(r["ITEM_KEY"]) == folder.ItemKey);
             Assert.Equal("FOLDER", row["ITEMTYPE_KEY"]);
             Assert.True(new ChainsItemEvent(app, Convert.ToString(row["ITEMEVENT_KEY"])).Delete());

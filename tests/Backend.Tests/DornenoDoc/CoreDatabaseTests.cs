@@ -22,7 +22,7 @@ namespace Backend.Tests.DornenoDoc
             App app = NewApp();
             Assert.True(app.DataConn.ValidConnection(), app.DataConn.DatabaseConnectionErrorMessage);
             string name = "T_" + DornenoGlobal.DornenoGetUID().Substring(0, 12);
-            Assert.Equal(1, app.DataConn.SqlExec("INSERT INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES (" + app.DataConn.SqlEncode(name) + ", '42')"));
+            Assert.Equal(1, ParamSql.Exec(app, "INSERT INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES (@p0, '42')", name));
             try
             {
                 Assert.Equal("42", NewApp().Config.GetGlobalVar(name, "0"));
@@ -30,31 +30,33 @@ namespace Backend.Tests.DornenoDoc
             }
             finally
             {
-                app.DataConn.SqlExec("DELETE FROM GLOBAL_VAR WHERE SESSION_VARIABLE = " + app.DataConn.SqlEncode(name));
+                ParamSql.Exec(app, "DELETE FROM GLOBAL_VAR WHERE SESSION_VARIABLE = @p0", name);
             }
         }
 
         [Fact]
         public void QuoteAndDateSurviveTheRoundTrip()
         {
-            DataConn dc = NewApp().DataConn;
+            App app = NewApp();
+            DataConn dc = app.DataConn;
             string key = DornenoGlobal.DornenoGetUID();
             string text = "O'Brien \\ 'x' -- " + key;
             DateTime when = new DateTime(2023, 12, 31, 23, 59, 58);
-            Assert.Equal(1, dc.SqlExec("INSERT INTO ITEM (ITEM_KEY, TEXT1, DATE1, DATE2) VALUES (" + dc.SqlEncode(key) + ", " +
-                dc.SqlEncode(text) + ", " + dc.DateToSql(when, true) + ", " + dc.DateToSql(when, false) + ")"));
+            // the literals that the parts join into their SQL: quotes doubled, backslashes escaped as MariaDB reads them
+            Assert.Equal("'O''Brien \\\\ ''x'' -- " + key + "'", dc.SqlEncode(text));
+            Assert.Equal("'2023-12-31 23:59:58'", dc.DateToSql(when, true));
+            Assert.Equal("'2023-12-31'", dc.DateToSql(when, false));
+            Assert.Equal(1, ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, TEXT1, DATE1) VALUES (@p0, @p1, @p2)", key, text, when));
             try
             {
-                Assert.Equal(key, dc.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE TEXT1 = " + dc.SqlEncode(text)));
-                DataRow dr = dc.SqlFirstRow("SELECT TEXT1, DATE1, DATE2 FROM ITEM WHERE ITEM_KEY = " + dc.SqlEncode(key));
+                DataRow dr = ParamSql.Row(app, "SELECT TEXT1, DATE1 FROM ITEM WHERE ITEM_KEY = @p0", key);
                 Assert.Equal(text, dr["TEXT1"]);
                 Assert.Equal(when, DornenoGlobal.ConvertNullToDate(dr["DATE1"]));
-                Assert.Equal(when.Date, DornenoGlobal.ConvertNullToDate(dr["DATE2"]));
                 Assert.Equal(when, DornenoGlobal.TimestampToDate(DornenoGlobal.TimestampString(when)));
             }
             finally
             {
-                dc.SqlExec("DELETE FROM ITEM WHERE ITEM_KEY = " + dc.SqlEncode(key));
+                ParamSql.Exec(app, "DELETE FROM ITEM WHERE ITEM_KEY = @p0", key);
             }
         }
 

@@ -32,7 +32,7 @@ namespace Backend.Tests.GaltaNias
             string docRoot = Path.Combine(Path.GetTempPath(), "dorneno-docroot");
             if (app.Config.DocRoot != docRoot)
             {
-                app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', " + app.DataConn.SqlEncode(docRoot) + ")");
+                ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', @p0)", docRoot);
                 app = new App(App.GetDornenoAdminIniPath());
             }
             return app;
@@ -77,7 +77,7 @@ namespace Backend.Tests.GaltaNias
             blob.DeleteItem(DornenoGlobal.TimestampString());
             Assert.Null(GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app));
             Assert.Empty(doc2.GetRelItemKeys("BLOB", "", true));
-            Assert.Equal("1", app.DataConn.SqlFirstString("SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE " + app.DataConn.SqlEncode("Unlink BLOB " + blob.ItemKey + "%")));
+            Assert.Equal("1", ParamSql.First(app, "SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE @p0", "Unlink BLOB " + blob.ItemKey + "%"));
         }
 
         [Fact]
@@ -93,7 +93,7 @@ namespace Backend.Tests.GaltaNias
                 Assert.Equal(c.Item3, blob.Error);
                 Assert.Equal(app.LoadString(c.Item3 == BlobError.EMPTY_FILE ? "EMPTYFILESELECTEDERROR" : c.Item3 == BlobError.DISALLOWED_FILE_TYPE ? "DISALLOWED_FILE" : "NOFILEEXTENSIONERROR"), blob.ErrorMessage);
             }
-            Assert.Equal("0", app.DataConn.SqlFirstString("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = " + app.DataConn.SqlEncode(doc.ItemKey)));
+            Assert.Equal("0", ParamSql.First(app, "SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0", doc.ItemKey));
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace Backend.Tests.ImageProcessing
             Port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             App = ItemModelTests.NewApp();
-            App.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('IMAGEPROCESSINGSERVICETCPCHANNEL', '" + Port + "')");
+            ParamSql.Exec(App, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('IMAGEPROCESSINGSERVICETCPCHANNEL', @p0)", Port.ToString());
             try
             {
                 Invoke("OnStart", new object[] { new string[0] });

@@ -25,8 +25,8 @@ namespace Backend.Tests.IxviDex
         private static App NewApp(string smtpServer)
         {
             App app = Backend.Tests.GaltaNias.ItemModelTests.NewApp();
-            app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('SMTPSERVER', " + app.DataConn.SqlEncode(smtpServer) + "), ('IMAPPORT', '143'), " +
-                "('OUTBOXDIRECTORY', " + app.DataConn.SqlEncode(Path.Combine(app.Config.DocRoot, "email", "outbox-test")) + ")");
+            ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('SMTPSERVER', @p0), ('IMAPPORT', '143'), ('OUTBOXDIRECTORY', @p1)",
+                smtpServer, Path.Combine(app.Config.DocRoot, "email", "outbox-test"));
             app = new App(App.GetDornenoAdminIniPath());
             if (Directory.Exists(app.Config.OutboxDirectory))
                 Directory.Delete(app.Config.OutboxDirectory, true);
@@ -65,8 +65,8 @@ namespace Backend.Tests.IxviDex
             string run = Guid.NewGuid().ToString("N");
             string book = ItemModelTestsNew(app);
             app.DataConn.SqlExec("DELETE FROM ITEM WHERE ITEMTYPE_KEY = 'EMAIL'");
-            app.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, EMAIL1, TEXT1, TEXT2, TEXT3, TEXT4, TEXT8, BOL1, BOL3) VALUES ('EMAIL" + run.Substring(0, 20) + "', 'EMAIL', '" + MAILBOX +
-                "', '127.0.0.1', 'ixvidex', 'ixvidex-secret', '" + book + "', '@allowed.test', '1', '1')");
+            ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, EMAIL1, TEXT1, TEXT2, TEXT3, TEXT4, TEXT8, BOL1, BOL3) VALUES (@p0, 'EMAIL', @p1, " +
+                "'127.0.0.1', 'ixvidex', 'ixvidex-secret', @p2, '@allowed.test', '1', '1')", "EMAIL" + run.Substring(0, 20), MAILBOX, book);
             uint lastUid;
             using (ImapClient imap = new ImapClient())
             {
@@ -92,13 +92,13 @@ namespace Backend.Tests.IxviDex
 
             string doc1 = Reception.ExistsInDatabase(app, MAILBOX, "<a1." + run + "@allowed.test>");
             string doc2 = Reception.ExistsInDatabase(app, MAILBOX, "<b2." + run + "@allowed.test>");
-            Assert.Equal("2", app.DataConn.SqlFirstString("SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY = 'DOCUMENT' AND IT_PARENT_KEY = " + app.DataConn.SqlEncode(book)));
-            Assert.Equal("J32 html " + run, app.DataConn.SqlFirstString("SELECT SUBJECT1 FROM ITEM WHERE ITEM_KEY = " + app.DataConn.SqlEncode(doc1)));
-            Assert.EndsWith(".htm", app.DataConn.SqlFirstString("SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = " + app.DataConn.SqlEncode(doc1)));
-            Assert.Equal("list.txt", app.DataConn.SqlFirstString("SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = " + app.DataConn.SqlEncode(doc2)));
+            Assert.Equal("2", ParamSql.First(app, "SELECT COUNT(*) FROM ITEM WHERE ITEMTYPE_KEY = 'DOCUMENT' AND IT_PARENT_KEY = @p0", book));
+            Assert.Equal("J32 html " + run, ParamSql.First(app, "SELECT SUBJECT1 FROM ITEM WHERE ITEM_KEY = @p0", doc1));
+            Assert.EndsWith(".htm", ParamSql.First(app, "SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = @p0", doc1));
+            Assert.Equal("list.txt", ParamSql.First(app, "SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = @p0", doc2));
             Assert.Single(reception.SkippedAlreadyRegisteredMessages);
             Assert.Contains("X-Sink-Rcpt-To: mallory@other.test", SinkMail("J32 refused " + run));
-            Assert.Equal(lastUid.ToString(), app.DataConn.SqlFirstString("SELECT LAST_UID FROM EMAILFOLDER WHERE FOLDER_NAME = 'INBOX' AND EMAIL_KEY = 'EMAIL" + run.Substring(0, 20) + "'"));
+            Assert.Equal(lastUid.ToString(), ParamSql.First(app, "SELECT LAST_UID FROM EMAILFOLDER WHERE FOLDER_NAME = 'INBOX' AND EMAIL_KEY = @p0", "EMAIL" + run.Substring(0, 20)));
         }
 
         private static System.Data.DataRow EmptyItemRow(App app)
@@ -130,8 +130,8 @@ namespace Backend.Tests.IxviDex
             Assert.Contains("filename=list0001.txt", sent);
             Assert.Contains("text/html", sent);
             Assert.Empty(Directory.GetFiles(app.Config.OutboxDirectory));
-            string doc = app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE ITEMPROFILE_KEY2 = 'EMAIL' AND SUBJECT1 = " + app.DataConn.SqlEncode("J33 " + run));
-            Assert.Equal("mail.eml", app.DataConn.SqlFirstString("SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = " + app.DataConn.SqlEncode(doc)));
+            string doc = ParamSql.First(app, "SELECT ITEM_KEY FROM ITEM WHERE ITEMPROFILE_KEY2 = 'EMAIL' AND SUBJECT1 = @p0", "J33 " + run);
+            Assert.Equal("mail.eml", ParamSql.First(app, "SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = @p0", doc));
         }
 
         [Fact] // SMTP down: the file is rewritten with a resend time an hour on, and waits for it
@@ -199,7 +199,7 @@ namespace Backend.Tests.IxviDex
             Assert.True(Reception.RegisterMessageData(msg, di, ea, "INBOX"));
             Assert.Equal(di.ItemKey, Reception.ExistsInDatabase(app, "box@dorneno.test", "<" + id.ToUpperInvariant() + ">"));
             Assert.Equal((DornenoGlobal.MD5("BOX@DORNENO.TEST") + DornenoGlobal.MD5("<" + id.ToUpperInvariant() + ">")).ToUpperInvariant(),
-                app.DataConn.SqlFirstString("SELECT IT_EXTID FROM ITEM WHERE ITEM_KEY = " + app.DataConn.SqlEncode(di.ItemKey)));
+                ParamSql.First(app, "SELECT IT_EXTID FROM ITEM WHERE ITEM_KEY = @p0", di.ItemKey));
             msg.RemoveTempFiles();
         }
 

@@ -28,9 +28,7 @@ namespace Backend.Tests.XMLCrawler
 
         private static DataTable Items(App app, string parentKey)
         {
-            DataSet ds = new DataSet();
-            app.DataConn.SqlQuery("SELECT * FROM ITEM WHERE IT_PARENT_KEY = " + app.DataConn.SqlEncode(parentKey) + " ORDER BY TEXT1", ds, "ITEM");
-            return ds.Tables[0];
+            return ParamSql.Query(app, "SELECT * FROM ITEM WHERE IT_PARENT_KEY = @p0 ORDER BY TEXT1", parentKey);
         }
 
         private static IGaltaNiaDocument Document(App app)
@@ -46,7 +44,7 @@ namespace Backend.Tests.XMLCrawler
             XmlDocument xml = new XmlDocument();
             xml.LoadXml("<ITEM ITEMTYPE_KEY='DEPT' IT_PARENT_KEY='XMLCRAWLER-DEPT'><TEXT1>" + code + "</TEXT1></ITEM>");
             Assert.Equal(1, Document(app).Xml.Import(xml));
-            return app.DataConn.SqlFirstString("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = 'XMLCRAWLER-DEPT' AND TEXT1 = " + app.DataConn.SqlEncode(code));
+            return ParamSql.First(app, "SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = 'XMLCRAWLER-DEPT' AND TEXT1 = @p0", code);
         }
 
         [Fact] // J11
