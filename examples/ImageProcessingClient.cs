@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using Backend;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.GaltaNias;
@@ -30,7 +31,7 @@ namespace Examples
 
             // the file items that a user stored (under DOCROOT, as the item model example sets it)
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "imageprocessing");
-            app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', " + app.DataConn.SqlEncode(Path.Combine(Path.GetTempPath(), "dorneno-docroot")) + ")");
+            ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', @p0)", Path.Combine(Path.GetTempPath(), "dorneno-docroot"));
             app = new App(ini);
             OGaltaNiaDocument doc = new OGaltaNiaDocument { Application = app };
             doc.NewItem("", "DOCUMENT");

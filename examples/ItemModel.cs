@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Threading;
+using Backend;
 using Dorneno.Chains.Events;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
@@ -31,7 +32,7 @@ namespace Examples
                 return;
             }
             admin.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('PLUGINS', 'Dorneno.Chains.Events.EventPlugin, Dorneno.Chains.Events')");
-            admin.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', " + admin.DataConn.SqlEncode(docRoot) + ")");
+            ParamSql.Exec(admin, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('DOCROOT', @p0)", docRoot);
 
             App app = new App(ini);
             app.AppId = "ItemModelExample";
@@ -75,7 +76,7 @@ namespace Examples
             folder.ItemDataRow["TEXT9"] = "";
             folder.Commit();
             Console.WriteLine("change without it: rows " + CountRows(app, folder.ItemKey));
-            app.DataConn.SqlExec("DELETE FROM CHAINSITEMEVENT WHERE ITEM_KEY = " + app.DataConn.SqlEncode(folder.ItemKey));
+            ParamSql.Exec(app, "DELETE FROM CHAINSITEMEVENT WHERE ITEM_KEY = @p0", folder.ItemKey);
         }
 
         private static void J47(App app)
@@ -117,8 +118,8 @@ namespace Examples
             blob.DisplayContext["FileDelete"] = true;
             blob.DeleteItem(DornenoGlobal.TimestampString());
             Console.WriteLine("DeleteItem: found afterwards " + (GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app) != null) +
-                ", ITEM_DELETED " + app.DataConn.SqlFirstString("SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY = " + app.DataConn.SqlEncode(blob.ItemKey)) +
-                ", audit rows " + app.DataConn.SqlFirstString("SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE " + app.DataConn.SqlEncode("Unlink BLOB " + blob.ItemKey + "%")) +
+                ", ITEM_DELETED " + ParamSql.First(app, "SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY = @p0", blob.ItemKey) +
+                ", audit rows " + ParamSql.First(app, "SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE @p0", "Unlink BLOB " + blob.ItemKey + "%") +
                 ", file kept (DELETEFILES " + app.Config.DeleteFiles + "): " + File.Exists(blob.FileName));
             Console.WriteLine("PDF stream (EvvaLio worker running?): " + (blob.GetPdfStream() == null ? "none" : "a stream"));
             Directory.Delete(dir, true);
@@ -126,7 +127,7 @@ namespace Examples
 
         private static string CountRows(App app, string itemKey)
         {
-            return app.DataConn.SqlFirstString("SELECT COUNT(*) FROM CHAINSITEMEVENT WHERE ITEM_KEY = " + app.DataConn.SqlEncode(itemKey));
+            return ParamSql.First(app, "SELECT COUNT(*) FROM CHAINSITEMEVENT WHERE ITEM_KEY = @p0", itemKey);
         }
 
         private static bool Holds(DataTable events, string itemKey)

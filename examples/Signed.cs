@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Threading;
+using Backend;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.GaltaNias;
@@ -38,7 +39,7 @@ namespace Examples
             foreach (var kv in new[] { new[] { "SIGNINGSERVICEENABLED", "1" }, new[] { "SIGNINGSERVICECUSTOMERID", Customer },
                 new[] { "SIGNINGSERVICEQUEUEID", QueueId }, new[] { "SIGNINGSERVICECOMPLETIONFIELD", "PROCESSED" },
                 new[] { "SIGNEDPDFREPLACESORIGINALFILE", "0" }, new[] { "DOCROOT", Path.Combine(Path.GetTempPath(), "dorneno-docroot") } })
-                app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES (" + app.DataConn.SqlEncode(kv[0]) + ", " + app.DataConn.SqlEncode(kv[1]) + ")");
+                ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES (@p0, @p1)", kv[0], kv[1]);
             app = new App(ini);
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "signed");
 
@@ -91,26 +92,19 @@ namespace Examples
                 return;
             }
             Console.WriteLine("original file " + fileKey + ": " + file.FileName + ", signed (BOL7) " + file.ItemDataRow["BOL7"]);
-            string doc = app.DataConn.SqlEncode(file.ParentItem), key = app.DataConn.SqlEncode(fileKey);
-            foreach (DataRow dr in Rows(app, "SELECT I.ITEM_KEY, I.TITLE, I.TEXT9, I.DATE5, R.RELTYPE_KEY FROM ITEM I LEFT JOIN ITEMREL R ON R.CHILD_KEY = I.ITEM_KEY AND R.PARENT_KEY = " + key + " AND R.ITEMREL_DELETED IS NULL " +
-                "WHERE I.IT_PARENT_KEY = " + doc + " AND I.ITEMTYPE_KEY = 'BLOB' AND I.ITEM_KEY <> " + key + " AND I.ITEM_DELETED IS NULL"))
+            string doc = file.ParentItem;
+            foreach (DataRow dr in ParamSql.Query(app, "SELECT I.ITEM_KEY, I.TITLE, I.TEXT9, I.DATE5, R.RELTYPE_KEY FROM ITEM I LEFT JOIN ITEMREL R ON R.CHILD_KEY = I.ITEM_KEY AND R.PARENT_KEY = @p0 AND R.ITEMREL_DELETED IS NULL " +
+                "WHERE I.IT_PARENT_KEY = @p1 AND I.ITEMTYPE_KEY = 'BLOB' AND I.ITEM_KEY <> @p0 AND I.ITEM_DELETED IS NULL", fileKey, doc).Rows)
             {
                 OGaltaNiaBlob b = new OGaltaNiaBlob { Application = app, ItemKey = Convert.ToString(dr["ITEM_KEY"]) };
                 Console.WriteLine("  stored " + dr["TITLE"] + " (" + b.FileName + ", " + new FileInfo(b.FileName).Length + " bytes)" +
                     (dr["RELTYPE_KEY"] is DBNull ? "" : ", linked " + dr["RELTYPE_KEY"]) + (dr["TEXT9"] is DBNull ? "" : ", signers " + dr["TEXT9"] + " on " + dr["DATE5"]));
             }
-            Console.WriteLine("document " + file.ParentItem + " PROCESSED = " + app.DataConn.SqlFirstString("SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = " + doc));
-            foreach (DataRow dr in Rows(app, "SELECT ITEM_KEY, INFO_TYPE, INFO_DATA FROM SIGNINGINFO WHERE ITEM_KEY IN (" + key + ", " + doc + ") ORDER BY INFO_TYPE"))
+            Console.WriteLine("document " + file.ParentItem + " PROCESSED = " + ParamSql.First(app, "SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = @p0", doc));
+            foreach (DataRow dr in ParamSql.Query(app, "SELECT ITEM_KEY, INFO_TYPE, INFO_DATA FROM SIGNINGINFO WHERE ITEM_KEY IN (@p0, @p1) ORDER BY INFO_TYPE", fileKey, doc).Rows)
                 Console.WriteLine("signing info " + dr["INFO_TYPE"] + " of " + dr["ITEM_KEY"] + ": " + dr["INFO_DATA"]);
-            foreach (DataRow dr in Rows(app, "SELECT A.AUDIT_RECORD_KEY, A.AUDIT_TYPE, A.AUDIT_DETAILS FROM AUDIT A JOIN ITEM I ON I.ITEM_KEY = A.AUDIT_RECORD_KEY WHERE I.IT_PARENT_KEY = " + doc + " AND A.AUDIT_TYPE = 'Signed'"))
+            foreach (DataRow dr in ParamSql.Query(app, "SELECT A.AUDIT_RECORD_KEY, A.AUDIT_TYPE, A.AUDIT_DETAILS FROM AUDIT A JOIN ITEM I ON I.ITEM_KEY = A.AUDIT_RECORD_KEY WHERE I.IT_PARENT_KEY = @p0 AND A.AUDIT_TYPE = 'Signed'", doc).Rows)
                 Console.WriteLine("audit " + dr["AUDIT_TYPE"] + " on " + dr["AUDIT_RECORD_KEY"] + ": " + dr["AUDIT_DETAILS"]);
-        }
-
-        private static DataRowCollection Rows(App app, string sql)
-        {
-            DataSet ds = new DataSet();
-            app.DataConn.SqlQuery(sql, ds, "T");
-            return ds.Tables["T"].Rows;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Backend;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 using Dorneno.DornenoDoc.Ztc;
@@ -100,7 +101,7 @@ namespace Examples
         private static void Setup(App app)
         {
             if (app.Item.GetItemType(Book).Length == 0)
-                app.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TITLE) VALUES ('" + Book + "', 'CONTAINERMENU', 'CONTAINER', 'Omgevingsvergunningen')");
+                ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TITLE) VALUES (@p0, 'CONTAINERMENU', 'CONTAINER', 'Omgevingsvergunningen')", Book);
             string map = "<mapping><casetype casetype_id=\"" + Book + "\" ztcid=\"" + CaseTypeVersion + "\"/>";
             foreach (var f in new[] { "identificatie=TEXT1", "omschrijving=SUBJECT1", "startdatum=DATE1", "einddatumGepland=DATE3", "status=TEXT2",
                 "resultaat=TEXT3", "vertrouweiljkheidaanduiding=TEXT4", "archiefnominatie=TEXT5", "kenmerken=TEXT6", "bron=TEXT7",
