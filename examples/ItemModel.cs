@@ -115,13 +115,15 @@ namespace Examples
             bool moved = blob.MoveItem(doc2.ItemKey, "DOCUMENT", "BLOB", ref renumber);
             Console.WriteLine("MoveItem to a document of another book: " + moved + ", file now " + blob.FileName + " (" + File.Exists(blob.FileName) + "), old place " + File.Exists(before));
 
+            // asked for on an item of its own: GetPdfStream leaves this one's FileName on the removed temporary PDF
+            OGaltaNiaBlob viewed = new OGaltaNiaBlob { Application = app, ItemKey = blob.ItemKey };
+            Console.WriteLine("PDF stream (EvvaLio worker running?): " + (viewed.GetPdfStream() == null ? "none" : "a stream"));
             blob.DisplayContext["FileDelete"] = true;
             blob.DeleteItem(DornenoGlobal.TimestampString());
             Console.WriteLine("DeleteItem: found afterwards " + (GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app) != null) +
                 ", ITEM_DELETED " + ParamSql.First(app, "SELECT ITEM_DELETED FROM ITEM WHERE ITEM_KEY = @p0", blob.ItemKey) +
                 ", audit rows " + ParamSql.First(app, "SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE @p0", "Unlink BLOB " + blob.ItemKey + "%") +
                 ", file kept (DELETEFILES " + app.Config.DeleteFiles + "): " + File.Exists(blob.FileName));
-            Console.WriteLine("PDF stream (EvvaLio worker running?): " + (blob.GetPdfStream() == null ? "none" : "a stream"));
             Directory.Delete(dir, true);
         }
 
