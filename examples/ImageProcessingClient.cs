@@ -66,7 +66,7 @@ namespace Examples
             Console.WriteLine("GetDeepZoomTile(photo, level 8, 0, 0): " + tile + " " + Describe(File.ReadAllBytes(tile)));
 
             using (MemoryStream ms = svc.CreatePngThumbnailStream(pdf.FileName, new Size(100, 100), 3))
-                Console.WriteLine("CreatePngThumbnailStream(pdf file, 100x100, page 3): " + Describe(ms.ToArray()));
+                Console.WriteLine("CreatePngThumbnailStream(pdf file, 100x100, page 3): " + (ms == null ? "no such page" : Describe(ms.ToArray())));
             using (MemoryStream ms = svc.ScanToPNG(photo.FileName, "scan", "1", 50, 50))
                 Console.WriteLine("ScanToPNG(photo file, 50x50): " + Describe(ms.ToArray()));
             string scanPng = svc.ScanPageToImage(photo.FileName, 200, 200);
