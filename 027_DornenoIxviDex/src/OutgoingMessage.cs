@@ -113,7 +113,6 @@ namespace Dorneno.IxviDex
 			}
 			using (SmtpClient smtp = new SmtpClient(Dorneno.DornenoNetwork.Core.NewProtocolLogger()))
 			{
-				smtp.ServerCertificateValidationCallback = (s, c, h, e) => true;
 				smtp.Timeout = 30000;
 				try
 				{

@@ -58,7 +58,6 @@ namespace Dorneno.DornenoNetwork
 			try
 			{
 				m_Imap = new ImapClient(Core.NewProtocolLogger());
-				m_Imap.ServerCertificateValidationCallback = (s, c, h, e) => true;
 				m_Imap.Connect(m_sServer, m_iPort, (m_iPort == 993) ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
 				m_Imap.Authenticate(m_sLogin, m_sPassword);
 				return true;
