@@ -15,6 +15,8 @@ namespace Stubs.SmtpSink
 	{
 		private static string s_sFolder;
 		private static int s_iCount = 0;
+		// one byte a character: 8BITMIME mail passes through unchanged
+		private static readonly Encoding s_Latin1 = Encoding.GetEncoding(28591);
 
 		private static void Main(string[] args)
 		{
@@ -37,8 +39,8 @@ namespace Stubs.SmtpSink
 			{
 				using (client)
 				using (NetworkStream ns = client.GetStream())
-				using (StreamReader sr = new StreamReader(ns, Encoding.ASCII))
-				using (StreamWriter sw = new StreamWriter(ns, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })
+				using (StreamReader sr = new StreamReader(ns, s_Latin1))
+				using (StreamWriter sw = new StreamWriter(ns, s_Latin1) { NewLine = "\r\n", AutoFlush = true })
 				{
 					sw.WriteLine("220 127.0.0.1 SmtpSink ready");
 					string sFrom = null;
@@ -122,7 +124,7 @@ namespace Stubs.SmtpSink
 		{
 			int n = Interlocked.Increment(ref s_iCount);
 			string sFile = Path.Combine(s_sFolder, DateTime.Now.ToString("yyyyMMddHHmmssfff") + "-" + n + ".eml");
-			File.WriteAllText(sFile, "X-Sink-Mail-From: " + sFrom + "\r\nX-Sink-Rcpt-To: " + string.Join(", ", lstTo) + "\r\n" + sMessage, new UTF8Encoding(false));
+			File.WriteAllText(sFile, "X-Sink-Mail-From: " + sFrom + "\r\nX-Sink-Rcpt-To: " + string.Join(", ", lstTo) + "\r\n" + sMessage, s_Latin1);
 			Console.WriteLine("received " + sFile + " from=" + sFrom + " to=" + string.Join(",", lstTo) + " bytes=" + sMessage.Length);
 			return sFile;
 		}

@@ -46,15 +46,16 @@ namespace Backend.Tests.IxviDex
             return mm;
         }
 
+        // the stored mail (path) that holds the text
         private static string SinkMail(string text)
         {
-            return Directory.GetFiles("/tmp/smtpsink", "*.eml").Select(File.ReadAllText).FirstOrDefault(s => s.Contains(text));
+            return Directory.GetFiles("/tmp/smtpsink", "*.eml").FirstOrDefault(f => File.ReadAllText(f).Contains(text));
         }
 
         private static string WriteOutbox(App app, string name, string lines)
         {
             string path = Path.Combine(app.Config.OutboxDirectory, name + ".txt");
-            File.WriteAllText(path, "ixvidex=" + name + "\r\n" + lines.Replace("\n", "\r\n"));
+            File.WriteAllText(path, "ixvidex=" + name + "\r\n" + lines.Replace("\n", "\r\n"), System.Text.Encoding.GetEncoding(1252)); // as Sending reads it
             return path;
         }
 
@@ -97,7 +98,7 @@ namespace Backend.Tests.IxviDex
             Assert.EndsWith(".htm", ParamSql.First(app, "SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = @p0", doc1));
             Assert.Equal("list.txt", ParamSql.First(app, "SELECT TITLE FROM ITEM WHERE ITEMTYPE_KEY = 'BLOB' AND IT_PARENT_KEY = @p0", doc2));
             Assert.Single(reception.SkippedAlreadyRegisteredMessages);
-            Assert.Contains("X-Sink-Rcpt-To: mallory@other.test", SinkMail("J32 refused " + run));
+            Assert.Contains("X-Sink-Rcpt-To: mallory@other.test", File.ReadAllText(SinkMail("J32 refused " + run)));
             Assert.Equal(lastUid.ToString(), ParamSql.First(app, "SELECT LAST_UID FROM EMAILFOLDER WHERE FOLDER_NAME = 'INBOX' AND EMAIL_KEY = @p0", "EMAIL" + run.Substring(0, 20)));
         }
 
@@ -121,11 +122,12 @@ namespace Backend.Tests.IxviDex
             File.WriteAllText(Path.Combine(app.Config.OutboxDirectory, "mail0001.html"), "<html><body><p>HTML <b>part</b> " + run + "</p></body></html>");
             File.WriteAllText(Path.Combine(app.Config.OutboxDirectory, "list0001.txt"), "one\ntwo\n");
             string file = WriteOutbox(app, "mail0001", "from=Sender <sender@allowed.test>\nto=alice@allowed.test;SMTP:bob@allowed.test\nsubject=J33 " + run +
-                "\nhtmlbody=mail0001.html\nattachment=list0001.txt\nbody=\nHello " + run);
+                "\nhtmlbody=mail0001.html\nattachment=list0001.txt\nbody=\nHello " + run + ", Grüße aus Köln");
             using (Sending sending = new Sending(app) { SendHTMLAttachmentAsBody = true })
                 sending.SendEmail();
 
-            string sent = SinkMail("J33 " + run);
+            string stored = SinkMail("J33 " + run), sent = File.ReadAllText(stored);
+            Assert.Contains("Grüße aus Köln", MimeMessage.Load(stored).TextBody); // sent as 8bit UTF-8, stored unchanged
             Assert.Contains("X-Sink-Rcpt-To: alice@allowed.test, bob@allowed.test", sent);
             Assert.Contains("filename=list0001.txt", sent);
             Assert.Contains("text/html", sent);
