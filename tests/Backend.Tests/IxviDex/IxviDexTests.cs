@@ -172,18 +172,19 @@ namespace Backend.Tests.IxviDex
         public void OutboxFileIsParsed()
         {
             App app = NewApp("127.0.0.1:2525");
+            string run = Guid.NewGuid().ToString("N");
+            string other = Path.Combine(app.Config.OutboxDirectory, "mail0005.txt");
+            File.WriteAllText(other, "ixvidex=mail0004\r\nto=a@x.test\r\nsubject=other " + run + "\r\nbody=\r\nx");
             using (Sending sending = new Sending(app))
             {
-                OutgoingMessage o = sending.GetOutgoingMessage(WriteOutbox(app, "mail0004", "to=a@x.test;SMTP:b@y.test;0612345678\nsubject=a=b\nbody=\nline one\ncc=c@z.test"));
-                Assert.Equal(new[] { "a@x.test", "b@y.test" }, o.To.ToArray());
-                Assert.Empty(o.Cc);
-                Assert.Equal("a=b", o.Subject);
-                Assert.Equal("line one\r\ncc=c@z.test", o.Text);
-
-                string other = Path.Combine(app.Config.OutboxDirectory, "mail0005.txt");
-                File.WriteAllText(other, "ixvidex=mail0004\r\nto=a@x.test\r\nbody=\r\nx");
-                Assert.Null(sending.GetOutgoingMessage(other));
+                sending.ProcessTextFile(WriteOutbox(app, "mail0004", "to=a@x.test;SMTP:b@y.test;0612345678\nsubject=a=b " + run + "\nbody=\nline one\ncc=c@z.test"));
+                sending.ProcessTextFile(other);
             }
+            MimeMessage sent = MimeMessage.Load(SinkMail("a=b " + run));
+            Assert.Equal(new[] { "a@x.test", "b@y.test" }, sent.To.Mailboxes.Select(m => m.Address));
+            Assert.Empty(sent.Cc);
+            Assert.Equal("line one\ncc=c@z.test", sent.TextBody.Replace("\r\n", "\n").TrimEnd());
+            Assert.Null(SinkMail("other " + run));
         }
 
         [Fact] // external id: MD5(address) + MD5(message id), both upper-cased, so found whatever the case
