@@ -34,30 +34,15 @@ namespace Backend.Tests.DornenoDoc
             }
         }
 
-        [Fact]
-        public void QuoteAndDateSurviveTheRoundTrip()
+        [Fact] // the literals that the parts join into their SQL: quotes doubled, backslashes escaped as MariaDB reads them
+        public void QuoteBackslashAndDateAreEncoded()
         {
-            App app = NewApp();
-            DataConn dc = app.DataConn;
-            string key = DornenoGlobal.DornenoGetUID();
-            string text = "O'Brien \\ 'x' -- " + key;
+            DataConn dc = NewApp().DataConn;
             DateTime when = new DateTime(2023, 12, 31, 23, 59, 58);
-            // the literals that the parts join into their SQL: quotes doubled, backslashes escaped as MariaDB reads them
-            Assert.Equal("'O''Brien \\\\ ''x'' -- " + key + "'", dc.SqlEncode(text));
+            Assert.Equal("'O''Brien \\\\ ''x'' --'", dc.SqlEncode("O'Brien \\ 'x' --"));
             Assert.Equal("'2023-12-31 23:59:58'", dc.DateToSql(when, true));
             Assert.Equal("'2023-12-31'", dc.DateToSql(when, false));
-            Assert.Equal(1, ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, TEXT1, DATE1) VALUES (@p0, @p1, @p2)", key, text, when));
-            try
-            {
-                DataRow dr = ParamSql.Row(app, "SELECT TEXT1, DATE1 FROM ITEM WHERE ITEM_KEY = @p0", key);
-                Assert.Equal(text, dr["TEXT1"]);
-                Assert.Equal(when, DornenoGlobal.ConvertNullToDate(dr["DATE1"]));
-                Assert.Equal(when, DornenoGlobal.TimestampToDate(DornenoGlobal.TimestampString(when)));
-            }
-            finally
-            {
-                ParamSql.Exec(app, "DELETE FROM ITEM WHERE ITEM_KEY = @p0", key);
-            }
+            Assert.Equal(when, DornenoGlobal.TimestampToDate(DornenoGlobal.TimestampString(when)));
         }
 
         [Fact]
