@@ -111,10 +111,10 @@ namespace Backend.Tests.Ztc
         public void SelectionTableResultRoundsTermUpAndDatesObjectionFromLowestTerm()
         {
             App app = Reset();
-            app.DataConn.SqlExec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, SUBJECT1, XMLDATA) VALUES ('ZTCTTABLEVALUE', 'ZTCTTABLE', 'TABLECON', 'Verleend', "
-                + "'<Result><Checklists><Checklist><Result Description=\"Verleend\" RetentionType=\"Bewaren\" RetentionTerm=\"25\" SelectionList=\"Lijst 3\"/></Checklist></Checklists>"
+            ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, SUBJECT1, XMLDATA) VALUES ('ZTCTTABLEVALUE', 'ZTCTTABLE', 'TABLECON', 'Verleend', @p0)",
+                "<Result><Checklists><Checklist><Result Description=\"Verleend\" RetentionType=\"Bewaren\" RetentionTerm=\"25\" SelectionList=\"Lijst 3\"/></Checklist></Checklists>"
                 + "<CaseTypeDecisions><CaseTypeDecision><Decision Id=\"d1\" ReactionTerm=\"0\"/></CaseTypeDecision><CaseTypeDecision><Decision Id=\"d2\" ReactionTerm=\"42\"/></CaseTypeDecision>"
-                + "<CaseTypeDecision><Decision Id=\"d3\" ReactionTerm=\"28\"/></CaseTypeDecision></CaseTypeDecisions></Result>')");
+                + "<CaseTypeDecision><Decision Id=\"d3\" ReactionTerm=\"28\"/></CaseTypeDecision></CaseTypeDecisions></Result>");
             ZtcCommon.InsertZtcXmlIntoGlobalMemo(app, new Guid(VersionA), "<xmldata><CaseType VersionId=\"" + VersionA + "\"/></xmldata>");
             object action = Activator.CreateInstance(typeof(frmProcessResults).Assembly.GetType("SetCaseResultProperties.CopieComputerAction"), app);
             Assert.True((bool)action.GetType().GetMethod("ProcessResult").Invoke(action, new object[] { "ZTCTCASE1", Guid.NewGuid().ToString(), "ZTCTTABLEVALUE", "", "" }));
