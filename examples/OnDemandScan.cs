@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Backend;
 using Dorneno.BackgroundServices;
 using Dorneno.DornenoApp;
 
@@ -21,7 +22,7 @@ namespace Examples
             string scan = Path.Combine(source, "jan", "scan-" + DateTime.Now.ToString("HHmmss") + ".pdf");
             File.WriteAllText(scan, "%PDF-1.4 scanned page");
             var app = new App(App.GetDornenoAdminIniPath());
-            app.DataConn.SqlExec("REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('SCANSOURCE', " + app.DataConn.SqlEncode(Path.Combine(source, "%USER%")) + ")");
+            ParamSql.Exec(app, "REPLACE INTO GLOBAL_VAR (SESSION_VARIABLE, SESSION_VALUE) VALUES ('SCANSOURCE', @p0)", Path.Combine(source, "%USER%"));
 
             OnDemandScanQueue.Initialize();
             OnDemandScanQueue.RequestOnDemandScanProcess(new App(App.GetDornenoAdminIniPath()));

@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Dorneno.BackgroundServices;
 using Dorneno.BackgroundServices.ContinuousBackgroundServices;
@@ -240,30 +241,26 @@ namespace Backend.Tests.BackgroundServices
             Assert.Contains("ProcessQROutput=0", text);   // QR splitter pages need licence option BARC
         }
 
-        [Fact] // behind the BARC check: QR output read; a second pass takes only the new scan
-        public void ScanPassTakesOnlyNewFilesAndReadsTheirBarcodes()
+        [Fact] // behind the BARC check: the QR codes of a new scan go into its batch description
+        public void OnDemandScanReadsTheQrCodesOfAScan()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "dorneno-scans-" + m_S);
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "a.tif"), "II*");
-            File.WriteAllText(Path.Combine(dir, "a.tif.qr"), "CASE-1\nSPLIT");
-            File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a scan");
-            using (var monitor = new ScanJobMonitor(true))
-            using (var barcodes = new DornenoBarcode.BarcodeFile(m_App, monitor, false))
+            string source = Path.Combine(Path.GetTempPath(), "dorneno-qrscans-" + m_S);
+            Directory.CreateDirectory(Path.Combine(source, "jan"));
+            using (var qr = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.QR_CODE, Options = { Width = 300, Height = 300 } }.Write("CASE-1"))
+                qr.Save(Path.Combine(source, "jan", "scan1.png"), System.Drawing.Imaging.ImageFormat.Png);
+            Setting("SCANSOURCE", Path.Combine(source, "%USER%"));
+            using (var process = new OnDemandScanProcess(new App(App.GetDornenoAdminIniPath()), "DornenoAdmin"))
             {
-                monitor.Configuration.Add("LookForScanFilesInRootDirectory", "1");
-                monitor.Configuration.Add("DetectQRSplitterPages", "1");
-                monitor.AddScanWatcher(dir, true);
-                monitor.OnScanBatchComplete += (d, c) => barcodes.ProcessDsiFile(d, c);
-                Assert.Equal(1, monitor.Work());
-                File.WriteAllText(Path.Combine(dir, "b.pdf"), "%PDF");
-                Assert.Equal(1, monitor.Work());
-                Assert.Equal(0, monitor.Work());
+                var outs = new object[2];
+                using (var monitor = (ScanJobMonitor)typeof(OnDemandScanProcess).GetMethod("ConfigureScanJobMonitor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(process, outs))
+                {
+                    Assert.Equal("0", monitor.Configuration["DetectQRSplitterPages"]);   // the licence refuses BARC
+                    monitor.Configuration["DetectQRSplitterPages"] = "1";
+                    process.m_BarcodeFile = (DornenoBarcode.BarcodeFile)outs[0];
+                    Assert.Equal(1, monitor.Work());
+                }
             }
-            string dsi = File.ReadAllText(Path.Combine(dir, "a.tif.dsi"));
-            Assert.Contains("ProcessQROutput=1", dsi);
-            Assert.Contains("Count=2\r\nCode1=CASE-1\r\nCode2=SPLIT", dsi);
-            Assert.False(File.Exists(Path.Combine(dir, "notes.txt.dsi")));
+            Assert.Contains("[BARCODE]\r\nCount=1\r\nCode1=CASE-1\r\nProcessed=", File.ReadAllText(Path.Combine(source, "jan", "scan1.png.dsi")));
         }
     }
 }

@@ -1,3 +1,8 @@
+// A plain stand-in for the scan job monitor, which drives the scanners: here the scanners are
+// folders. One Work() pass looks in every watched folder for scan files (.pdf, .tif, .tiff, .jpg,
+// .png) that have no batch description yet, writes the description <file>.dsi (an ini file:
+// [INFO] File, Source, User, ProcessQROutput, Created) and raises OnScanBatchComplete with it.
+// A file that already has its .dsi is not new and is left alone.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,11 +12,6 @@ using System.Text;
 using Dorneno.DornenoApp;
 using Dorneno.DornenoDoc;
 
-// A plain stand-in for the scan job monitor, which drives the scanners: here the scanners are
-// folders. One Work() pass looks in every watched folder for scan files (.pdf, .tif, .tiff, .jpg,
-// .png) that have no batch description yet, writes the description <file>.dsi (an ini file:
-// [INFO] File, Source, User, ProcessQROutput, Created) and raises OnScanBatchComplete with it.
-// A file that already has its .dsi is not new and is left alone.
 namespace Dorneno.Scanning
 {
 	/// <summary>
