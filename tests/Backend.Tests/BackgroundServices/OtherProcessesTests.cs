@@ -174,13 +174,21 @@ namespace Backend.Tests.BackgroundServices
             string key = "RPT" + m_S;
             Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TEXT1, NUM2, BOL2, TEXT2, DATE3, DATE4, TEXT3, TEXT5) VALUES (@p0, 'RPTGLOBAL', 'REPORT', @p1, 2, '1', 'D1', @p2, @p3, 'FOLDER', @p4)",
                 key, "Cases " + m_S, start, DateTime.Now.AddMinutes(-5), book);
-            DataRow row = Run("CONTINUOUSBACKGROUNDSERVICE_RPTGEN", "");
-            Assert.Contains("RPTGEN_01GENERATED=", (string)row["STATUS_ADDITIONALINFO"]);
-            DataRow report = Row("SELECT * FROM ITEM WHERE ITEM_KEY = @p0", key);
-            Assert.Equal(start.AddDays(4).ToString("yyyy-MM-dd HH:mm"), Convert.ToDateTime(report["DATE4"]).ToString("yyyy-MM-dd HH:mm"));
-            string[] lines = File.ReadAllLines((string)report["TEXT9"]);
-            Assert.Equal(3, lines.Length);
-            Assert.StartsWith("F1" + m_S + ";\"First; case\"", lines[1]);
+            try
+            {
+                DataRow row = Run("CONTINUOUSBACKGROUNDSERVICE_RPTGEN", "");
+                Assert.Contains("RPTGEN_01GENERATED=", (string)row["STATUS_ADDITIONALINFO"]);
+                DataRow report = Row("SELECT * FROM ITEM WHERE ITEM_KEY = @p0", key);
+                Assert.Equal(start.AddDays(4).ToString("yyyy-MM-dd HH:mm"), Convert.ToDateTime(report["DATE4"]).ToString("yyyy-MM-dd HH:mm"));
+                string[] lines = File.ReadAllLines((string)report["TEXT9"]);
+                Assert.Equal(3, lines.Length);
+                Assert.StartsWith("F1" + m_S + ";\"First; case\"", lines[1]);
+            }
+            finally
+            {
+                // every report of RPTGLOBAL is looked at in each run: the next run finds none of this one
+                Exec("DELETE FROM ITEM WHERE ITEM_KEY = @p0", key);
+            }
         }
 
         [Fact] // J27
