@@ -3,6 +3,7 @@ using System;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Threading;
 
 namespace Dorneno.Ztc.ComputerActions.ZtcService
 {
@@ -41,12 +42,28 @@ namespace Dorneno.Ztc.ComputerActions.ZtcService
 
         public string GetLastStatusInfo(Guid customerId, Guid caseTypeVersionId, ZtcPublicationFormat format)
         {
-            return base.Channel.GetLastStatusInfo(customerId, caseTypeVersionId, format);
+            return WithoutSynchronizationContext(() => base.Channel.GetLastStatusInfo(customerId, caseTypeVersionId, format));
         }
 
         public string GetResultInfo(Guid customerId, Guid resultId, ZtcPublicationFormat format)
         {
-            return base.Channel.GetResultInfo(customerId, resultId, format);
+            return WithoutSynchronizationContext(() => base.Channel.GetResultInfo(customerId, resultId, format));
+        }
+
+        // Mono's WCF, called on a thread with a WinForms synchronization context (031's screens), at times
+        // waits out its one-minute timeout (TimeoutException); without the context it answers at once
+        private static string WithoutSynchronizationContext(Func<string> call)
+        {
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
     }
 }
