@@ -46,7 +46,15 @@ namespace Backend.Tests.ImageProcessing
 
         public void Dispose()
         {
-            Invoke("OnStop", new object[0]);
+            try
+            {
+                Invoke("OnStop", new object[0]);
+            }
+            // OnStop unregisters its channel, which OnStart left unregistered when a test before it had
+            // registered a channel named "tcp" in this process
+            catch (TargetInvocationException e) when (e.InnerException is System.Runtime.Remoting.RemotingException)
+            {
+            }
         }
 
         private void Invoke(string name, object[] args)
