@@ -130,7 +130,10 @@ namespace BAG.Shared
 			{
 				using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
 				{
-					var length = cs.Read(buffer, 0, buffer.Length);
+					var length = 0;
+					int read;
+					while ((read = cs.Read(buffer, length, buffer.Length - length)) > 0)
+						length += read;
 					return TrimBuffer(buffer, length);
 				}
 			}
