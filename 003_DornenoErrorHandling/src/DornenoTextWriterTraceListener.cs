@@ -368,14 +368,13 @@ namespace Dorneno.ErrorHandling
             {
 
                 // Runs on a watcher thread. RefreshSection makes AppSettings reread the file
-                // instead of returning cached values. Unlike the NameValueCollection constructor,
-                // TraceLevel is used here as the raw string, not mapped from a number, and
-                // TraceLogSize is not reread.
+                // instead of returning cached values. As in the NameValueCollection constructor,
+                // TraceLevel is mapped from a number, but TraceLogSize is not reread.
                 ConfigurationManager.RefreshSection("appSettings");
                 NameValueCollection appSettings = ConfigurationManager.AppSettings;
                 processName = appSettings["TraceProcessName"] == null ? "DornenoProcess" : appSettings["TraceProcessName"];
                 logPath = appSettings["TraceLogPath"] == null ? string.Empty : appSettings["TraceLogPath"];
-                logLevel = appSettings["TraceLevel"] == null ? LogLevels.INFO : appSettings["TraceLevel"];
+                logLevel = appSettings["TraceLevel"] == null ? LogLevels.INFO : GetLogLevelString(Convert.ToInt32(appSettings["TraceLevel"]));
                 fileName = createFileName();
             }
             catch { }
@@ -472,7 +471,7 @@ namespace Dorneno.ErrorHandling
                 {
                     messageManager.WriteExceptionEvent(ex);
                 }
-                finally { Writer.Close(); }
+                finally { if (Writer != null) Writer.Close(); }
             }
         }
 
