@@ -324,9 +324,8 @@ namespace Dorneno.HealthMonitor.BackgroundService
                     ManageInstalledComponents.InstalledComponentInstances.Add(component);
                 }
 
-                // Comparison is exact, while the process match used InvariantCultureIgnoreCase, so
-                // a config path differing only in case is reported as Stopped.
-                component.State = activeKcsProcesses.Contains(kcsApplication)
+                // Comparison ignores case, matching the InvariantCultureIgnoreCase process match.
+                component.State = activeKcsProcesses.Contains(kcsApplication, StringComparer.InvariantCultureIgnoreCase)
                     ? Models.ComponentInstance.ComponentState.Running.ToString()
                     : Models.ComponentInstance.ComponentState.Stopped.ToString();
 
