@@ -43,8 +43,9 @@ namespace Dorneno.HealthMonitor.BackgroundService
                         {
                             var counter = new PerformanceCounter(group.CategoryName, counterLabel.Key);
                             // A fresh PerformanceCounter has no earlier sample, so rate counters
-                            // can read 0 on the first NextValue; the pause gives it a short window
-                            // before reading.
+                            // read 0 on the first NextValue; a first sample is taken and the pause
+                            // gives the second reading a short window to compare against.
+                            counter.NextValue();
                             System.Threading.Thread.Sleep(100);
                             // The reading is stored back in the group as well as sent, so the
                             // group always holds the latest values.
