@@ -127,9 +127,9 @@ namespace Dorneno.HealthMonitor.BackgroundService
                                         // components after it get no sample.
                                         commandLine = proces["CommandLine"].ToString();
 
-                                        // Substring match: a pool whose name is contained in
-                                        // another pool's command line also matches that worker.
-                                        if (commandLine.Contains(installedComponentInstance.ApplicationPoolName))
+                                        // Matches the quoted pool name given after the -ap
+                                        // argument of the worker command line.
+                                        if (commandLine.Contains("-ap \"" + installedComponentInstance.ApplicationPoolName + "\""))
                                         {
                                             // Process counters are keyed by instance names such as
                                             // "w3wp#1", not by PID, and these names shift as
@@ -352,9 +352,9 @@ namespace Dorneno.HealthMonitor.BackgroundService
 
                 System.Threading.Thread.Sleep(500);
 
-                // Bytes to KB with integer division: 52,428,800 gives 51,200. A value above
-                // Int32.MaxValue bytes makes Convert.ToInt32 throw, and the result stays 0.
-                counterValue = Convert.ToInt32(memoryCounter.NextValue()) / 1024;
+                // Bytes to KB with integer division: 52,428,800 gives 51,200. The value is
+                // converted as a 64-bit integer, so values above Int32.MaxValue bytes are kept.
+                counterValue = Convert.ToInt64(memoryCounter.NextValue()) / 1024;
             }
             catch (Exception ex)
             {
