@@ -13,7 +13,8 @@ namespace Dorneno.HealthMonitorService.Common
     public static class WebAPIClient
     {
         private const string HEADER = "application/json";
-        private static HttpClient client;
+        private static volatile HttpClient client;
+        private static readonly object clientLock = new object();
         /// <summary>
         /// The setting is read once, when the type is first initialized.
         /// </summary>
@@ -23,25 +24,33 @@ namespace Dorneno.HealthMonitorService.Common
         {
             get
             {
-                // The client is built lazily on first access, with no locking around creation.
+                // The client is built lazily on first access, under a lock around creation.
                 if (client == null)
                 {
-                    try
+                    lock (clientLock)
                     {
-                        client = new HttpClient();
-                        _logger.InfoFormat("WebApi base address : '{0}'", WEBAPIURL);
-                        // A missing or malformed URL throws here. The error is logged and the
-                        // client is returned without a base address.
-                        client.BaseAddress = new Uri(WEBAPIURL);
-                        client.DefaultRequestHeaders.Accept.Clear();
-                        client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADER));
-                        _logger.InfoFormat("Request header server id : '{0}'", CommonGlobal.ServerId);
-                        // Every request from this client carries this server id header.
-                        client.DefaultRequestHeaders.Add("ServerId", CommonGlobal.ServerId.ToString());
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.Error(ex);
+                        if (client == null)
+                        {
+                            HttpClient newClient = null;
+                            try
+                            {
+                                newClient = new HttpClient();
+                                _logger.InfoFormat("WebApi base address : '{0}'", WEBAPIURL);
+                                // A missing or malformed URL throws here. The error is logged and the
+                                // client is returned without a base address.
+                                newClient.BaseAddress = new Uri(WEBAPIURL);
+                                newClient.DefaultRequestHeaders.Accept.Clear();
+                                newClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADER));
+                                _logger.InfoFormat("Request header server id : '{0}'", CommonGlobal.ServerId);
+                                // Every request from this client carries this server id header.
+                                newClient.DefaultRequestHeaders.Add("ServerId", CommonGlobal.ServerId.ToString());
+                            }
+                            catch (Exception ex)
+                            {
+                                _logger.Error(ex);
+                            }
+                            client = newClient;
+                        }
                     }
                 }
                 return client;
