@@ -200,7 +200,7 @@ namespace Dorneno.FileComparers
                     // Pad the left with zeroes to facilitate string comparison as numeric comparison.
                     if( versionComponents[versionComponentIndex].Length == 0 || Char.IsDigit( versionComponents[versionComponentIndex][0] ) )
                     {
-                        versionComponents[versionComponentIndex] = versionComponents[versionComponentIndex].PadLeft( iMaxDigitsPerComponent, '0' );
+                        versionComponents[versionComponentIndex] = versionComponents[versionComponentIndex].PadLeft( iMaxDigitsPerComponent + ( versionComponents[versionComponentIndex].EndsWith( "-min" ) ? 4 : 0 ), '0' );
                     }
                 }
                 return String.Join(".", versionComponents);
