@@ -433,9 +433,8 @@ namespace Dorneno.SAML.Common
                 try
                 {
                     string sUserAgent = GetUserAgent( HttpContext.Current );
-                    // Assumes a lowercased user agent: IndexOf is case-sensitive, so "(iP" would
-                    // not match "(ip".
-                    return ((sUserAgent != null) && (sUserAgent.Length > 0) && (sUserAgent.IndexOf( "(ip" ) >= 0) && (sUserAgent.IndexOf( "webkit" ) >= 0));
+                    // Matches regardless of case, so "(iP" matches "(ip".
+                    return ((sUserAgent != null) && (sUserAgent.Length > 0) && (sUserAgent.IndexOf( "(ip", StringComparison.OrdinalIgnoreCase ) >= 0) && (sUserAgent.IndexOf( "webkit", StringComparison.OrdinalIgnoreCase ) >= 0));
                 }
                 catch (Exception ex)
                 {
