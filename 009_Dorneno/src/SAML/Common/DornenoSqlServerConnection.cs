@@ -890,7 +890,7 @@ namespace Dorneno.SAML.Common
             string sRet = string.Empty;
             if (bInvert)
             {
-                sRet = "CASE WHEN (CAST(" + sFieldName + " AS BIGINT) & " + iBit.ToString() + ") = '1' Then '0' Else '1' End";
+                sRet = "CASE WHEN (CAST(" + sFieldName + " AS BIGINT) & " + iBit.ToString() + ") <> 0 Then '0' Else '1' End";
             }
             else
             {
