@@ -470,7 +470,7 @@ namespace Dorneno.SAML.Common.Session
                         locked = false;
                     }
                 }
-                sql = String.Format(@"SELECT EXPIRES, SESSIONITEMS, LOCKID, LOCKDATE, FLAGS, TIMEOUT 
+                sql = String.Format(@"SELECT EXPIRES, SESSIONITEMS, LOCKID, LOCKDATE, FLAGS, TIMEOUT, LOCKED 
                   FROM SESSIONDATA 
                   WHERE SESSIONID = {0} AND APPLICATIONNAME = {1}",
                   DataConn.SqlEncode(sessionId),
@@ -493,6 +493,10 @@ namespace Dorneno.SAML.Common.Session
                     else
                     {
                         foundRecord = true;
+                        if (!lockRecord)
+                        {
+                            locked = DornenoGlobal.ConvertNullToInt32(row["LOCKED"]) != 0;
+                        }
                     }
 
                     DataConn.GetBlobColumn("SESSIONDATA", "SESSIONID", sessionId, "SESSIONITEMS", string.Format("APPLICATIONNAME = {0}",DataConn.SqlEncode(m_applicationName)), true, out serializedItems);
@@ -522,7 +526,7 @@ namespace Dorneno.SAML.Common.Session
 
                 // Only a live row not found locked returns data. A locked row returns null with
                 // lockId and lockAge set, so ASP.NET can wait or break the lock. On the
-                // non-exclusive path locked stays false, so the LOCKED column is never checked.
+                // non-exclusive path locked is taken from the LOCKED column.
                 if (foundRecord && !locked)
                 {
                     // The lock id read from the row goes up by one and is written back. For
