@@ -227,8 +227,9 @@ namespace System.Collections
                 {
                     if(innerList.AllKeys != null)
                     {
-                        // IndexOf on AllKeys is an ordinal, case-sensitive match.
-                        if (Array.IndexOf( innerList.AllKeys, sKey ) >= 0) 
+                        // The indexer matches keys with the collection's own comparer; IndexOf on
+                        // AllKeys also finds an exact key whose value is null.
+                        if (innerList[ sKey ] != null || Array.IndexOf( innerList.AllKeys, sKey ) >= 0) 
                         {
                             return true;
                         }
