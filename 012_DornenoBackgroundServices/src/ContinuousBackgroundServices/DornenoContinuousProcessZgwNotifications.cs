@@ -490,6 +490,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             catch (System.Exception ex)
             {
                 Trace.WriteLine(ex);
+                throw;
             }
         }
         
