@@ -131,6 +131,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 if (DateTime.Now.AddMinutes(this.Interval) < dtNext)
                 {
                     WriteToProfiler("No reports need to be executed in this iteration, exit process");
+                    DisposeReports(qReports);
                     return;
                 }
 
@@ -147,6 +148,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 // A stop that arrives during the wait ends the run before any report is generated.
                 if (m_bServiceIsStopping == true)
                 {
+                    DisposeReports(qReports);
                     return;
                 }
 
@@ -188,15 +190,15 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                                         return;
                                     }
 
-                                    // This is written by every worker into one shared local. It is
+                                    // This is held per worker. It is
                                     // read back in this iteration only, for the comparison and the
                                     // profiler line.
-                                    dtNextGen = r.NextGen;
+                                    DateTime dtReportNextGen = r.NextGen;
 
                                     // Only reports that are already past due are generated. A
                                     // report dated later in the same wait is only logged and keeps
                                     // its stored date.
-                                    if (dtNextGen < DateTime.Now)
+                                    if (dtReportNextGen < DateTime.Now)
                                     {
                                         Trace.WriteLine("Generating report " + r.ToString());
 
@@ -274,7 +276,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                                     }
                                     else
                                     {
-                                        WriteToProfiler("Next gen for report " + r.ToString() + ": " + dtNextGen.ToString());
+                                        WriteToProfiler("Next gen for report " + r.ToString() + ": " + dtReportNextGen.ToString());
                                     }
                                 }
                             }
@@ -429,11 +431,19 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                                     {
                                         AddReportToList(dtNextGen, r2, ref slReports);
                                     }
+                                    else
+                                    {
+                                        r2.Dispose();
+                                    }
                                 }
                             }
                             else if (App.Config.IsProfiling)
                             {
                                 Trace.WriteLine(string.Format("Not scheduled: report {0} [{1}]", r.ReportKey, r.DornenoRptObject.ReportName), "VERBOSE");
+                            }
+                            if (!bScheduled)
+                            {
+                                r.Dispose();
                             }
 
                         }
@@ -487,6 +497,21 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 Trace.Write(e);
             }
         }
+        /// <summary>
+        /// Dispose the reports left in the queue.
+        /// </summary>
+        private static void DisposeReports(Queue<Report> qReports)
+        {
+            while (qReports.Count > 0)
+            {
+                Report rep = qReports.Dequeue();
+                if (rep != null)
+                {
+                    rep.Dispose();
+                }
+            }
+        }
+
         #region abstract implementations
 
         public override string GetName()
