@@ -197,9 +197,16 @@ namespace Dorneno.BackgroundServices
                 var uploadedFiles = txtFilesInformation.Split('|');
                 foreach (var uploadedFile in uploadedFiles)
                 {
-                    var fileInformation = JsonConvert.DeserializeObject<CopyFileInformation>(uploadedFile);
-                    // Empty or "null" entries are dropped; a parse error still returns null for
-                    // the whole list.
+                    CopyFileInformation fileInformation = null;
+                    try
+                    {
+                        fileInformation = JsonConvert.DeserializeObject<CopyFileInformation>(uploadedFile);
+                    }
+                    catch (JsonException e)
+                    {
+                        Trace.WriteLine(e);
+                    }
+                    // Empty, "null" or unparsable entries are dropped; the other entries are kept.
                     if (fileInformation != null)
                     {
                         filesInformation.Add(fileInformation);
