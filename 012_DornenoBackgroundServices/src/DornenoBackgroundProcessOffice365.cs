@@ -163,7 +163,7 @@ namespace Dorneno.BackgroundServices
 						if (att.Attachment is ItemAttachment)
 						{
 							ItemAttachment ia = att.Attachment as ItemAttachment;
-							sAttachExtension = Path.GetExtension(ia.Name);
+							sAttachExtension = ".eml";
 
 							Trace.WriteLine("Item attachment: " + ia.Name);
 
