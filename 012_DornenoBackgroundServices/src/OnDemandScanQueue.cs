@@ -21,11 +21,11 @@ namespace Dorneno.BackgroundServices
         public static void RequestOnDemandScanProcess(App app)
         {
             m_cqOnDemand.Enqueue(app);
-            // The short sleep lets the worker dequeue and clear m_bIdle before the wait starts,
-            // otherwise the wait could return at once.
+            // The short sleep gives the worker a chance to pick up the request before the wait starts;
+            // the wait itself only ends once the queue is drained and the worker is idle again.
             Thread.Sleep(10);
             // Boolean Wait Until Operations...
-            SpinWait.SpinUntil(() => m_bIdle, 60000);
+            SpinWait.SpinUntil(() => Volatile.Read(ref m_bStop) || (m_cqOnDemand.IsEmpty && Volatile.Read(ref m_bIdle)), 60000);
         }
 
         public static void Terminate()
@@ -43,6 +43,7 @@ namespace Dorneno.BackgroundServices
             while (true)
             {
                 App app;
+                Volatile.Write(ref m_bIdle, false);
                 if (m_cqOnDemand.TryDequeue(out app))
                 {
                     try
