@@ -100,8 +100,6 @@ public class Crawler
         ThreadSafeQueue = Queue.Synchronized(m_Queue);
         Trace.WriteLine("New crawler initialized");
 
-        m_ProcessThread = new Thread(ProcessThread);
-        m_ProcessThread.Start();
         m_App = app;
 
         InitializeDirectories(xnCrawl);
@@ -116,6 +114,9 @@ public class Crawler
             DisableFileSystemWatcher = true;
         }
         InitializeFileSystemWatcher();
+
+        m_ProcessThread = new Thread(ProcessThread);
+        m_ProcessThread.Start();
     }
 
     /// <summary>
@@ -357,7 +358,7 @@ public class Crawler
 
             // A template path that does not exist as a file becomes an empty string, which
             // ImportXmlFiles treats as no template.
-            if (!_fileSystem.File.Exists(tempate))
+            if (tempate != NOTEMPLATE && !_fileSystem.File.Exists(tempate))
             {
                 Trace.WriteLine("File not found at " + tempate, "ERROR");
                 tempate = "";
@@ -649,11 +650,12 @@ public class Crawler
     private bool TranslateCSVToXmlAndImport(string csvFile)
     {
         bool status = true;
+        Stream file = null;
         try
         {
             //===== Create the CSV reader.
             Trace.WriteLine("Translating CSV to XML: [" + csvFile + "]");
-            Stream file = _fileSystem.File.OpenRead(csvFile);
+            file = _fileSystem.File.OpenRead(csvFile);
             // The CSV is always decoded as code page 1252.
             TextReader textReader = new StreamReader(file, Encoding.GetEncoding(1252));
             CsvReader csv = new CsvReader(textReader, m_bHasCSVHeaders, delimiter); // this value is set based on the config file setting for CSV headers.
@@ -743,6 +745,13 @@ public class Crawler
         {
             Trace.Write(ex);
             status = false;
+        }
+        finally
+        {
+            if (file != null)
+            {
+                file.Close();
+            }
         }
         return status;
     }
@@ -886,7 +895,7 @@ public class Crawler
             {
                 xmlString = xmlString.Replace("%XMLPATH%", directoryPath);
             }
-            else if (xmlString.Contains("%XMLNAME%"))
+            if (xmlString.Contains("%XMLNAME%"))
             {
                 xmlString = xmlString.Replace("%XMLNAME%", xmlName);
             }
@@ -1040,7 +1049,7 @@ public class Crawler
                 xmlDoc.Load(file);
             }
 
-            xmlData = TransformXML(transform, xmlDoc.OuterXml, xslFile, arguments);
+            xmlData = TransformXML(xslFile == GetXslPath() ? transform : null, xmlDoc.OuterXml, xslFile, arguments);
 
             Trace.WriteLine("Transformation completed successfully.", "INFO");
         }
@@ -1053,8 +1062,8 @@ public class Crawler
 
     private XslCompiledTransform CreateXsltTransformObject(string xslFile)
     {
-        // An empty or blank path returns null, and TransformXML then compiles per call.
-        if (string.IsNullOrWhiteSpace(xslFile))
+        // An empty or blank path, or no template, returns null, and TransformXML then compiles per call.
+        if (string.IsNullOrWhiteSpace(xslFile) || xslFile == NOTEMPLATE)
             return null;
 
         XslCompiledTransform transform = null;
@@ -1144,7 +1153,7 @@ public class Crawler
                 Trace.WriteLine("Transforming to OLD Dorneno Format...", "INFO");
                 // The arguments are null, so NewToOld.xslt gets no extension object and no
                 // parameters.
-                string transformedXml = TransformXML(transform, XMLString, newToOldXsl, null);
+                string transformedXml = TransformXML(null, XMLString, newToOldXsl, null);
                 Trace.WriteLine("Transformed to OLD Dorneno Format successfully.", "INFO");
 
                 nImported = ImportMultipleItems(transformedXml);
@@ -1545,7 +1554,7 @@ public class Crawler
             errorMessage = string.Empty;
 
             //  Convert XML String to Stream 
-            stream = new MemoryStream(Encoding.Default.GetBytes(xmlString));
+            stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlString));
 
             //  Initialise XmlDocument which is used for validation 
             XmlDocument xmlDocument = new XmlDocument();
