@@ -139,8 +139,8 @@ namespace PriviLin
 				string sRight = string.Empty;
 				if (sExpr.IndexOf("=") < sExpr.Length - 1)
 					sRight = sExpr.Substring(sExpr.IndexOf("=") + 1);
-				if (ItemFieldType(sLeft) == FieldType.FieldTypeText)
-					if (!sRight.StartsWith("'") || !sRight.EndsWith("'"))
+				if (ItemFieldType(sLeft.TrimEnd('>', '<', '!')) == FieldType.FieldTypeText)
+					if ((!sRight.StartsWith("'") || !sRight.EndsWith("'")) && (!sRight.StartsWith("\"") || !sRight.EndsWith("\"")))
 						sExpr = sLeft + "=\"" + sRight + "\"";
 			}
 		}
@@ -218,6 +218,8 @@ namespace PriviLin
 							break;
 					}
 				}
+				else
+					bEval = (bool)nodes.Current.Evaluate(sExpr);
 			}
 			catch (Exception ex)
 			{
@@ -286,6 +288,8 @@ namespace PriviLin
 				if (sNum != null && sNum.Length > 0)
 				{
 					res = NumericPart(sNum);
+					System.Globalization.NumberFormatInfo nfi = (System.Globalization.NumberFormatInfo)System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.Clone();
+					nfi.NumberDecimalSeparator = (string.Compare(sDecimalSeparator, ",") == 0) ? "," : ".";
 					if (string.Compare(sDecimalSeparator, ",") == 0)
 						res = res.Replace(".", ",");
 					else
@@ -293,7 +297,7 @@ namespace PriviLin
 
 					try
 					{
-						return Convert.ToDouble(res);
+						return Convert.ToDouble(res, nfi);
 					}
 					catch { return 0; }
 				}
