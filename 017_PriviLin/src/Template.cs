@@ -49,9 +49,9 @@ namespace PriviLin
                 if (XslTemplates == null)
                     XslTemplates = new ArrayList();
                 string sTMP = string.Empty;
-                sTMP = "<br/><span class=\"Title\">" + sTitle + "</span><br/>";
+                sTMP = "<br/><span class=\"Title\">" + SecurityElement.Escape(sTitle) + "</span><br/>";
                 if (sSubTitle.Trim().Length > 0)
-                    sTMP += "<span class=\"Subtitle\">" + sSubTitle + "</span><br/>";
+                    sTMP += "<span class=\"Subtitle\">" + SecurityElement.Escape(sSubTitle) + "</span><br/>";
                 // Each image is rewritten into the graph image markup, and an image of the second
                 // kind is appended after every fragment.
                 sTemplateXsl = sTMP + sTemplateXsl.Replace("</img>", Global.ImageNewXsl(0)) +
@@ -108,7 +108,7 @@ namespace PriviLin
                     streamw.WriteLine(">\r\n" +
                         "<xsl:template match=\"/\">\r\n");
                     streamw.WriteLine("<html>\r\n<xsl:comment> saved from url=(0014)about:internet </xsl:comment>\r\n" +
-                        "<head><title>" + Title + "</title>" +
+                        "<head><title>" + SecurityElement.Escape(Title) + "</title>" +
                         "<style>");
                     streamw.WriteLine("  SPAN.Title { font-family: Tahoma; font-size: 14pt; font-weight: bold; }");
                     streamw.WriteLine("  SPAN.Subtitle { font-family: Tahoma; font-size: 9pt; }");
@@ -141,10 +141,9 @@ namespace PriviLin
                     Trace.Write(xe);
                 }
 
-                // OutputFileName must include a directory part; the directory is created if
-                // missing.
+                // A directory part of OutputFileName is created if missing.
                 OutputDir = System.IO.Path.GetDirectoryName(OutputFileName);
-                if (!System.IO.Directory.Exists(OutputDir))
+                if (OutputDir != null && OutputDir.Length > 0 && !System.IO.Directory.Exists(OutputDir))
                     System.IO.Directory.CreateDirectory(OutputDir);
                 sResult = OutputFileName;
 
