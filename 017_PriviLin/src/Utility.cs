@@ -97,6 +97,11 @@ namespace PriviLin
                             !Char.IsWhiteSpace(Convert.ToChar(sValue[i])))
                         {
                             int numb = Convert.ToInt32(Convert.ToChar(sValue[i]));
+                            if (Char.IsSurrogatePair(sValue, i))
+                            {
+                                numb = Char.ConvertToUtf32(sValue, i);
+                                i++;
+                            }
                             sResult += "&#" + numb.ToString() + ";";
                         }
                         else

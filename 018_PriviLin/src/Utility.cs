@@ -91,6 +91,11 @@ namespace PriviLin
                             if(!Char.IsLetterOrDigit(c) && !Char.IsWhiteSpace(c))
 							{
 								int iC = Convert.ToInt32(c);
+								if (Char.IsSurrogatePair(sValue, n))
+								{
+									iC = Char.ConvertToUtf32(sValue, n);
+									n++;
+								}
 								
 								res+="&#"+ iC.ToString() +";";
 								continue;
