@@ -105,9 +105,9 @@ namespace PriviLin
                             // If expression is string, quotes are put around string, ex: ItemType="Letter"
                             string sExpr = aParam[1];
                             NormalizeExpr(ref sExpr);
-                            // Any condition containing "DATE" goes to DateCompare, which gives a
-                            // real answer only when the left field name is classed as a date
-                            // field.
+                            // Any condition containing "DATE" goes to DateCompare, which compares
+                            // dates when the left field name is classed as a date field and
+                            // otherwise evaluates the condition as XPath.
                             if (sExpr.IndexOf("DATE") >= 0)
                             {
                                 bIf = DateCompare(sExpr, nodes);
@@ -185,11 +185,11 @@ namespace PriviLin
                 {
                     sValue = sExpr.Substring(iEqualPos + 1);   //temporary value holder
                 }
-                if (ItemFieldType(sTag) == FieldType.FieldTypeText)
+                if (ItemFieldType(sTag.TrimEnd('>', '<', '!')) == FieldType.FieldTypeText)
                 {
-                    // A value not wrapped in single quotes on both ends is wrapped in double
-                    // quotes, so an input already in double quotes becomes doubled.
-                    if (!sValue.StartsWith("'") || !sValue.EndsWith("'"))
+                    // A value not wrapped in single or double quotes on both ends is wrapped in
+                    // double quotes.
+                    if ((!sValue.StartsWith("'") || !sValue.EndsWith("'")) && (!sValue.StartsWith("\"") || !sValue.EndsWith("\"")))
                     {
                         sExpr = sTag + "=\"" + sValue + "\"";
                     }
@@ -290,6 +290,10 @@ namespace PriviLin
                             break;
                     }
                 }
+                else
+                {
+                    bRes = (bool)nodes.Current.Evaluate(sExpr);
+                }
             }
             catch (Exception exc)
             {
@@ -372,7 +376,7 @@ namespace PriviLin
                         sConverted = sConverted.Replace(",", ".");
                     try
                     {
-                        return Convert.ToDouble(sConverted);
+                        return Convert.ToDouble(sConverted.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch
                     {
