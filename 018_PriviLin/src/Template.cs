@@ -54,10 +54,10 @@ namespace PriviLin
 				}
 				string sTitels = string.Empty;
 				sTitels = "<br/>"+
-					"<span class=\"Title\">"+ sTitle +"</span><br/>";
+					"<span class=\"Title\">"+ System.Security.SecurityElement.Escape(sTitle) +"</span><br/>";
 				
 				if( sSubTitle.Trim().Length > 0)
-					sTitels += "<span class=\"Subtitle\">"+ sSubTitle +"</span><br/>";
+					sTitels += "<span class=\"Subtitle\">"+ System.Security.SecurityElement.Escape(sSubTitle) +"</span><br/>";
 
 				
 				// Titles are placed in front of each template, and every closing img tag is
@@ -133,7 +133,7 @@ namespace PriviLin
     				sw.WriteLine("\r\n<xsl:template match=\"/\">\r\n");
     				
     				sw.WriteLine("<html>\r\n<xsl:comment> saved from url=(0014)about:internet </xsl:comment>\r\n"+
-						"<head><title>"+ Title +"</title><style>"
+						"<head><title>"+ System.Security.SecurityElement.Escape(Title) +"</title><style>"
 						);
 					sw.WriteLine("  SPAN.Title { font-family: Tahoma; font-size: 14pt; font-weight: bold; }");
 					sw.WriteLine("  SPAN.Subtitle { font-family: Tahoma; font-size: 9pt; }");
@@ -196,7 +196,7 @@ namespace PriviLin
 				
     			// output file name
 				OutputDir = Path.GetDirectoryName(OutputFileName);
-				if( !Directory.Exists(OutputDir))
+				if( OutputDir != null && OutputDir.Length > 0 && !Directory.Exists(OutputDir))
 				{
 					Directory.CreateDirectory(OutputDir);
 				}
