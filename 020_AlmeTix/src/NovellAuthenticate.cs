@@ -52,6 +52,7 @@ namespace AlmeTix
 			try
             {
                 LdapConnection lc = new LdapConnection();
+                lc.SecureSocketLayer = (_port == 636);
                 lc.Connect(_path, _port);
                 // Anonymous bind is used only to locate the user's DN; the real check is the
                 // second bind with the password.
