@@ -12,7 +12,7 @@ namespace Dorneno.Zgw.Base.Models
     public class ResultaatType
     {
         [JsonProperty("url", Required = Required.DisallowNull, NullValueHandling = NullValueHandling.Ignore)]
-        [System.ComponentModel.DataAnnotations.StringLength(1000, MinimumLength = 1)]
+        [UriStringLength(1000, 1)]
         public System.Uri Url { get; set; }
         
         [JsonProperty("zaaktype", Required = Required.Always)]
@@ -26,7 +26,7 @@ namespace Dorneno.Zgw.Base.Models
         
         [JsonProperty("resultaattypeomschrijving", Required = Required.Always)]
         [System.ComponentModel.DataAnnotations.Required]
-        [System.ComponentModel.DataAnnotations.StringLength(1000, MinimumLength = 1)]
+        [UriStringLength(1000, 1)]
         public System.Uri Resultaattypeomschrijving { get; set; }
         
         [JsonProperty("omschrijvingGeneriek", Required = Required.DisallowNull, NullValueHandling = NullValueHandling.Ignore)]
@@ -35,7 +35,7 @@ namespace Dorneno.Zgw.Base.Models
 
         [JsonProperty("selectielijstklasse", Required = Required.Always)]
         [System.ComponentModel.DataAnnotations.Required]
-        [System.ComponentModel.DataAnnotations.StringLength(1000, MinimumLength = 1)]
+        [UriStringLength(1000, 1)]
         public System.Uri Selectielijstklasse { get; set; }
         
         [JsonProperty("toelichting", Required = Required.DisallowNull, NullValueHandling = NullValueHandling.Ignore)]
@@ -76,5 +76,25 @@ namespace Dorneno.Zgw.Base.Models
         [JsonProperty("informatieobjecttypeOmschrijving", Required = Required.Always)]
         [System.ComponentModel.DataAnnotations.Required]
         public System.Collections.Generic.List<string> InformatieobjecttypeOmschrijving { get; set; } = new System.Collections.Generic.List<string>();
+    }
+
+    [AttributeUsage(AttributeTargets.Property)]
+    internal sealed class UriStringLengthAttribute : ValidationAttribute
+    {
+        private readonly int _maximumLength;
+        private readonly int _minimumLength;
+
+        public UriStringLengthAttribute(int maximumLength, int minimumLength)
+        {
+            _maximumLength = maximumLength;
+            _minimumLength = minimumLength;
+        }
+
+        public override bool IsValid(object value)
+        {
+            if (value == null) return true;
+            var text = value is System.Uri uri ? uri.OriginalString : value.ToString();
+            return text.Length >= _minimumLength && text.Length <= _maximumLength;
+        }
     }
 }

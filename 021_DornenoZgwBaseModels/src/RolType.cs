@@ -12,7 +12,7 @@ namespace Dorneno.Zgw.Base.Models
     public class RolType
     {
         [JsonProperty("url", Required = Required.DisallowNull, NullValueHandling = NullValueHandling.Ignore)]
-        [System.ComponentModel.DataAnnotations.StringLength(1000, MinimumLength = 1)]
+        [UriStringLength(1000, 1)]
         public System.Uri Url { get; set; }
         
         [JsonProperty("zaaktype", Required = Required.Always)]

@@ -13,7 +13,7 @@ namespace Dorneno.Zgw.Base.Models
     {
         [JsonProperty("url", Required = Required.Always)]
         [System.ComponentModel.DataAnnotations.Required]
-        [System.ComponentModel.DataAnnotations.StringLength(1000, MinimumLength = 1)]
+        [UriStringLength(1000, 1)]
         public System.Uri Url { get; set; }
 
         [JsonProperty("anderObjecttype", Required = Required.Always)]
@@ -26,7 +26,7 @@ namespace Dorneno.Zgw.Base.Models
 
         [JsonProperty("objecttype", Required = Required.Always)]
         [System.ComponentModel.DataAnnotations.Required(AllowEmptyStrings = true)]
-        [System.ComponentModel.DataAnnotations.StringLength(200)]
+        [UriStringLength(200, 0)]
         public System.Uri Objecttype { get; set; }
 
         [JsonProperty("relatieOmschrijving", Required = Required.Always)]
