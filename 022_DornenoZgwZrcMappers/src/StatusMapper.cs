@@ -86,12 +86,13 @@ namespace Dorneno.Zgw.Zrc.Mappers
                 var wfi = (IGaltaNiaWFInstance)GaltaNia.GaltaNia.GetIGaltaNiaFromKey(DornenoGlobal.ConvertNullAndTrim(relItemWF[0]),
                     ((IGaltaNia)galtaNia).Application, "WORKFLOWINSTANCE");
                 // Descending sequence puts the latest step in the first row; the filter skips
-                // untitled steps. An empty result makes the Rows[0] access throw.
+                // untitled steps. An empty result falls back to the audit trail.
                 wfi.OrderBy = "IT_SEQUENCE DESC";
                 wfi.Filter.AddFilter(TITLE, "IS NOT NULL");
-                var wfrc = wfi.GetVisibleWorkflowLinkInstances(false).Tables[0].Rows[0];
+                var wfRows = wfi.GetVisibleWorkflowLinkInstances(false).Tables[0].Rows;
+                var wfrc = wfRows.Count > 0 ? wfRows[0] : null;
 
-                if (string.Compare(DornenoGlobal.ConvertNullAndTrim(wfrc[TITLE]), currentStatus, true) == 0)
+                if (wfrc != null && string.Compare(DornenoGlobal.ConvertNullAndTrim(wfrc[TITLE]), currentStatus, true) == 0)
                 {
                     status.DatumStatusGezet = new DateTimeOffset(DornenoGlobal.ConvertNullToDate(wfrc["ITEM_CREATED"]));
                 }
