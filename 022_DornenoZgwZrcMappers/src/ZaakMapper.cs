@@ -323,7 +323,7 @@ namespace Dorneno.Zgw.Zrc.Mappers
                 return;
 
             var xmldata = galtaNia.XmlData;
-            var xpathPreFix = XPATHPREFIX;
+            var xpathPreFix = !string.IsNullOrEmpty(xmldata) && xmldata.StartsWith('<' + ZAAKGEOMETRIEINFO) ? string.Empty : XPATHPREFIX;
 
             if (string.IsNullOrEmpty(xmldata))
             {
@@ -350,8 +350,8 @@ namespace Dorneno.Zgw.Zrc.Mappers
             // so clearing round-trips.
             zaakgeometrieNode.InnerText = zaakgeometrie?.ToString(Newtonsoft.Json.Formatting.None);
 
-            // A document created here has the geometry node as its root, so the node itself is
-            // stored. Otherwise only the children of the root are stored, not the root element
+            // A document with the geometry node as its root stores the node itself.
+            // Otherwise only the children of the root are stored, not the root element
             // itself.
             string newXmlData = xpathPreFix.Length > 0 ? xmldoc.DocumentElement.InnerXml : zaakgeometrieNode.OuterXml;
 
