@@ -281,9 +281,11 @@ namespace Dorneno.DornenoAdmin
 					else
 					{
 						// No type in the query, so the page file name is taken from the raw URL.
-						// The query string stays attached, for example "Users.aspx?x=1".
+						// A query string with an item key is left off, for example "Book.aspx?ITEM_KEY=1"
+						// gives "Book.aspx"; any other query string stays attached, for example "Users.aspx?x=1".
 						// SelectSingleNode falls back to comparing the part before '?'.
-						sType = sOriginalRequestPath.Substring(sOriginalRequestPath.LastIndexOf("/") + 1);
+						string sPagePath = indexOfQMark >= 0 && nvcQueryString["ITEM_KEY"] != null ? sOriginalRequestPath.Substring(0, indexOfQMark) : sOriginalRequestPath;
+						sType = sPagePath.Substring(sPagePath.LastIndexOf("/") + 1);
 						if (String.IsNullOrEmpty(sType))
 						{
 							sType = "Default.aspx";
@@ -755,10 +757,12 @@ namespace Dorneno.DornenoAdmin
 					// Second chance for page URLs: when the value-based or CanAddNode check
 					// denied, the navigateurl expression is looked up again.
 					// CheckAllowedAppTreeNode may then grant access from the node's own rights
-					// check key.
+					// check key, which the item key check must still allow.
 					if (!bMayViewURL && sPath.StartsWith("//treenode[@navigateurl='"))
 					{
 						CheckAllowedAppTreeNode(app, ref bMayViewURL, ref sParentKey, xdAppTree, ref sPath);
+						if (bMayViewURL && sKey != string.Empty)
+							bMayViewURL = CanAddNode(app, sKey, sParentKey);
 					}
 				}
 				else
