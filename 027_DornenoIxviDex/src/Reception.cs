@@ -152,8 +152,8 @@ namespace Dorneno.IxviDex
 		/// </summary>
 		public void ReceiveEmail()
 		{
-			// One list collects UIDs for all addresses and folders in this run. Each folder's
-			// delete call is given the whole list gathered so far.
+			// One list collects the UIDs of the folder being read. It is emptied before each
+			// folder, so each folder's delete call is given only that folder's UIDs.
 			ArrayList alUIDsToDelete=new ArrayList();
 
 			// SET DEBUG STATE
@@ -244,6 +244,7 @@ namespace Dorneno.IxviDex
 
 								if (eaReceptionAddress.FetchFolder(asFolders[i]))
 								{
+									alUIDsToDelete.Clear();
 									// GET LAST UID FROM CACHE FOR THIS FOLDER
 									int iLastUIDFromCache = eaReceptionAddress.GetLastUID(asFolders[i]);
 									// The value SetLastUID returns here is what the folder's last
@@ -273,18 +274,18 @@ namespace Dorneno.IxviDex
 											
 											//
 											// If we can't parse a message (yet or something else) then 
-											// just skip this message by setting msg to NULL.
+											// just skip this message by fetching the next one.
 											//
-											if (msg !=null && !msg.IsValid)
+											while (msg !=null && !msg.IsValid)
 											{
-												// An unparsable message ends this folder's loop. If
+												// An unparsable message is skipped. If
 												// its UID is within the batch, the cache moves to
 												// the server's last UID anyway, so the same message
 												// is not retried forever.
 												if (msg.UID <= iLastUIDFromServer) {
 													eaReceptionAddress.SetLastUID(asFolders[i], iLastUIDFromServer);
 												}
-												msg = null;
+												msg = client.FetchNextMessage();
 											}
 											
 											while(msg!=null)
@@ -412,7 +413,8 @@ namespace Dorneno.IxviDex
 															else
 															{
 																// REGISTER MESSAGE DATA
-																RegisterMessageData(msg, di, eaReceptionAddress, asFolders[i]);
+																if (!RegisterMessageData(msg, di, eaReceptionAddress, asFolders[i]))
+																	throw new Exception("Message data could not be registered: " + eaReceptionAddress.Address + "/" + msg.MessageID + ", UID: " + msg.UID.ToString());
 
 																GaltaNia.GaltaNiaDocument diCopyContainer=null;
 																if (bSeparateRegistrations)
@@ -466,13 +468,13 @@ namespace Dorneno.IxviDex
 
 												// GET NEXT MESSAGE
 												msg = client.FetchNextMessage();
-												if (msg != null && !msg.IsValid)
+												while (msg != null && !msg.IsValid)
 												{
 													if (msg.UID <= iLastUIDFromServer)
 													{
 														eaReceptionAddress.SetLastUID(asFolders[i], iLastUIDFromServer);
 													}
-													msg = null;
+													msg = client.FetchNextMessage();
 												}
 											}
 								
