@@ -1024,8 +1024,11 @@ namespace Dorneno.IxviDex {
                                         o.TempFiles.Add(sTemp[1]);
                                     } else {
                                         // With HTML-as-body on, related attachments become inline
-                                        // images read from the outbox and are deleted once loaded.
-                                        AddRelatedAttachments(ref o, sTemp[1], OutBoxPath, true);
+                                        // images read from the outbox and are removed after a successful send.
+                                        AddRelatedAttachments(ref o, sTemp[1], OutBoxPath, false);
+                                        if (!sTemp[1].StartsWith("cid:")) {
+                                            o.TempFiles.Add(sTemp[1].LastIndexOf('|') > 0 ? sTemp[1].Substring(0, sTemp[1].LastIndexOf('|')) : sTemp[1]);
+                                        }
                                     }
                                     break;
                                 case "GROUPSENDAFTER":
