@@ -53,6 +53,17 @@ namespace Dorneno.BackgroundServices
 					Thread oWaitForkillMessage = new Thread(new ThreadStart(WaitForKillMessage));
 					oWaitForkillMessage.Start();
 
+					m_CtrlHandler = new ConsoleCtrlHandler.HandlerRoutine(CtrlHandler);
+					try
+					{
+						ConsoleCtrlHandler.SetConsoleCtrlHandler(m_CtrlHandler, true);
+					}
+					catch(Exception ex)
+					{
+						// Without kernel32 (Mono on Linux) only "kill" on standard input stops the process.
+						Trace.WriteLine(ex);
+					}
+
 					m_dcbps.RunBackgroundProcessFromGuid(strGuid);
 				
 					// The timers are disposed first, then one final status write follows.
@@ -62,9 +73,6 @@ namespace Dorneno.BackgroundServices
 					if(m_dcbps.StartedBackgroundProcess != null)
 					{
 						m_dcbps.StartedBackgroundProcess.WriteStatusToDb();
-
-						m_CtrlHandler = new ConsoleCtrlHandler.HandlerRoutine(CtrlHandler);
-						ConsoleCtrlHandler.SetConsoleCtrlHandler(m_CtrlHandler, true);
 					}
 
 					Agent.Flush();
@@ -76,6 +84,8 @@ namespace Dorneno.BackgroundServices
 			catch(Exception ex)
 			{
 				Trace.WriteLine(ex);
+				Agent.Flush();
+				Environment.Exit(1);
 			}
 		}
 
@@ -161,7 +171,8 @@ namespace Dorneno.BackgroundServices
 				}
 				using(TimedLock.Lock(m_dcbps))
 				{
-					m_dcbps.StartedBackgroundProcess.OnServiceStop();
+					if(m_dcbps.StartedBackgroundProcess != null)
+						m_dcbps.StartedBackgroundProcess.OnServiceStop();
 				}
 			}
 
