@@ -66,7 +66,7 @@ namespace InSite.Web.UI.WebControls.WebParts
             IDictionary sharedState = (IDictionary)sharedStatePropertyInfo.GetValue(state, null);
 
             // Enumerate each DictionaryEntry representing a WebPart PersonalizationInfo in the sharedState
-            foreach (DictionaryEntry sharedStateEntry in sharedState)
+            foreach (DictionaryEntry sharedStateEntry in sharedState ?? new Hashtable())
             {
                 // Get the Type of the WebPart represented by this sharedStateEntry
                 Type controlType = (Type)controlTypeFieldInfo.GetValue(sharedStateEntry.Value);
