@@ -122,7 +122,9 @@ namespace BAG.Client
 
         private static string MD5( string sValue )
         {
-            var result = _md5.ComputeHash( Encoding.UTF8.GetBytes( sValue ) );
+            byte[] result;
+            lock ( _md5 )
+                result = _md5.ComputeHash( Encoding.UTF8.GetBytes( sValue ) );
             var sb = new StringBuilder();
             foreach ( byte b in result )
                 sb.Append( b.ToString( "x2" ) );
