@@ -251,14 +251,14 @@ namespace SetCaseResultProperties
         private XmlNode GetResultXml(string sResultId, string sResultTableItemKey, XmlNode xnCaseType, out XmlNode xnLastStatus)
         {
             XmlNode xnResult = null;
-            if (xnResult == null)
+            if (xnResult == null && xnCaseType != null)
             {
                 xnResult = xnCaseType.SelectSingleNode("Results/Result[@Id='" + sResultId + "']");
             }
             // This is the last Status element in document order.
-            xnLastStatus = xnCaseType.SelectSingleNode("Statusses/Status[last()]");
+            xnLastStatus = xnCaseType != null ? xnCaseType.SelectSingleNode("Statusses/Status[last()]") : null;
 
-            if (xnResult == null)
+            if (xnResult == null && xnCaseType != null)
             {
                 XmlNodeList results = xnCaseType.SelectNodes("Results/Result");
                 if (results != null && results.Count == 1)
