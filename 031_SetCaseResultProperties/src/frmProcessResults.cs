@@ -540,7 +540,7 @@ namespace SetCaseResultProperties
                             sSQLGetCases += " AND ";
                         }
 
-                        sSQLGetCases += m_App.DataConn.UpperWhenNeeded("TEXT2") + " NOT LIKE (" + m_App.DataConn.SqlEncode(sTest) + ")";
+                        sSQLGetCases += m_App.DataConn.UpperWhenNeeded("TEXT2") + " NOT LIKE (" + m_App.DataConn.SqlEncode(sTest.ToUpper()) + ")";
                         blFirstEntry = false;
                     }
                 }
@@ -588,7 +588,7 @@ namespace SetCaseResultProperties
                         string sSqlWFItemKey = string.Format("SELECT IT.ITEM_KEY FROM ITEMREL IR, ITEM IT " +
                             " WHERE IR.PARENT_KEY= {0} AND IR.CHILD_TYPE='WORKFLOWLINKINSTANCE' " +
                             "AND IR.CHILD_KEY = IT.ITEM_KEY " +
-                            "AND ({1} <> 'Rolledback' OR IT.PHONE3 IS NULL) " +
+                            "AND ({1} <> 'ROLLEDBACK' OR IT.PHONE3 IS NULL) " +
                             "AND IT.MEMO LIKE ('%Invoked ProcessResult%') ORDER BY IR.SEQUENCE ASC",
                             m_App.DataConn.SqlEncode(sWorkflowInstanceKey),
                             m_App.DataConn.UpperWhenNeeded("IT.PHONE3"));
