@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Dorneno.BackgroundServices;
@@ -91,6 +92,26 @@ namespace Backend.Tests.BackgroundServices
             Assert.False(row["START_TIME"] is DBNull);
         }
 
+        [Fact] // J14: the worker exits once its process has run, without "kill" on its standard input
+        public void WorkerExitsWhenItsProcessEnds()
+        {
+            string id = Store("BACKGROUNDSERVICE_DELETEBOOK", "CONTAINER|" + Item("CONTAINERMENU", "CONTAINER", "Short book").ItemKey);
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Backend.sln")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(root, "028_DornenoBackgroundServices", "bin", "Debug", "DornenoBackgroundWorker.exe") + " " + id) { UseShellExecute = false, RedirectStandardInput = true };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (Process worker = Process.Start(psi))
+            {
+                bool exited = worker.WaitForExit(30000);
+                if (!exited)
+                    worker.Kill();
+                Assert.True(exited);
+                Assert.Equal(0, worker.ExitCode);
+            }
+            Assert.Equal("DONE", Status(id)["PROCESS_STATUS"]);
+        }
+
         [Fact] // J15
         public void BooksAreDeletedWithTheirBooksAndFoldersAndAudited()
         {
@@ -136,6 +157,21 @@ namespace Backend.Tests.BackgroundServices
             // copied once: a second run finds the copy and makes none
             Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", parameters);
             Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0", exclBook.ItemKey));
+        }
+
+        [Fact] // J16: an entry of FILES that is not JSON is left out, the others are copied
+        public void UnreadableFilesEntryLeavesTheOthersToCopy()
+        {
+            OGaltaNia mainBook = Item("CONTAINERMENU", "CONTAINER");
+            OGaltaNia docBook = Item("CONTAINERMENU", "CONTAINER", "Letters " + Guid.NewGuid());
+            OGaltaNia exclBook = Item("CONTAINERMENU", "CONTAINER", (string)docBook.ItemDataRow["TITLE"]);
+            Link(mainBook.ItemKey, "CONTAINER", exclBook.ItemKey, "CONTAINER", "FOLDEXCLDOCBOOK");
+            OGaltaNia mainCase = Item(mainBook.ItemKey, "FOLDER");
+            OGaltaNia doc = Item(docBook.ItemKey, "DOCUMENT");
+            OGaltaNia file = Item(doc.ItemKey, "BLOB");
+            Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", "<P><MainItemKey>" + mainCase.ItemKey + "</MainItemKey><DOCUMENTS>" + doc.ItemKey + "</DOCUMENTS><FILES>{\"FileKey\":\"" + file.ItemKey + "\",\"DocumentKey\":\"" + doc.ItemKey + "\"}|not-json</FILES></P>");
+            string copy = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'DOCUMENT'", exclBook.ItemKey);
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY2 = @p1", copy, file.ItemKey));
         }
 
         [Fact] // J17
