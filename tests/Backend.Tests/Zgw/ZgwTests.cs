@@ -78,6 +78,11 @@ namespace Backend.Tests.Zgw
             Assert.Equal("ZGWTESTOU", again.ItemDataRow["SALUTATION"]);
             Assert.Equal(new DateTime(2024, 6, 30), again.ItemDataRow["DATE3"]);
             Assert.Equal("Point", (string)again.ToZaak(m_App, m_Uris).Zaakgeometrie["type"]);
+
+            // a second geometry replaces the stored one
+            JObject.Parse("{'zaakgeometrie':{'type':'Point','coordinates':[6,53]}}").ToObject<Zaak>().ToGaltaNia(f, isPartialUpdate: true);
+            Assert.True(f.Commit());
+            Assert.Equal(6, (int)Fresh(f).ToZaak(m_App, m_Uris).Zaakgeometrie["coordinates"][0]);
         }
 
         [Fact] // J24
@@ -119,6 +124,14 @@ namespace Backend.Tests.Zgw
             var sentForCase = File.ReadAllLines("/tmp/nrcapi-notifications.jsonl").Select(JObject.Parse).Where(m => ((string)m["hoofdObject"]).EndsWith(new Guid(f.ItemKey).ToString())).ToList();
             Assert.Equal(new[] { "zaken/Create", "statussen/Update", "zaken/Update" }, sentForCase.Select(m => Enumerable.Reverse(((string)m["resourceUrl"]).Split('/')).Skip(1).First() + "/" + m["actie"]));
             Assert.Equal("http://h/ztc/v1/zaaktypen/" + Version, (string)sentForCase[0]["kenmerken"]["zaaktype"]);
+
+            // a status notification that the NRC does not take leaves the event failed
+            ParamSql.Exec(m_App, "REPLACE INTO GLOBAL_VAR VALUES ('ZGWNRCAPIROOTURL', 'http://127.0.0.1:1/api/v1')");
+            Set(process, "m_nrcClient", new NrcClient(new App(App.GetDornenoAdminIniPath()).Config, http));
+            string unsent = Event("Update", f.ItemKey, "x\u0002TEXT3\u0003Klaar");
+            DataRow unsentRow = queue.GetItemEvents().Rows.Cast<DataRow>().Single(r => (string)r["ITEMEVENT_KEY"] == unsent);
+            Assert.False((bool)process.GetType().GetMethod("ProcessNotificationEvents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(process, new object[] { unsentRow }));
+            Assert.Equal("1", ParamSql.First(app, "SELECT COUNT(*) FROM ZGWITEMEVENTFAILED WHERE ITEMEVENT_KEY = @p0", unsent));
         }
 
         private string Event(string type, string itemKey, string data)
