@@ -130,6 +130,27 @@ namespace Backend.Tests.XMLCrawler
             Assert.Equal(new object[] { DBNull.Value, DBNull.Value }, new[] { rows[2]["TEXT3"], rows[2]["TEXT4"] });
         }
 
+        [Fact] // J12 with the no-template placeholder: the file is imported as it is, its macros replaced
+        public void CrawlerWithoutTemplateImportsTheFileItself()
+        {
+            App app = new App(App.GetDornenoAdminIniPath());
+            XmlDocument config = new XmlDocument();
+            config.LoadXml(string.Format("<Crawl Directory='{0}/in-nt' BackupDirectory='{0}/backup' FailedDirectory='{0}/failed' DisableFileSysWatch='1'><Template><Default>%NOTEMPLATE%</Default></Template></Crawl>", m_sWork));
+            Directory.CreateDirectory(Path.Combine(m_sWork, "in-nt"));
+            Crawler crawler = new Crawler(config.DocumentElement, app, null, new NameValueCollection { ["TRASFORM_IN_IMPORTSERVICE"] = "true" });
+            try
+            {
+                File.WriteAllText(Path.Combine(m_sWork, "in-nt", "nt-" + m_sId + ".xml"), "<ITEMS><ITEM ITEMTYPE_KEY='DOCUMENT' IT_PARENT_KEY='%XMLNAME%'><TEXT1>%XMLPATH%</TEXT1></ITEM></ITEMS>");
+                for (int i = 0; i < 240 && Directory.GetFiles(Path.Combine(m_sWork, "in-nt")).Length > 0; i++)
+                    Thread.Sleep(250);
+            }
+            finally
+            {
+                crawler.Abort();
+            }
+            Assert.Equal(Path.Combine(m_sWork, "in-nt"), Items(app, "nt-" + m_sId).Rows.Cast<DataRow>().Single()["TEXT1"]);
+        }
+
         [Fact]
         public void ExtensionAnswersLookupAndPostcodeCalls()
         {
