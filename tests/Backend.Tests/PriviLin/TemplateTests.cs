@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml.XPath;
 using PriviLin;
 using Xunit;
 
@@ -32,6 +33,15 @@ namespace Backend.Tests.PriviLin
             Assert.Equal(2, pngs.Length);
             Assert.Contains(pngs, p => p.EndsWith("-300x200.png") && html.Contains(Path.GetFileName(p)));
             Assert.Contains(pngs, p => p.EndsWith("-150x100.png"));
+        }
+
+        [Fact] // J46: IF conditions on a text holding DATE, a value in double quotes and two dates
+        public void IfConditionsOnTextQuotedValueAndDates()
+        {
+            XPathNodeIterator item = new XPathDocument(new StringReader("<item><t>UPDATE</t><u>Letter</u><END_DATE>2024-02-01</END_DATE><START_DATE>2024-01-01</START_DATE></item>")).CreateNavigator().Select("/item");
+            item.MoveNext();
+            foreach (string condition in new[] { "t='UPDATE'", "u=\"Letter\"", "END_DATE>=START_DATE" })
+                Assert.Equal("yes", Global.QueryEvaluate("IF|" + condition + "|yes|no", item));
         }
     }
 }
