@@ -102,6 +102,49 @@ namespace Backend.Tests.IxviDex
             Assert.Equal(lastUid.ToString(), ParamSql.First(app, "SELECT LAST_UID FROM EMAILFOLDER WHERE FOLDER_NAME = 'INBOX' AND EMAIL_KEY = @p0", "EMAIL" + run.Substring(0, 20)));
         }
 
+        [Fact] // J32 with fetched mail deleted: each folder deletes only the UIDs it registered, so the
+               // refused mail that shares a registered mail's UID in the other folder stays
+        public void DeletedMailIsTakenOnlyFromItsOwnFolder()
+        {
+            App app = NewApp("127.0.0.1:2525");
+            string run = Guid.NewGuid().ToString("N"), mailbox = "EMAIL" + run.Substring(0, 20);
+            app.DataConn.SqlExec("DELETE FROM ITEM WHERE ITEMTYPE_KEY = 'EMAIL'");
+            ParamSql.Exec(app, "INSERT INTO ITEM (ITEM_KEY, ITEMTYPE_KEY, EMAIL1, TEXT1, TEXT2, TEXT3, TEXT4, TEXT8, BOL1, BOL2) VALUES (@p0, 'EMAIL', @p1, " +
+                "'127.0.0.1', 'ixvidex', 'ixvidex-secret', @p2, '@allowed.test', '1', '1')", mailbox, MAILBOX, ItemModelTestsNew(app));
+            ParamSql.Exec(app, "INSERT INTO EMAILFOLDER (EMAIL_KEY, FOLDER_NAME, FETCH_FOLDER, LAST_UID) VALUES (@p0, 'INBOX', '0', 0), (@p0, @p1, '1', 0), (@p0, @p2, '1', 0)",
+                mailbox, "A" + run, "B" + run);
+            using (ImapClient imap = new ImapClient())
+            {
+                imap.Connect("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+                imap.Authenticate("ixvidex", "ixvidex-secret");
+                IMailFolder root = imap.GetFolder(imap.PersonalNamespaces[0]);
+                IMailFolder a = root.Create("A" + run, true), b = root.Create("B" + run, true);
+                a.Append(Mail("alice@allowed.test", "J32 folder A " + run, "fa." + run + "@allowed.test", "Registered"));
+                a.Append(Mail("mallory@other.test", "J32 folder A refused " + run, "ma." + run + "@other.test", "Refused, kept"));
+                b.Append(Mail("mallory@other.test", "J32 folder B refused " + run, "mb." + run + "@other.test", "Refused, kept"));
+                b.Append(Mail("alice@allowed.test", "J32 folder B " + run, "fb." + run + "@allowed.test", "Registered"));
+                imap.Disconnect(true);
+            }
+
+            new Reception(app).ReceiveEmail();
+
+            Assert.NotNull(Reception.ExistsInDatabase(app, MAILBOX, "<fa." + run + "@allowed.test>"));
+            Assert.NotNull(Reception.ExistsInDatabase(app, MAILBOX, "<fb." + run + "@allowed.test>"));
+            using (ImapClient imap = new ImapClient())
+            {
+                imap.Connect("127.0.0.1", 143, MailKit.Security.SecureSocketOptions.None);
+                imap.Authenticate("ixvidex", "ixvidex-secret");
+                foreach (IMailFolder folder in new[] { imap.GetFolder("A" + run), imap.GetFolder("B" + run) })
+                {
+                    folder.Open(FolderAccess.ReadOnly);
+                    Assert.Equal(new[] { "J32 folder " + folder.Name.Substring(0, 1) + " refused " + run }, folder.Fetch(0, -1, MessageSummaryItems.Envelope).Select(m => m.Envelope.Subject));
+                    folder.Close();
+                    folder.Delete();
+                }
+                imap.Disconnect(true);
+            }
+        }
+
         private static System.Data.DataRow EmptyItemRow(App app)
         {
             System.Data.DataSet ds = new System.Data.DataSet();
@@ -153,6 +196,20 @@ namespace Backend.Tests.IxviDex
                 sending.ProcessTextFile(file);
                 Assert.True(File.Exists(file));
             }
+        }
+
+        [Fact] // J33: a mail whose send time has not come keeps its inline images in the outbox
+        public void InlineImagesWaitWithTheirMail()
+        {
+            App app = NewApp("127.0.0.1:2525");
+            string image = Path.Combine(app.Config.OutboxDirectory, "logo0006.png");
+            File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+            string file = WriteOutbox(app, "mail0006", "to=alice@allowed.test\nsubject=later\nrelattachment=logo0006.png|logo6\ngroupsendafter=" +
+                new DornenoDate(DateTime.Now.AddHours(1)).yyyymmddhhmmss() + "\nbody=\nHello");
+            using (Sending sending = new Sending(app) { SendHTMLAttachmentAsBody = true })
+                sending.ProcessTextFile(file);
+            Assert.True(File.Exists(file));
+            Assert.True(File.Exists(image));
         }
 
         [Fact] // a mail without a valid recipient goes to DocRoot/email/failed, not back to the outbox
