@@ -37,11 +37,11 @@ namespace Examples
             App app = new App(ini);
             app.AppId = "ItemModelExample";
             Console.WriteLine("App on " + ini + ", DocRoot " + app.Config.DocRoot);
-            J39(app);
-            J47(app);
+            ChainsEventPlugIn(app);
+            FileItems(app);
         }
 
-        private static void J39(App app)
+        private static void ChainsEventPlugIn(App app)
         {
             Console.WriteLine("== J39 chains event plug-in");
             OGaltaNiaContainer book = new OGaltaNiaContainer { Application = app };
@@ -79,7 +79,7 @@ namespace Examples
             ParamSql.Exec(app, "DELETE FROM CHAINSITEMEVENT WHERE ITEM_KEY = @p0", folder.ItemKey);
         }
 
-        private static void J47(App app)
+        private static void FileItems(App app)
         {
             Console.WriteLine("== J47 file items");
             OGaltaNiaContainer book1 = new OGaltaNiaContainer { Application = app };
