@@ -11,7 +11,7 @@ using Dorneno.GaltaNias;
 
 namespace Examples
 {
-    // The item model of the core (issue 5), as the host application uses it:
+    // The item model of the core, as the host application uses it:
     //   J39 - the chains event plug-in (002) named in the settings records a CHAINSITEMEVENT row
     //         when a folder under a book with a shared ZTC case type changes;
     //   J47 - file items (015): a file linked to a document, refusals, move and delete.

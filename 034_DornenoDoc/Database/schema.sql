@@ -1,6 +1,6 @@
 -- Schema of the Dorneno core (034_DornenoDoc) for MariaDB: the tables and columns that the code's SQL
 -- and the core use, in their plainest form. Loaded by create-database.sh; every statement is
--- idempotent. Later issues add the tables that their SQL names.
+-- idempotent.
 
 -- settings (Config): one row per setting
 CREATE TABLE IF NOT EXISTS GLOBAL_VAR (
@@ -76,7 +76,7 @@ CREATE TABLE IF NOT EXISTS LINKS (
 	LINK_UPDATED DATETIME NULL
 );
 
--- item model (issue 5) -----------------------------------------------------------------------
+-- item model -----------------------------------------------------------------------------------
 -- fields that the item model reads: the URL of workflow links (002 looks links up by it) and the
 -- ZTC flags of a book (IGaltaNiaContainer.ZTCSharedCaseType, IsContractingPartner)
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS URL VARCHAR(1000) NULL;
@@ -191,10 +191,10 @@ CREATE TABLE IF NOT EXISTS ZGW_AUDIT (
 	AUDIT_DETAILS TEXT NULL,
 	INDEX ZGW_AUDIT_DATE (AUDIT_DATE)
 );
--- background processes (issue 8): the address of the user an audit record was written for
+-- background processes: the address of the user an audit record was written for
 -- (App.AuditRecord with e-mail, 012's sending digitally)
 ALTER TABLE AUDIT ADD COLUMN IF NOT EXISTS AUDIT_EMAIL VARCHAR(255) NULL;
--- signed documents (issue 10): what the signing service told about an item (Signing.SetSigningInfo),
+-- signed documents: what the signing service told about an item (Signing.SetSigningInfo),
 -- one row per item and kind (Errors, Document, Transaction), the latest wins
 CREATE TABLE IF NOT EXISTS SIGNINGINFO (
 	ITEM_KEY VARCHAR(50) NOT NULL,
@@ -220,7 +220,7 @@ CREATE TABLE IF NOT EXISTS EMAILFOLDER (
 );
 -- received and sent mail documents are marked ITEMPROFILE_KEY2 = 'EMAIL'
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS ITEMPROFILE_KEY2 VARCHAR(50) NULL;
--- ZGW (issue 9: 022's mappers, 012's ZGW notifications) ------------------------------------------
+-- ZGW (022's mappers, 012's ZGW notifications) ---------------------------------------------------
 -- an item's XML data (IGaltaNia.XmlData; the case geometry) and the code of its organisational unit
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS XMLDATA LONGTEXT NULL;
 ALTER TABLE ITEM ADD COLUMN IF NOT EXISTS SALUTATION VARCHAR(255) NULL;
@@ -270,6 +270,6 @@ CREATE TABLE IF NOT EXISTS FORMFIELD (
 	PRIMARY KEY (CONTAINER_KEY, FIELD)
 );
 
--- keep this last: XML import (issue 12): 033's GetLookupValue names the table in lower case ("from item"), and
+-- keep this last: XML import: 033's GetLookupValue names the table in lower case ("from item"), and
 -- MariaDB on Linux tells table names apart by case: a view of that name over ITEM, made after every column above
 CREATE OR REPLACE VIEW item AS SELECT * FROM ITEM;

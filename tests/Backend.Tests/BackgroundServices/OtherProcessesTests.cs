@@ -17,7 +17,7 @@ using JZD = Dorneno.ML.LogCheck.JZD;
 
 namespace Backend.Tests.BackgroundServices
 {
-    // Issue 8's processes as 028's worker runs them (a stored BACKGROUNDPROCESS row, the starter), on
+    // 012's other processes as 028's worker runs them (a stored BACKGROUNDPROCESS row, the starter), on
     // the stand-ins of .ci/services: exchange.sh (5061, mailbox /tmp/dorneno-mailbox), digitalfileservices.sh
     // (5062 and 5063, records in /tmp/dorneno-<name>), smtpsink.sh (2561, /tmp/dorneno-smtp).
     public class OtherProcessesTests

@@ -1,7 +1,7 @@
 namespace Dorneno.DornenoApp
 {
 	/// <summary>
-	/// The App's caches. The callers' issues add the caches they use (partial class).
+	/// The App's caches. Each caller's part adds the caches it uses (partial class).
 	/// </summary>
 	public partial class Cache
 	{

@@ -7,7 +7,7 @@ using Dorneno.DornenoDoc;
 namespace Dorneno.DornenoApp
 {
 	/// <summary>
-	/// The settings that 012's audit-log monitor, report generation and on-demand scan read (issue 8).
+	/// The settings that 012's audit-log monitor, report generation and on-demand scan read.
 	/// </summary>
 	public partial class Config
 	{
