@@ -297,7 +297,7 @@ namespace Dorneno.HealthMonitor.BackgroundService
                     // DatabaseType must be set before CreateDbConnection, because DbHelper chooses
                     // the provider from it. Oracle reads no SERVER key, because its data source
                     // alone identifies the database.
-                    bool exitCond = true;
+                    bool bKnownDbType = true;
                     switch (dbType)
                     {
                         case "SQLSERVER":
@@ -318,11 +318,11 @@ namespace Dorneno.HealthMonitor.BackgroundService
                         default:
                             // For an unknown DBTYPE no connection is made. The later query then
                             // finds no connection and yields no customer id.
-                            exitCond = false;
+                            bKnownDbType = false;
                             break;
                     }
 
-                    if (exitCond)
+                    if (bKnownDbType)
                         dbHelper.CreateDbConnection(serverName, databaseName, userName, password);
                 }
             }

@@ -383,13 +383,13 @@ namespace AlbeNo
                             iAlready++;
                     }
 
-                    int iOut = 0, iGen = 0;
+                    int iUpdated = 0, iDeleted = 0;
                     foreach (DataRow dr in dtBooks.Rows)
                     {
-                        ProcessOutdatedCacheEntry(dr, ref iOut, ref iGen);
+                        ProcessOutdatedCacheEntry(dr, ref iUpdated, ref iDeleted);
                     }
 
-                    Trace.WriteLine("Total " + iOut.ToString() + " records pre-cached for " + iUsers.ToString() + " users. " + iAlready.ToString() + " users already existed in cache.");
+                    Trace.WriteLine("Total " + iUpdated.ToString() + " records pre-cached for " + iUsers.ToString() + " users. " + iAlready.ToString() + " users already existed in cache.");
                 }
                 else
                     Trace.WriteLine("No records found to pre-cached");
@@ -419,9 +419,7 @@ namespace AlbeNo
                     if (m_App.Config.IsProfiling)
                         Trace.WriteLine(dsOutdated.Tables[0].Rows.Count.ToString() + " outdated records found");
 
-                    // iOut counts updated and iGen deleted records, matching the ref parameter
-                    // order of ProcessOutdatedCacheEntry.
-                    int iOut = 0, iGen = 0;
+                    int iUpdated = 0, iDeleted = 0;
                     // Rights and user context are reset once per batch, so each pass checks rights
                     // against current data.
                     m_App.Cache.Rights.ResetRightsCache();
@@ -432,11 +430,11 @@ namespace AlbeNo
 
                     for (int i = 0; i < dsOutdated.Tables[0].Rows.Count; i++)
                     {
-                        ProcessOutdatedCacheEntry(dsOutdated.Tables[0].Rows[i], ref iOut, ref iGen);
+                        ProcessOutdatedCacheEntry(dsOutdated.Tables[0].Rows[i], ref iUpdated, ref iDeleted);
                     }
-                    if (iOut > 0 || iGen > 0)
+                    if (iUpdated > 0 || iDeleted > 0)
                     {
-                        Trace.WriteLine(iOut.ToString() + " records updated, " + iGen.ToString() + " records deleted.");
+                        Trace.WriteLine(iUpdated.ToString() + " records updated, " + iDeleted.ToString() + " records deleted.");
                     }
                 }
                 m_App.DataConn.CloseDatabaseConnection();

@@ -43,7 +43,7 @@ public class Crawler
     private Queue ThreadSafeQueue;
     private Thread m_ProcessThread;
     private bool m_Abort;
-    private bool abortTime = true;
+    private bool keepProcessing = true;
     private bool DisableFileSystemWatcher;
     private bool _watchSubDir;
     private DornenoImportFileFormat m_Format = DornenoImportFileFormat.XML;
@@ -475,7 +475,7 @@ public class Crawler
                 // Once started, this loop runs past the scheduled minute as long as the queue or
                 // the manual crawls keep finding files. It ends after a crawl that queues nothing,
                 // or after Abort.
-                while (abortTime)
+                while (keepProcessing)
                 {
                     if (ThreadSafeQueue.Count > 0)
                     {
@@ -534,12 +534,12 @@ public class Crawler
                         if (!m_Abort)
                         {
                             ManualCrawl();      // trigger a manual crawl if we haven't finished
-                            // abortTime stays true only if the crawl queued something.
-                            abortTime = ThreadSafeQueue.Count > 0;
+                            // Processing goes on only if the crawl queued something.
+                            keepProcessing = ThreadSafeQueue.Count > 0;
                         }
                         else
                         {
-                            abortTime = (m_Abort == false);
+                            keepProcessing = (m_Abort == false);
                         }
                     }
                 }
@@ -580,7 +580,7 @@ public class Crawler
                     // previous timePos is returned.
                     timePos = runTime.IndexOf(currentTime);
                 }
-                abortTime = (timePos >= 0) ? true : false;
+                keepProcessing = timePos >= 0;
             }
         }
         catch

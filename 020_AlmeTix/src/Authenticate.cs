@@ -33,9 +33,9 @@ namespace AlmeTix
 				arrDomains = new string[] {domain};
 			}
 			
-			// Stays true until a domain succeeds, so true means failure; the return inverts it. An
-			// empty domain list therefore yields false.
-			bool bResult = true;
+			// Stays true until a domain succeeds; the return inverts it. An empty domain list
+			// therefore yields false.
+			bool bFailed = true;
 			foreach(string sDomain in arrDomains)
 			{
 				string domainAndUsername = sDomain + @"\" + username;
@@ -100,7 +100,7 @@ namespace AlmeTix
 							// Update the new path to the user in the directory
 							_path = result.Path;
 							_filterAttribute = (String) result.Properties["cn"][0];
-							bResult = false;
+							bFailed = false;
 							break;
 						}
 					}
@@ -118,7 +118,7 @@ namespace AlmeTix
 					}
 				}
 			}
-			return bResult == false;
+			return bFailed == false;
 		}
 
         /// <summary>

@@ -185,7 +185,7 @@ namespace System.Collections
             {
                 try 
                 {
-                    bool fCheckClip =false;
+                    bool fReplaced =false;
 
                     // See if it already exists.
                     // If it exists, then remove it first - to avoid a duplicate add.
@@ -193,7 +193,7 @@ namespace System.Collections
                     {
                         innerList.Remove( sKey );
                         // Replacing a key leaves Count unchanged, so no eviction check is needed.
-                        fCheckClip = true;
+                        fReplaced = true;
                     }
                     
                     // And finally, add the new item.
@@ -201,7 +201,7 @@ namespace System.Collections
 
                     // If we just added a new item, then we need to
                     // work out whether to clip data.
-                    if (!fCheckClip) 
+                    if (!fReplaced) 
                     {
                         // Only a genuinely new key can push Count over size.
                         OnSizeChanged();
