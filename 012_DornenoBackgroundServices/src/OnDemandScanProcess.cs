@@ -211,9 +211,9 @@ namespace Dorneno.BackgroundServices
 
                     for (int i = 0; i < m_App.Config.FaxWatchers.Count; i++)
                     {
-                        ConfigFax.FaxWatcher o_SourceNew = m_App.Config.FaxWatchers[i];
-                        string sScanSourceUser = m_App.Config.ScanSourceUserDir(o_SourceNew.UserName);
-                        scanJobMonitor.AddScanWatcher(o_SourceNew.InputPath, o_SourceNew.FaxName, sScanSourceUser, false, false);
+                        ConfigFax.FaxWatcher faxWatcher = m_App.Config.FaxWatchers[i];
+                        string sScanSourceUser = m_App.Config.ScanSourceUserDir(faxWatcher.UserName);
+                        scanJobMonitor.AddScanWatcher(faxWatcher.InputPath, faxWatcher.FaxName, sScanSourceUser, false, false);
                     }
                     // "1" only when ScanSource holds no %USER% placeholder, i.e. scans lie
                     // directly in the root rather than in per-user subfolders.

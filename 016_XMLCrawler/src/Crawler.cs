@@ -286,7 +286,7 @@ public class Crawler
     
     private string GetTemplate(string sXmlFile, XmlNode xnNode)
     {
-        string tempate = "";
+        string template = "";
         string defaultTemp = "";
         XmlDocument xdCheck = new XmlDocument();
 
@@ -345,26 +345,26 @@ public class Crawler
                     {
                         if (xdCheck.SelectSingleNode(testKey).InnerText.ToUpper() == testValue.ToUpper())
                         {
-                            tempate = xnTemplate.InnerText;
+                            template = xnTemplate.InnerText;
                         }
                     }
                 }
             }
 
-            if (tempate == "")
+            if (template == "")
             {
-                tempate = defaultTemp;
+                template = defaultTemp;
             }
 
             // A template path that does not exist as a file becomes an empty string, which
             // ImportXmlFiles treats as no template.
-            if (tempate != NOTEMPLATE && !_fileSystem.File.Exists(tempate))
+            if (template != NOTEMPLATE && !_fileSystem.File.Exists(template))
             {
-                Trace.WriteLine("File not found at " + tempate, "ERROR");
-                tempate = "";
+                Trace.WriteLine("File not found at " + template, "ERROR");
+                template = "";
             }
         }
-        return tempate;
+        return template;
     }
 
     public void ManualCrawl()
@@ -1466,7 +1466,7 @@ public class Crawler
     private bool ValidateInputXml(string xmlString, string xsdPath)
     {
         bool isValid = false;
-        string vare = string.Empty;
+        string validationError = string.Empty;
         try
         {
             Trace.WriteLine(">> Validation of incoming XML file started.", "INFO");
@@ -1474,7 +1474,7 @@ public class Crawler
             // fails.
             if (_fileSystem.File.Exists(xsdPath))
             {
-                ValidateXML(xmlString, xsdPath, out vare);
+                ValidateXML(xmlString, xsdPath, out validationError);
                 // Validity is read from the errorMessage field set by ValidateXML, not from its
                 // return value.
                 if (string.IsNullOrEmpty(errorMessage))
@@ -1503,7 +1503,7 @@ public class Crawler
 
     private bool ValidateWithDornenoXsd(string xmlString)
     {
-        bool flag = false;
+        bool isValid = false;
         try
         {
             //  Get Schema file name from XMl file - for namespace which is 
@@ -1516,10 +1516,10 @@ public class Crawler
             if (_fileSystem.File.Exists(schemaFileName))
             {
                 //  Calling function to validateXML 
-                flag = ValidateXML(xmlString, schemaFileName, out this.errorMessage);
+                isValid = ValidateXML(xmlString, schemaFileName, out this.errorMessage);
 
                 //  check validation status 
-                if (flag)
+                if (isValid)
                 {
                     Trace.WriteLine("XML Validation succeeded with Dorneno New Format", "INFO");
                 }
@@ -1537,16 +1537,16 @@ public class Crawler
         catch (Exception ex)
         {
             Trace.WriteLine(ex.Message);
-            flag = false;
+            isValid = false;
         }
-        return flag;
+        return isValid;
     }
 
     private bool ValidateXML(string xmlString, string xsdPath, out string ErrorMessage)
     {
         MemoryStream stream = null;
         XmlReader xmlReader = null;
-        bool flag = false;
+        bool isValid = false;
         try
         {
             // The field is reset here and filled by XmlValidationEventHandler. Messages are joined
@@ -1574,7 +1574,7 @@ public class Crawler
             xmlDocument.Load(xmlReader);
 
             //--If the errorMessage is empty - there were no error on validating the XML against the XSD
-            flag = string.IsNullOrEmpty(errorMessage);
+            isValid = string.IsNullOrEmpty(errorMessage);
 
             ErrorMessage = errorMessage;
         }
@@ -1600,7 +1600,7 @@ public class Crawler
                 xmlReader.Close();
             }
         }
-        return flag;
+        return isValid;
     }
 
     private void XmlValidationEventHandler(object sender, System.Xml.Schema.ValidationEventArgs e)

@@ -339,12 +339,12 @@ namespace PriviLin
             if (!oColor.IsKnownColor && sColor.Replace("#", string.Empty).Length >= 6)
             {
                 sColor = sColor.Replace("#", string.Empty);
-                string hex1 = sColor.Substring(0, 2);
-                string hex2 = sColor.Substring(2, 2); ;
-                string hex3 = sColor.Substring(4, 2);
+                string hexRed = sColor.Substring(0, 2);
+                string hexGreen = sColor.Substring(2, 2);
+                string hexBlue = sColor.Substring(4, 2);
                 try
                 {
-                    oColor = Color.FromArgb(Convert.ToInt32(hex1, 16), Convert.ToInt32(hex2, 16), Convert.ToInt32(hex3, 16));
+                    oColor = Color.FromArgb(Convert.ToInt32(hexRed, 16), Convert.ToInt32(hexGreen, 16), Convert.ToInt32(hexBlue, 16));
                 }
                 catch { }
             }

@@ -1016,9 +1016,9 @@ namespace Dorneno.IxviDex
 			if (app.Config.ExternalIdColumnExists) 
 			{
 				string sExtId = EmailExtId(sAddress, sMsgId);
-				string b2fe = "SELECT ITEM_KEY FROM ITEM WHERE IT_EXTID=" + app.DataConn.SqlEncode(sExtId) + 
+				string sSql = "SELECT ITEM_KEY FROM ITEM WHERE IT_EXTID=" + app.DataConn.SqlEncode(sExtId) + 
 					" AND ITEMTYPE_KEY='DOCUMENT' AND ITEMPROFILE_KEY2='EMAIL'";
-				return app.DataConn.SqlFirstString(b2fe, Index.Default);
+				return app.DataConn.SqlFirstString(sSql, Index.Default);
 			}
 			return string.Empty;
 		}

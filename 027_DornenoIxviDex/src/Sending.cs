@@ -855,7 +855,7 @@ namespace Dorneno.IxviDex {
                 FileShare.ReadWrite)) {
                 // Mail files are read as Windows-1252, the same code page InsertResendStamp uses
                 // when it writes them.
-                using (var ms = new StreamReader(inputstream, Encoding.GetEncoding(1252))) {
+                using (var sr = new StreamReader(inputstream, Encoding.GetEncoding(1252))) {
                     Trace.WriteLine("Processing text file " + sLocalFile);
                     bool bHTMLAsAttachment = false;
                     // This flag is per message but lives in a field, because FillTextMessage and
@@ -865,8 +865,8 @@ namespace Dorneno.IxviDex {
                     try {
                         bool bFirstLine = true;
                         string sHTMLBodyFile = string.Empty;
-                        while (ms.Peek() != -1) {
-                            string sLine = ms.ReadLine();
+                        while (sr.Peek() != -1) {
+                            string sLine = sr.ReadLine();
                             // The split stops at the first '=', so values such as subjects or
                             // addresses may themselves contain '='. A line without '=' gives a
                             // one-element array, so reading sTemp[1] throws and the catch below
@@ -1052,7 +1052,7 @@ namespace Dorneno.IxviDex {
                                 // lines that look like keys, is taken as message text.
                                 case "BODY":
                                     // Gets the body and sets the stationary.
-                                    string sBody = ms.ReadToEnd().Trim();
+                                    string sBody = sr.ReadToEnd().Trim();
                                     o.Text = sBody;
                                     if (!bHTMLAsAttachment) {
                                         string sTextParam = sBody;
@@ -1564,13 +1564,13 @@ namespace Dorneno.IxviDex {
                         // While the file is being recreated and re-saved, make sure the client won't remove it on us
                         // Due to inconsistencies while encoding stuff in text files (binary/text)
                         // We have to create a new temp file and send it if we ever get older/wider mails....
-                        string dft = GetEmailLocalTempFile();
+                        string sTempFile = GetEmailLocalTempFile();
                         // Copying the placeholder reserves the target name before the slow
                         // rewrite, so a concurrent slot search in the outbox sees it as taken.
-                        DornenoFSO.CopyFile(dft, sTargetFile);
+                        DornenoFSO.CopyFile(sTempFile, sTargetFile);
                         // The dotnet copy mechanism doesn't seems to work correctly with text files...
                         //need to use a regular text stream to copy a text file...                
-                        using (Stream outputstream = DornenoGlobal.FileSystem.File.Open(dft, FileMode.Truncate, FileAccess.Write,
+                        using (Stream outputstream = DornenoGlobal.FileSystem.File.Open(sTempFile, FileMode.Truncate, FileAccess.Write,
                             FileShare.None)) {
                             using (var ss = new StreamWriter(outputstream, Encoding.GetEncoding(1252))) {
                                 if (ss != null && sr != null) {
@@ -1615,8 +1615,8 @@ namespace Dorneno.IxviDex {
                         }
                         // The finished content replaces the reserved target, and only then is the
                         // temporary file deleted.
-                        DornenoFSO.CopyFile(dft, sTargetFile);
-                        DornenoFSO.DeleteFile(dft);
+                        DornenoFSO.CopyFile(sTempFile, sTargetFile);
+                        DornenoFSO.DeleteFile(sTempFile);
                         bSuccess = true;
                     }
                     return bSuccess;

@@ -280,10 +280,10 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             bool bStatus;
             // The channel's state is cached for 15 minutes on a sliding expiry. A cached false
             // skips the lookup and goes straight to creating the channel.
-            string chcheKey = "ZGWNOTIFICATIONS_CHANNELREGISTERED_" + sChannel;
+            string cacheKey = "ZGWNOTIFICATIONS_CHANNELREGISTERED_" + sChannel;
 
             //Check Cache 
-            Object cacheObject = Application.Cache.ExpiringCache[chcheKey];
+            Object cacheObject = Application.Cache.ExpiringCache[cacheKey];
             bStatus = DornenoGlobal.ConvertNullToBool(cacheObject);
             if (bStatus)
                 return true;
@@ -318,7 +318,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             }
 
             // Cache if Channel is registered, caching the bStatus resulting in negative cache if bStatus is false
-            Application.Cache.ExpiringCache.Insert(chcheKey, bStatus, null, System.Web.Caching.Cache.NoAbsoluteExpiration, new TimeSpan(0, 15, 0));
+            Application.Cache.ExpiringCache.Insert(cacheKey, bStatus, null, System.Web.Caching.Cache.NoAbsoluteExpiration, new TimeSpan(0, 15, 0));
 
             return bStatus;
         }

@@ -77,7 +77,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             base.OnServiceStop();
         }
 
-        #region overrase
+        #region Overrides
         public override void Work()
         {
 

@@ -98,9 +98,9 @@ namespace InSite.Web.UI
             }
             if (owner.HasControls())
             {
-                foreach (Control current in owner.Controls)
+                foreach (Control control in owner.Controls)
                 {
-                    LiteralControl literalControl = current as LiteralControl;
+                    LiteralControl literalControl = control as LiteralControl;
                     // Only whitespace-only literals may sit beside the content templates, because
                     // the owner's controls are cleared next.
                     if (literalControl == null || Util.FirstNonWhiteSpaceIndex(literalControl.Text) >= 0)
@@ -118,13 +118,13 @@ namespace InSite.Web.UI
             }
             if (contentTemplateCollection != null)
             {
-                foreach (string current2 in contentTemplateCollection.Keys)
+                foreach (string contentPlaceHolderId in contentTemplateCollection.Keys)
                 {
                     // Keys are lowered with the invariant culture before the lookup, so matching
                     // assumes ContentPlaceHolders stores lower-case IDs.
-                    if (!compiledMasterBase.ContentPlaceHolders.Contains(current2.ToLower(CultureInfo.InvariantCulture)))
+                    if (!compiledMasterBase.ContentPlaceHolders.Contains(contentPlaceHolderId.ToLower(CultureInfo.InvariantCulture)))
                     {
-                        throw new HttpException(string.Format("Cannot find ContentPlaceHolder '{0}' in the master page '{1}', verify content control's ContentPlaceHolderID attribute in the content page.", current2, masterPageClass));
+                        throw new HttpException(string.Format("Cannot find ContentPlaceHolder '{0}' in the master page '{1}', verify content control's ContentPlaceHolderID attribute in the content page.", contentPlaceHolderId, masterPageClass));
                     }
                 }
                 compiledMasterBase.ContentTemplates = contentTemplateCollection;

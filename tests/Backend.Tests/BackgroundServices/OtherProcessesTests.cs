@@ -25,7 +25,7 @@ namespace Backend.Tests.BackgroundServices
         private const string EWS = "http://127.0.0.1:5061/EWS/Exchange.asmx";
         private const string ADDIN = "https://addin.example/dorneno";
         private readonly App m_App = new App(App.GetDornenoAdminIniPath());
-        private readonly string m_S = DornenoGlobal.DornenoGetUID().Substring(0, 12);
+        private readonly string m_sId = DornenoGlobal.DornenoGetUID().Substring(0, 12);
 
         private void Exec(string sql, params object[] values) { ParamSql.Exec(m_App, sql, values); }
         private void Setting(string name, string value) { Exec("REPLACE INTO GLOBAL_VAR VALUES (@p0, @p1)", name, value); }
@@ -63,15 +63,15 @@ namespace Backend.Tests.BackgroundServices
         // a case (FOLDER) with a mail and a text file (BLOB items under DocRoot) and an address linked to it
         private string Case(out string mail, out string text, out string address, string email = "jan@example.org")
         {
-            string c = "C" + m_S, dir = Path.Combine(m_App.Config.DocRoot, "t8");
-            mail = "M" + m_S; text = "T" + m_S; address = "A" + m_S;
+            string c = "C" + m_sId, dir = Path.Combine(m_App.Config.DocRoot, "t8");
+            mail = "M" + m_sId; text = "T" + m_sId; address = "A" + m_sId;
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, mail + ".eml"), "From: a@example.org\r\nSubject: Objection\r\n\r\nI object.\r\n");
             File.WriteAllText(Path.Combine(dir, text + ".txt"), "decision");
             Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, COMPANY, TITLE, SUBJECT1, SUBJECT2, EMAIL1) VALUES (@p0, 'CONTAINERMENU', 'FOLDER', 'Acme', 'Case', NULL, NULL, NULL), "
                 + "(@p1, @p0, 'BLOB', NULL, 'objection.eml', 't8', @p2, NULL), (@p3, @p0, 'BLOB', NULL, 'decision.txt', 't8', @p4, NULL), (@p5, 'CONTAINERMENU', 'ADDRESS', NULL, 'Jan Jansen', NULL, NULL, @p6)",
                 c, mail, mail + ".eml", text, text + ".txt", address, email);
-            Exec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, PRIMARY_REL, SEQUENCE) VALUES (@p0, @p1, 'ADDRESS', @p2, 'FOLDER', 'ADDRFOLD', '0', 1)", "R" + m_S, address, c);
+            Exec("INSERT INTO ITEMREL (ITEMREL_KEY, PARENT_KEY, PARENT_TYPE, CHILD_KEY, CHILD_TYPE, RELTYPE_KEY, PRIMARY_REL, SEQUENCE) VALUES (@p0, @p1, 'ADDRESS', @p2, 'FOLDER', 'ADDRFOLD', '0', 1)", "R" + m_sId, address, c);
             return c;
         }
 
@@ -84,13 +84,13 @@ namespace Backend.Tests.BackgroundServices
         [Fact] // J19
         public void Office365MailAndAttachmentAreSaved()
         {
-            Directory.CreateDirectory("/tmp/dorneno-mailbox/" + m_S + ".attachments");
-            File.WriteAllText("/tmp/dorneno-mailbox/" + m_S + ".eml", "Subject: Permit\r\n\r\nRequest\r\n");
-            File.WriteAllText("/tmp/dorneno-mailbox/" + m_S + ".attachments/plan.pdf", "%PDF plan");
-            Assert.Equal("DONE", Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKItem", m_S, "U" + m_S, Token(ADDIN)))["PROCESS_STATUS"]);
-            Assert.Equal("Subject: Permit\r\n\r\nRequest\r\n", File.ReadAllText(O365File("U" + m_S + ".eml")));
-            Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKAttachment", m_S + "/plan.pdf", "U" + m_S, Token(ADDIN)));
-            Assert.Equal("%PDF plan", File.ReadAllText(O365File("U" + m_S + ".pdf")));
+            Directory.CreateDirectory("/tmp/dorneno-mailbox/" + m_sId + ".attachments");
+            File.WriteAllText("/tmp/dorneno-mailbox/" + m_sId + ".eml", "Subject: Permit\r\n\r\nRequest\r\n");
+            File.WriteAllText("/tmp/dorneno-mailbox/" + m_sId + ".attachments/plan.pdf", "%PDF plan");
+            Assert.Equal("DONE", Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKItem", m_sId, "U" + m_sId, Token(ADDIN)))["PROCESS_STATUS"]);
+            Assert.Equal("Subject: Permit\r\n\r\nRequest\r\n", File.ReadAllText(O365File("U" + m_sId + ".eml")));
+            Run("BACKGROUNDSERVICE_OFFICE365", Office365("OLKAttachment", m_sId + "/plan.pdf", "U" + m_sId, Token(ADDIN)));
+            Assert.Equal("%PDF plan", File.ReadAllText(O365File("U" + m_sId + ".pdf")));
         }
 
         [Fact] // J20
@@ -132,7 +132,7 @@ namespace Backend.Tests.BackgroundServices
         public void AuditLogMonitorWarnsByMailAboutUnusualActivity()
         {
             Assert.Equal("NOT_ENABLED", Run("AUDITLOGMONITOR", "")["STATUS_TEXT"]);
-            string user = "alm" + m_S;
+            string user = "alm" + m_sId;
             for (int day = 1; day <= 10; day++)
                 for (int n = 0; n < day; n++)
                     Exec("INSERT INTO AUDIT (AUDIT_KEY, AUDIT_DATE, AUDIT_USER, AUDIT_TYPE) VALUES (@p0, @p1, @p2, 'READ')", DornenoGlobal.DornenoGetUID(), DateTime.Today.AddDays(-day).AddHours(10), user);
@@ -168,12 +168,12 @@ namespace Backend.Tests.BackgroundServices
         [Fact] // J25
         public void DueReportIsGeneratedAndItsNextDateSet()
         {
-            string book = "B" + m_S;
-            Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TITLE) VALUES (@p0, @p1, 'FOLDER', 'First; case'), (@p2, @p1, 'FOLDER', 'Second')", "F1" + m_S, book, "F2" + m_S);
+            string book = "B" + m_sId;
+            Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TITLE) VALUES (@p0, @p1, 'FOLDER', 'First; case'), (@p2, @p1, 'FOLDER', 'Second')", "F1" + m_sId, book, "F2" + m_sId);
             DateTime start = DateTime.Now.AddDays(-3).AddHours(-1);
-            string key = "RPT" + m_S;
+            string key = "RPT" + m_sId;
             Exec("INSERT INTO ITEM (ITEM_KEY, IT_PARENT_KEY, ITEMTYPE_KEY, TEXT1, NUM2, BOL2, TEXT2, DATE3, DATE4, TEXT3, TEXT5) VALUES (@p0, 'RPTGLOBAL', 'REPORT', @p1, 2, '1', 'D1', @p2, @p3, 'FOLDER', @p4)",
-                key, "Cases " + m_S, start, DateTime.Now.AddMinutes(-5), book);
+                key, "Cases " + m_sId, start, DateTime.Now.AddMinutes(-5), book);
             try
             {
                 DataRow row = Run("CONTINUOUSBACKGROUNDSERVICE_RPTGEN", "");
@@ -182,7 +182,7 @@ namespace Backend.Tests.BackgroundServices
                 Assert.Equal(start.AddDays(4).ToString("yyyy-MM-dd HH:mm"), Convert.ToDateTime(report["DATE4"]).ToString("yyyy-MM-dd HH:mm"));
                 string[] lines = File.ReadAllLines((string)report["TEXT9"]);
                 Assert.Equal(3, lines.Length);
-                Assert.StartsWith("F1" + m_S + ";\"First; case\"", lines[1]);
+                Assert.StartsWith("F1" + m_sId + ";\"First; case\"", lines[1]);
             }
             finally
             {
@@ -194,7 +194,7 @@ namespace Backend.Tests.BackgroundServices
         [Fact] // J27
         public void OnDemandScanDescribesTheNewScans()
         {
-            string source = Path.Combine(Path.GetTempPath(), "dorneno-scans-" + m_S);
+            string source = Path.Combine(Path.GetTempPath(), "dorneno-scans-" + m_sId);
             Directory.CreateDirectory(Path.Combine(source, "jan"));
             File.WriteAllText(Path.Combine(source, "jan", "scan1.pdf"), "%PDF");
             Setting("SCANSOURCE", Path.Combine(source, "%USER%"));
@@ -212,7 +212,7 @@ namespace Backend.Tests.BackgroundServices
         [Fact] // behind the BARC check: the QR codes of a new scan go into its batch description
         public void OnDemandScanReadsTheQrCodesOfAScan()
         {
-            string source = Path.Combine(Path.GetTempPath(), "dorneno-qrscans-" + m_S);
+            string source = Path.Combine(Path.GetTempPath(), "dorneno-qrscans-" + m_sId);
             Directory.CreateDirectory(Path.Combine(source, "jan"));
             using (var qr = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.QR_CODE, Options = { Width = 300, Height = 300 } }.Write("CASE-1"))
                 qr.Save(Path.Combine(source, "jan", "scan1.png"), System.Drawing.Imaging.ImageFormat.Png);

@@ -403,9 +403,9 @@ namespace Dorneno.SAML.Common
                         break;
                 }
             }
-            catch (Exception eeeError)
+            catch (Exception ex)
             {
-                Trace.WriteLine(eeeError);
+                Trace.WriteLine(ex);
                 sRet = "";
             }
 
