@@ -60,7 +60,7 @@ namespace Examples
                 ""zaakgeometrie"":{""type"":""Point"",""coordinates"":[5.12,52.09]}}");
             body.ToGaltaNia(folder, isPartialUpdate: true);
             folder.Commit();
-            DataRow dr = ((IGaltaNia)GaltaNia.GetIGaltaNiaFromKey(folder.ItemKey, app)).ItemDataRow;
+            DataRow dr = GaltaNia.GetIGaltaNiaFromKey(folder.ItemKey, app).ItemDataRow;
             Console.WriteLine("ToGaltaNia: SUBJECT1=" + dr["SUBJECT1"] + " DATE3=" + DornenoGlobal.ConvertNullToDate(dr["DATE3"]).ToString("yyyy-MM-dd")
                 + " TEXT5=" + dr["TEXT5"] + " TEXT6=" + dr["TEXT6"] + " TEXT7=" + dr["TEXT7"] + " XMLDATA=" + dr["XMLDATA"]);
 

@@ -26,8 +26,7 @@ namespace BAG.Shared
 			{
 				rng.GetBytes(randomBytes);
 			}
-			var output = Convert.ToBase64String(randomBytes);
-			return output;
+			return Convert.ToBase64String(randomBytes);
 		}
 
 		public string Encrypt(string value, string key, out string initVector)

@@ -178,7 +178,7 @@ namespace Dorneno.BackgroundServices
                     scanJobMonitor.RunningInContainer = DornenoGlobal.RunningInContainer();
                     // The configured interval is in seconds and the monitor expects milliseconds,
                     // e.g. 5 becomes "5000".
-                    scanJobMonitor.Configuration.Add("TimerInterval", DornenoGlobal.ConvertNumToStr((object)(m_App.Config.ScanDetectionInterval * 1000)));
+                    scanJobMonitor.Configuration.Add("TimerInterval", DornenoGlobal.ConvertNumToStr(m_App.Config.ScanDetectionInterval * 1000));
                     string sExcludedScanDirectories = GetExcludedScanDirectories();
                     scanJobMonitor.Configuration.Add("ExcludedScansourceSubDirs", sExcludedScanDirectories);
 

@@ -194,8 +194,7 @@ namespace AlbeNo
             Microsoft.Win32.RegistryKey objRegPublishPathKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Dorneno\\AlbeNo");
             // A missing value yields an empty string through the GetValue default. Callers
             // therefore compare against "1" or test the length.
-            string sResult = objRegPublishPathKey.GetValue(sSetting, "").ToString();
-            return sResult;
+            return objRegPublishPathKey.GetValue(sSetting, "").ToString();
         }
 
         protected override void OnStop()

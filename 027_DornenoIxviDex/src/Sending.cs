@@ -1032,12 +1032,10 @@ namespace Dorneno.IxviDex {
                                     }
                                     break;
                                 case "GROUPSENDAFTER":
-                                    DateTime dt = DornenoDate.StringToDate(sTemp[1]);
-                                    o.GroupSendAfter = dt;
+                                    o.GroupSendAfter = DornenoDate.StringToDate(sTemp[1]);
                                     break;
                                 case "RESENDAFTER":
-                                    DateTime dsFail = DornenoDate.StringToDate(sTemp[1]);
-                                    o.ResendAfter = dsFail;
+                                    o.ResendAfter = DornenoDate.StringToDate(sTemp[1]);
                                     break;
                                 case "DOCKEY":
                                     o.ItemKey = sTemp[1];

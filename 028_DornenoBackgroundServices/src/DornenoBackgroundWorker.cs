@@ -147,7 +147,7 @@ namespace Dorneno.BackgroundServices
 
 			// Integer division truncates, so 1,572,864 bytes is logged as 1MB.
 			Trace.WriteLine("Continuous background process memory usage : "
-				+ "Name=" + ((DornenoBackgroundProcess)m_dcbps.StartedBackgroundProcess).GetName() + ", "
+				+ "Name=" + m_dcbps.StartedBackgroundProcess.GetName() + ", "
 				+ string.Format("[{0:HH:mm:ss}] ", DateTime.Now)
 				+ string.Format("WorkingSet={0}MB, ", (PhysicalMemory / 1024 / 1024))
 				+ string.Format("Private={0}MB, ", (PrivateMemorySize / 1024 / 1024))

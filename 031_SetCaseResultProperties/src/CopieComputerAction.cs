@@ -562,7 +562,7 @@ namespace SetCaseResultProperties
 
                 string sDescription = GetValueFromXmlNode(xnlResult, "Description");
                 string sType = GetValueFromXmlNode(xnlResult, "RetentionType");
-                int iTerm = DornenoGlobal.ConvertNullToInt32((object)GetValueFromXmlNode(xnlResult, "RetentionTerm"));
+                int iTerm = DornenoGlobal.ConvertNullToInt32(GetValueFromXmlNode(xnlResult, "RetentionTerm"));
                 string sTermDecision = GetValueFromXmlNode(xnlResult, "SelectionList");
 
                 if (sDescription == null || sType == null || iTerm == 0 || sTermDecision == null)

@@ -147,8 +147,8 @@ namespace SetCaseResultProperties
                     {
                         if (m_dsCaseTypes.Tables != null && m_dsCaseTypes.Tables.Count > 0 && m_dsCaseTypes.Tables[0].Rows.Count > 0)
                         {
-                            pbRetentionProgressBar.Maximum = (int)m_dsCaseTypes.Tables[0].Rows.Count;
-                            iTotalCasesTypes = (int)m_dsCaseTypes.Tables[0].Rows.Count;
+                            pbRetentionProgressBar.Maximum = m_dsCaseTypes.Tables[0].Rows.Count;
+                            iTotalCasesTypes = m_dsCaseTypes.Tables[0].Rows.Count;
                             // The loop also visits the inserted "All" row and passes its key on.
                             // Row count, progress maximum and the reported total therefore include
                             // it: 4 case types give 5.
