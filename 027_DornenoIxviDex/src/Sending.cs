@@ -883,7 +883,7 @@ namespace Dorneno.IxviDex {
                             }
 
                             // If profiling is enabled log what tags are being processed by this service... the senders code is just here and being developped.
-                            // CORE-32420 Default logging, produces a log with 1million lines, Concern of ICT
+                            // Only when profiling: by default this would log about a million lines.
                             if (m_App.Config.IsProfiling) {
                                 Trace.WriteLine("Processing tag " + sTemp[0]);
                             }
@@ -985,14 +985,13 @@ namespace Dorneno.IxviDex {
                                         // replaced by the configured mailbox sender in "Name
                                         // <address>" form.
                                         if (sTemp[1].ToUpper().Replace(" ", "") == "<DECOSMAILBOX>") {
-                                            // See CMC-8102 Vervang standaard E-mail afzender "Decosnetwork met standaard DECOS mailbox"
                                             sFrom = m_App.Email.DornenoMailboxFrom().Split('<');
                                         } else {
                                             sFrom = sTemp[1].Split('<');
                                         }
                                         o.FromName = sFrom[0].Trim();
 
-                                        // Remove extra quotes [OW-?] store from name without added quotes
+                                        // Remove extra quotes: store the from name without added quotes
                                         if (o.FromName.StartsWith("\"") && o.FromName.EndsWith("\"")) {
                                             o.FromName = o.FromName.Substring(1, o.FromName.Length - 2);
                                         }
@@ -1168,7 +1167,6 @@ namespace Dorneno.IxviDex {
             return o;
         }
 
-        // JOBS-6352
         private bool AddHtmlEditorFontStyles(OutgoingMessage o) {
             try {
                 if (!string.IsNullOrEmpty(o.Html)) {
