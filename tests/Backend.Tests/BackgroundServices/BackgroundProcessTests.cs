@@ -157,21 +157,13 @@ namespace Backend.Tests.BackgroundServices
             // copied once: a second run finds the copy and makes none
             Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", parameters);
             Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0", exclBook.ItemKey));
-        }
 
-        [Fact] // J16: an entry of FILES that is not JSON is left out, the others are copied
-        public void UnreadableFilesEntryLeavesTheOthersToCopy()
-        {
-            OGaltaNia mainBook = Item("CONTAINERMENU", "CONTAINER");
-            OGaltaNia docBook = Item("CONTAINERMENU", "CONTAINER", "Letters " + Guid.NewGuid());
-            OGaltaNia exclBook = Item("CONTAINERMENU", "CONTAINER", (string)docBook.ItemDataRow["TITLE"]);
-            Link(mainBook.ItemKey, "CONTAINER", exclBook.ItemKey, "CONTAINER", "FOLDEXCLDOCBOOK");
-            OGaltaNia mainCase = Item(mainBook.ItemKey, "FOLDER");
-            OGaltaNia doc = Item(docBook.ItemKey, "DOCUMENT");
-            OGaltaNia file = Item(doc.ItemKey, "BLOB");
-            Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", "<P><MainItemKey>" + mainCase.ItemKey + "</MainItemKey><DOCUMENTS>" + doc.ItemKey + "</DOCUMENTS><FILES>{\"FileKey\":\"" + file.ItemKey + "\",\"DocumentKey\":\"" + doc.ItemKey + "\"}|not-json</FILES></P>");
-            string copy = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'DOCUMENT'", exclBook.ItemKey);
-            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY2 = @p1", copy, file.ItemKey));
+            // an entry of FILES that is not JSON is left out, the others are copied
+            OGaltaNia doc2 = Item(docBook.ItemKey, "DOCUMENT");
+            OGaltaNia file2 = Item(doc2.ItemKey, "BLOB");
+            Run("BACKGROUNDSERVICE_COPYMAINCASEDOCUMENTS", "<P><MainItemKey>" + mainCase.ItemKey + "</MainItemKey><DOCUMENTS>" + doc2.ItemKey + "</DOCUMENTS><FILES>{\"FileKey\":\"" + file2.ItemKey + "\",\"DocumentKey\":\"" + doc2.ItemKey + "\"}|not-json</FILES></P>");
+            string copy2 = First("SELECT ITEM_KEY FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY = 'DOCUMENT' AND ITEM_KEY <> @p1", exclBook.ItemKey, copy);
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM ITEM WHERE IT_PARENT_KEY = @p0 AND ITEMTYPE_KEY2 = @p1", copy2, file2.ItemKey));
         }
 
         [Fact] // J17
