@@ -246,9 +246,9 @@ namespace Dorneno.ErrorHandling
             {
                 this.addFullExeptionInfo(exceptionInfo, exception);
             }
-            // In silent mode, no message box is shown and the writeToLog flag is ignored as well,
-            // because the event is only written through showMessage.
-            if (!silent)
+            // showMessage shows no box in silent mode but still writes the event when writeToLog
+            // is set; a silent call that writes the full text below skips it.
+            if (!silent || !writeFullToLog)
             {
                 // showMessage writes the event only when writeToLog is true, so with both flags
                 // set the error can be logged twice.
@@ -296,13 +296,6 @@ namespace Dorneno.ErrorHandling
                 EventLog log = new EventLog(this.eventlogname);
                 log.Source = this.eventSource;
                 log.WriteEntry(eventText, eventType);
-            }
-            catch (SystemException ex)
-            {
-                // System exceptions, which include security and argument failures, are thrown
-                // again to the caller, so the handling below only sees other exception types.
-                // Rethrowing with "throw ex" resets the stack trace.
-                throw ex;
             }
             catch (Exception ex)
             {

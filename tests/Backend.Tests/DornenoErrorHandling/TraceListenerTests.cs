@@ -43,5 +43,29 @@ namespace Backend.Tests.DornenoErrorHandling
             Assert.Contains("\tError\tMessage: outer", log);
             Assert.Contains("Inner Exception:Message: inner", log);
         }
+
+        [Fact] // J40: Mono writes the event log to files when MONO_EVENTLOG_TYPE is local:<folder>
+        public void SilentMessageManagerWritesTheEventLogOrSaysWhyNot()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dorneno-eventlog-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "log"));
+                var manager = new MessageManager("Application", "Dorneno Test", true);
+                manager.ShowShortExeptionMessage(new InvalidOperationException("disk full"), true);
+                Assert.Contains("disk full", File.ReadAllText(Path.Combine(dir, "log", "Application", "1.log")));
+
+                // a log folder that can't be made: the error names the log and keeps the cause
+                File.WriteAllText(Path.Combine(dir, "file"), "");
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(dir, "file"));
+                Exception error = Assert.Throws<Exception>(() => manager.WriteErrorEvent("lost"));
+                Assert.Contains("eventlog Application", error.Message);
+                Assert.IsType<IOException>(error.InnerException);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
+        }
     }
 }
