@@ -195,6 +195,9 @@ namespace Dorneno.HealthMonitor.BackgroundService
                         }
 
                         ManageInstalledComponents.UpdateComponentInstanceInfo(component, info);
+                        // The product takes the version of its first component that was found.
+                        if (info != null && info.Exists && string.IsNullOrEmpty(productVersion))
+                            productVersion = info.Version;
                     }
                 }
             }

@@ -131,6 +131,7 @@ namespace Backend.Tests.HealthMonitor
             Assert.True((bool)post["chunked"]);
             var dorneno = post["body"].Single(p => (string)p["Description"] == "Dorneno");
             Assert.True((bool)dorneno["IsActive"]);
+            Assert.Equal(FileVersionInfo.GetVersionInfo(typeof(IniParser).Assembly.Location).FileVersion, (string)dorneno["Version"]); // the portal's
             Assert.Contains(dorneno["ComponentInstances"], c => (string)c["Name"] == "Portal" && (string)c["State"] == "Running");
             var portal = ManageInstalledComponents.InstalledComponentInstances.Single(c => c.ProcessName == "DornenoPortal");
             Assert.NotEqual(Guid.Empty, portal.Id);
