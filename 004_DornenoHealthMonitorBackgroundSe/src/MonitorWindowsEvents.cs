@@ -31,9 +31,6 @@ namespace Dorneno.HealthMonitor.BackgroundService
 
                 Logger.Info("Monitor Windows event for components executed...");
                 List<EventRecord> eventLogs = GetAllEventsLogs(Convert.ToDateTime(lastTime), currentTime);
-                // The new timestamp is stored before the send. If the upload then fails, those
-                // events are not read again.
-                RegistryHelper.SetRegistryValue("EventlogLastEntryTime",currentTime);
                 if (eventLogs.Count() > 0)
                 {
                     //gather normal event log data
@@ -66,6 +63,9 @@ namespace Dorneno.HealthMonitor.BackgroundService
                     // and is caught below.
                     WebAPIController.SaveWindowEventLogs(events).Wait();
                 }
+                // The new timestamp is stored only after the send. If the upload fails, the next
+                // run reads those events again.
+                RegistryHelper.SetRegistryValue("EventlogLastEntryTime",currentTime);
 
             }
             catch (Exception ex)
