@@ -98,8 +98,18 @@ namespace Backend.Tests.SAMLCommon
                 Assert.Equal("CONVERT(datetime, '2024-03-05 14:07:00', 120)", conn.DateToSql(new DateTime(2024, 3, 5, 14, 7, 0)));
                 Assert.Equal("NULL", conn.DateToSql(DateTime.MinValue, true));
                 Assert.Equal("'O''Neil'", conn.SqlEncode("O'Neil"));
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH");   // Buddhist year 2567
+                Assert.Equal("CONVERT(datetime, '2024-03-05 14:07:00', 120)", conn.DateToSql(new DateTime(2024, 3, 5, 14, 7, 0)));
             }
             finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact] // no SQL Server listens there: the session blob is not written, and the caller hears of it
+        public void FailedBlobWriteReachesTheCaller()
+        {
+            var conn = new DornenoSqlServerConnection();
+            conn.InitDb("data source=127.0.0.1,1;initial catalog=dorneno_online;user id=u;password=p;Connect Timeout=2");
+            Assert.ThrowsAny<Exception>(() => conn.UpdateBlobColumn("SESSIONDATA", "SESSIONID,APPLICATIONNAME", "s1,/app", new byte[] { 1 }, "sessionitems", string.Empty));
         }
 
         [Fact]

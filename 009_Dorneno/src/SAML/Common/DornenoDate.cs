@@ -40,9 +40,9 @@ namespace Dorneno.SAML.Common
                     sFormat += " HH:mm:ss";
                 }
                 
-                // Formatting uses the current culture, which can change the separators, for
-                // example "2024-03-05 14:07:00" under the invariant culture.
-                return dt.ToString( sFormat );
+                // The invariant culture keeps the Gregorian year and the '-' and ':' separators
+                // whatever the current culture is, for example "2024-03-05 14:07:00".
+                return dt.ToString( sFormat, System.Globalization.CultureInfo.InvariantCulture );
 
             }
 

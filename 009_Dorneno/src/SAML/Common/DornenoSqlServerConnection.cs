@@ -620,6 +620,7 @@ namespace Dorneno.SAML.Common
             catch (Exception e)
             {
                 Trace.WriteLine(e);
+                throw;
             }
         }
 
@@ -669,6 +670,7 @@ namespace Dorneno.SAML.Common
             catch (Exception e)
             {
                 Trace.WriteLine(e);
+                throw;
             }
         }
 
@@ -687,6 +689,7 @@ namespace Dorneno.SAML.Common
             catch (Exception e)
             {
                 Trace.WriteLine(e);
+                throw;
             }
         }
 
