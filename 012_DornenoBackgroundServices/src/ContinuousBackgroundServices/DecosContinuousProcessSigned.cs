@@ -586,6 +586,10 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
             catch (Exception ex)
             {
                 Trace.Write(ex);
+
+                // A network error, for example while fetching the transaction after the download,
+                // queues a retry; FindProcessedBlob then finds the blob made before the error.
+                await QueueForRetryAsync(message, ex, token);
             }
             finally
             {
@@ -598,8 +602,7 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                 }
                 GC.Collect();
             }
-            // This is reached only after an exception was logged. The exception is not passed to
-            // QueueForRetryAsync.
+            // This is reached only after an exception was logged.
             return false;
         }
 
@@ -659,13 +662,21 @@ namespace Dorneno.BackgroundServices.ContinuousBackgroundServices
                     if (DornenoDoc.DornenoUser.FindUserByItemKey(wfli.Application, additionalData.UserItemKey, out string sLogin))
                     {
                         // The application user is switched to the requester found from
-                        // UserItemKey, so the activity is handled as that user. If the user is not
-                        // found, nothing is handled.
+                        // UserItemKey, so the activity is handled as that user, and switched back
+                        // afterwards. If the user is not found, nothing is handled.
+                        DornenoDoc.DornenoUser userBefore = wfli.Application.User;
                         wfli.Application.User = new DornenoDoc.DornenoUser(wfli.Application, sLogin);
-                        if (DornenoApp.EditFormService.HandleActivity(wfli))
+                        try
                         {
-                            wfli.AddNote(wfli.Application.LoadString("HANDLED_AFTER_SIGNING"), GaltaNia.Note.enNoteType.ntInformation);
-                            wfli.CommitMemo();
+                            if (DornenoApp.EditFormService.HandleActivity(wfli))
+                            {
+                                wfli.AddNote(wfli.Application.LoadString("HANDLED_AFTER_SIGNING"), GaltaNia.Note.enNoteType.ntInformation);
+                                wfli.CommitMemo();
+                            }
+                        }
+                        finally
+                        {
+                            wfli.Application.User = userBefore;
                         }
                     }
                 }

@@ -43,7 +43,7 @@ namespace Backend.Tests.BackgroundServices
         private string Sql(string sql, params object[] values) { return ParamSql.First(m_App, sql, values); }
 
         // the worker's starter on a stored SIGNED row until the condition holds (at most 60 s)
-        private void RunUntil(Func<bool> done)
+        private DornenoContinuousBackgroundProcessStarter RunUntil(Func<bool> done)
         {
             string id = DornenoGlobal.DornenoGetUID();
             ParamSql.Exec(m_App, "INSERT INTO BACKGROUNDPROCESS (PROCESS_ID, PROCESS_NAME) VALUES (@p0, 'SIGNED')", id);
@@ -55,6 +55,7 @@ namespace Backend.Tests.BackgroundServices
                 Thread.Sleep(250);
             starter.StartedBackgroundProcess?.OnServiceStop();
             Assert.True(ok);
+            return starter;
         }
 
         private OGaltaNiaBlob NewFile(out OGaltaNiaDocument doc)
@@ -100,6 +101,39 @@ namespace Backend.Tests.BackgroundServices
             Assert.Equal("Document", Sql("SELECT INFO_TYPE FROM SIGNINGINFO WHERE ITEM_KEY = @p0", file.ItemKey));
             Assert.StartsWith("SIGNED ", Sql("SELECT AUDIT_DETAILS FROM AUDIT WHERE AUDIT_TYPE = 'Signed' AND AUDIT_RECORD_KEY = @p0", file.ItemKey));
             Assert.Empty(Peek());
+        }
+
+        [Fact]
+        public void ActivityWaitingForSigningIsHandledAsTheRequester()
+        {
+            OGaltaNiaDocument doc;
+            OGaltaNiaBlob file = NewFile(out doc);
+            string login = "requester" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var user = new OGaltaNiaUser { Application = m_App };
+            Assert.True(user.NewItem("USERMENU", "USRINFO"));
+            user.ItemDataRow["TEXT7"] = login;
+            Assert.True(user.Commit());
+            ParamSql.Exec(m_App, "INSERT INTO USER_VAR (USER_KEY, SESSION_VARIABLE, SESSION_VALUE) VALUES (@p0, 'LANGUAGE', 'EN')", login);
+            var activity = new OGaltaNiaWFLinkInstance { Application = m_App };
+            Assert.True(activity.NewItem(doc.ItemKey, "WORKFLOWLINKINSTANCE"));
+            activity.ItemDataRow["BOL1"] = "1";
+            Assert.True(activity.Commit());
+            Guid t = Guid.NewGuid(), d = Guid.NewGuid();
+            string dir = Directory.CreateDirectory(Path.Combine("/tmp/signingservice", m_customer.ToString(), t.ToString())).FullName;
+            File.WriteAllText(Path.Combine(dir, "transaction.json"), JsonConvert.SerializeObject(new
+            {
+                ExternalId = new Guid(activity.ItemKey), AdditionalData = JsonConvert.SerializeObject(new { UserItemKey = user.ItemKey }),
+                Documents = new[] { new { Id = d, Signed = DateTimeOffset.Now } }, Signatures = new object[0]
+            }));
+            File.WriteAllText(Path.Combine(dir, d + ".pdf"), "%PDF-1.4 signed");
+            using (var q = Queue())
+                q.AddMessage(new SignedDocumentMessage { ExternalId = new Guid(file.ItemKey), SignedOn = DateTimeOffset.Now, TransactionId = t, DocumentId = d, TransactionCompleted = true }, CancellationToken.None);
+
+            var starter = RunUntil(() => Sql("SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = @p0", doc.ItemKey) != "");
+            Assert.Equal(login, Sql("SELECT TEXT1 FROM ITEM WHERE ITEM_KEY = @p0", activity.ItemKey));
+            // the worker's own user again after the activity: its language gives the completion value
+            Assert.Equal("J", Sql("SELECT PROCESSED FROM ITEM WHERE ITEM_KEY = @p0", doc.ItemKey));
+            Assert.NotEqual(login, starter.StartedBackgroundProcess.App.User.UserName);
         }
 
         [Fact]
