@@ -296,11 +296,11 @@ namespace Dorneno.BackgroundServices
 							}
 						}
 					}
-
-					StatusPercentage = 100;
-					Done = true;
-					OutputAction = "REMOVEPROCESS";
 				}
+
+				StatusPercentage = 100;
+				Done = true;
+				OutputAction = "REMOVEPROCESS";
 
 				// The skipped-items message is shown only when no container status was set. Items
 				// are listed with the leading comma removed.
