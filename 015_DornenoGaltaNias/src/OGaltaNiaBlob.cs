@@ -712,13 +712,12 @@ namespace Dorneno.GaltaNias
 					// The new name drops timestamp and counter parts and keeps only the default
 					// name and extension.
 					ItemDataRow["SUBJECT2"] = GetDefaultFileName(Path.GetExtension(this.GetFileName())); // Gets the orignial filename and extension, without timestamp and counter information.
-					// The row is committed before the physical move; if File.Move throws, the row
-					// already points at the new path and the result is reported as false.
-					this.Commit();
-
-					// Do actual move. 
+					// Do actual move. The row is committed only after it, so when File.Move
+					// throws (a file of that name is already there) the row keeps the old path
+					// and the result is reported as false.
 					string sModified = this.GetFileName();
 					System.IO.File.Move(sOrg, sModified);
+					this.Commit();
 				}
 			}
 			catch(System.Exception ex)

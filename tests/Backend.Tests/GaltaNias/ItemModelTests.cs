@@ -78,6 +78,15 @@ namespace Backend.Tests.GaltaNias
             Assert.Null(GaltaNia.GetIGaltaNiaFromKey(blob.ItemKey, app).ItemDataRow);
             Assert.Empty(doc2.GetRelItemKeys("BLOB", "", true));
             Assert.Equal("1", ParamSql.First(app, "SELECT COUNT(*) FROM AUDIT WHERE AUDIT_DETAILS LIKE @p0", "Unlink BLOB " + blob.ItemKey + "%"));
+
+            // a file of the same name is in the target book already: the move fails, the row keeps its own file
+            OGaltaNiaBlob other = new OGaltaNiaBlob { Application = app };
+            Assert.True(other.NewItem(doc2.ItemKey, "BLOB", "", File("report.txt", "monthly")));
+            OGaltaNiaBlob namesake = new OGaltaNiaBlob { Application = app };
+            Assert.True(namesake.NewItem(doc1.ItemKey, "BLOB", "", File("report.txt", "annual")));
+            Assert.False(namesake.MoveItem(doc2.ItemKey, "DOCUMENT", "BLOB", ref renumber));
+            Assert.Equal("annual", System.IO.File.ReadAllText(new OGaltaNiaBlob { Application = app, ItemKey = namesake.ItemKey }.FileName));
+            Assert.Equal("monthly", System.IO.File.ReadAllText(other.FileName));
         }
 
         [Fact]
