@@ -45,8 +45,10 @@ namespace AlmeTix
 			}
 			else
 			{
+				// Without a format the user is searched under the LDAPUserPath attribute, as
+				// Authenticate does, for example "(uid=jsmith)".
 				domainAndUsername = username;
-				sFilter = EscapeFilterValue(username);
+				sFilter = "(" + DornenoLDAPAuth.GetDornenoSetting("LDAPUserPath") + "=" + EscapeFilterValue(username) + ")";
 			}
 
 			try

@@ -7,12 +7,12 @@ namespace Backend.Tests.AlmeTix
     // slapd on 127.0.0.1:389 with examples/data/ldaplogin/directory.ldif (.ci/services/slapd.sh).
     public class LdapAuthTests
     {
-        private static DornenoLDAPAuth Plugin(string novell = "1", string server = "LDAP://127.0.0.1")
+        private static DornenoLDAPAuth Plugin(string novell = "1", string server = "LDAP://127.0.0.1", string format = "(uid={0})")
         {
             var auth = new DornenoLDAPAuth();
             auth.SetDornenoSettings(new Dictionary<string, string>
             {
-                ["LDAPAuthServer"] = server, ["LDAPUserPath"] = "uid", ["LDAPUserFormat"] = "(uid={0})", ["NovellServer"] = novell,
+                ["LDAPAuthServer"] = server, ["LDAPUserPath"] = "uid", ["LDAPUserFormat"] = format, ["NovellServer"] = novell,
             });
             return auth;
         }
@@ -24,6 +24,7 @@ namespace Backend.Tests.AlmeTix
             Assert.True(auth.Login("alice", "alice-secret", "", false));
             Assert.True(auth.IsMemberOfActiveDirectory("alice", "127.0.0.1/dc=dorneno,dc=test"));
             Assert.False(auth.IsMemberOfActiveDirectory("nobody", "127.0.0.1/dc=dorneno,dc=test"));
+            Assert.True(Plugin(format: "").Login("alice", "alice-secret", "", false));   // searched under LDAPUserPath
         }
 
         [Fact]
