@@ -44,7 +44,7 @@ namespace Backend.Tests.DornenoErrorHandling
             Assert.Contains("Inner Exception:Message: inner", log);
         }
 
-        [Fact] // J40: Mono writes the event log to files when MONO_EVENTLOG_TYPE is local:<folder>
+        [Fact] // Mono writes the event log to files when MONO_EVENTLOG_TYPE is local:<folder>
         public void SilentMessageManagerWritesTheEventLogOrSaysWhyNot()
         {
             string dir = Path.Combine(Path.GetTempPath(), "dorneno-eventlog-" + Guid.NewGuid().ToString("N"));
